@@ -1,4 +1,3 @@
-using Terminal = global::Terminal;
 
 namespace EquivalentExchange.Commands
 {

@@ -1,4 +1,3 @@
-using Terminal = global::Terminal;
 using EquivalentExchange.Economy;
 
 namespace EquivalentExchange.Commands

@@ -27,7 +27,7 @@ namespace EquivalentExchange.Commands
                     long amount = 0;
                     // Index 1 is the first word after the command name. Zero and negative amounts
                     // are rejected here, so TrySpendEmc only ever gets a positive value.
-                    if (!args.TryParameterLong(1, ref amount) || amount <= 0)
+                    if (!args.TryParameterLong(1, out amount) || amount <= 0)
                     {
                         Reply.Send(args.Context, Loc.Tr(
                             "Использование: ee_spend <количество> (целое число больше 0)",

@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 namespace EquivalentExchange.Core
 {
+/// <summary>
+/// A grid position of -1/-1 means it is unknown, and PlanRestore then auto-places the item.
+/// </summary>
 public sealed class CellItem
 {
 public string Prefab = "";

@@ -1,7 +1,10 @@
 namespace EquivalentExchange.Core
 {
-    /// <summary>6×2 grid of three 2×2 blocks: feed, repair, convert. Cells whose
-    /// stored grid position lies outside the grid resolve to the convert block.</summary>
+    // Pure geometry for the converter inventory: a 6x2 grid split into three
+    // side-by-side 2x2 function blocks, left to right — feed, repair, convert.
+    // Cell coordinate = column in 0..5, row in 0..1. A column belongs to exactly
+    // one block, so the block of a cell is gridX / BlockColumns.
+    // No engine calls: safe for unit tests.
     public static class CellLayout
     {
         public const int BlockColumns = 2;
@@ -19,13 +22,16 @@ namespace EquivalentExchange.Core
             return block * BlockColumns;
         }
 
-        /// <summary>True only inside the 6x2 grid, filling the block and the
-        /// block-local coordinates; otherwise false with the convert block and -1/-1.</summary>
-        public static bool Resolve(int gridX, int gridY, out int block, out int localX, out int localY)
+        // Returns false for a coordinate outside the 6x2 grid; block becomes
+        // ConvertBlock and both local coordinates -1.
+        public static bool Resolve(int gridX, int gridY, out int block,
+            out int localX, out int localY)
         {
-            // For example, (5,1) gives block 2 at local (1,1), while (6,0) or (0,2) gives false.
-            if (gridX >= 0 && gridX < BlockColumns * BlockCount && gridY >= 0 && gridY < BlockRows)
+            // The grid is 6 columns (3 blocks × 2) by 2 rows; anything outside it falls to the
+            // convert block.
+            if (gridX >= 0 && gridX < BlockCount * BlockColumns && gridY >= 0 && gridY < BlockRows)
             {
+                // Example: gridX 3 gives block 1 (repair) with localX 1.
                 block = gridX / BlockColumns;
                 localX = gridX % BlockColumns;
                 localY = gridY;
@@ -208,169 +214,6 @@ namespace EquivalentExchange.Core
             }
             // The same item merges unless the slot holds unstackable items.
             return slotMaxStackSize == 1;
-        }
-    }
-
-    /// <summary>Pure text shaping for crafting buttons: the count prefix and an
-    /// optional total price, which can be recognised and stripped again.</summary>
-    public static class CraftButtonLabel
-    {
-        /// <summary>
-        /// Matches "x3", "х3 (120 EMC)" and "x3 &lt;color=…&gt;(120 EMC)&lt;/color&gt;", and
-        /// nothing more.
-        /// </summary>
-        private static readonly System.Text.RegularExpressions.Regex OwnPattern = new System.Text.RegularExpressions.Regex(
-            "^[хx]\\d+(?:\\s*(?:<color=[^>]*>)?\\(\\d+\\s*EMC\\)(?:</color>)?)?$",
-            System.Text.RegularExpressions.RegexOptions.Compiled);
-
-        private static readonly System.Text.RegularExpressions.Regex PriceSuffix = new System.Text.RegularExpressions.Regex(
-            "\\s*(?:<color=[^>]*>)?\\(\\d+\\s*EMC\\)(?:</color>)?\\s*$",
-            System.Text.RegularExpressions.RegexOptions.Compiled);
-
-        // RU renders the level as the Cyrillic "х" (U+0445); the Latin "x" stays for EN.
-        public static string Prefix => Loc.IsRussian ? "х" : "x";
-
-        public static string Count(int multiplier)
-        {
-            // Multipliers below 1 are shown as 1.
-            return Prefix + System.Math.Max(1, multiplier);
-        }
-
-        public static string CountWithPrice(int multiplier, long? cost, bool affordable)
-        {
-            var count = Count(multiplier);
-            // A null or non-positive cost shows only the count.
-            if (!cost.HasValue || cost.Value <= 0)
-            {
-                return count;
-            }
-            return affordable
-                ? count + " (" + cost.Value + " EMC)"
-                : count + " <color=#FF6A6A>(" + cost.Value + " EMC)</color>";
-        }
-
-        // Either prefix, optionally followed by a price that may be coloured.
-        public static bool IsOwn(string text)
-        {
-            return !string.IsNullOrEmpty(text) && OwnPattern.IsMatch(text.Trim());
-        }
-
-        public static string StripPrice(string text)
-        {
-            // Removes only a trailing price. For example, "x3 (120 EMC)" becomes "x3".
-            return string.IsNullOrEmpty(text) ? string.Empty : PriceSuffix.Replace(text, string.Empty);
-        }
-    }
-
-    /// <summary>One recipe ingredient at multiplier 1: quantity per craft and EMC per
-    /// unit (null price = unpriced). <paramref name="Amount"/> may be 0 — it
-    /// contributes nothing.</summary>
-    public readonly struct CraftRequirement
-    {
-        public readonly long? Price;
-        public readonly int Amount;
-        public CraftRequirement(long? price, int amount)
-        {
-            Price = price;
-            Amount = amount;
-        }
-    }
-
-    /// <summary>Total EMC for crafting a recipe at a multiplier: Σ price × amount × N.
-    /// Null means an unpriced required ingredient or an overflowing total. Amount 0
-    /// is free but never unpriced. Pure.</summary>
-    public static class CraftCost
-    {
-        public static long? Compute(System.Collections.Generic.IReadOnlyList<CraftRequirement> requirements, int multiplier)
-        {
-            if (requirements == null)
-            {
-                return null;
-            }
-            // Multipliers below 1 are priced as 1.
-            var n = System.Math.Max(1, multiplier);
-            long sum = 0;
-            foreach (var r in requirements)
-            {
-                // Only positive amounts count; a 0-amount ingredient's price is ignored.
-                var need = (long)System.Math.Max(0, r.Amount) * n;
-                if (need <= 0)
-                {
-                    continue;
-                }
-                // A zero or negative price counts as unpriced.
-                if (!r.Price.HasValue || r.Price.Value <= 0)
-                {
-                    return null; // unpriced required ingredient → can't value
-                }
-                // need × price fits in a long exactly when need ≤ MaxValue / price.
-                if (need > long.MaxValue / r.Price.Value)
-                {
-                    return null; // astronomic N x price -> can't afford, and no overflow
-                }
-                sum += need * r.Price.Value;
-            }
-            return sum;
-        }
-    }
-
-    /// <summary>One ingredient alternative at crafting time: required (need × N) and
-    /// currently available from unlocked cells + inventory.</summary>
-    public readonly struct CraftStock
-    {
-        public readonly long Required;
-        public readonly long Available;
-        public CraftStock(long required, long available)
-        {
-            Required = required;
-            Available = available;
-        }
-    }
-
-    /// <summary>Checks whether the available stock covers a recipe's requirements. Pure.</summary>
-    public static class CraftResourceGate
-    {
-        /// <summary>Single-recipe path: every positive requirement fully covered.</summary>
-        public static bool HasAll(System.Collections.Generic.IReadOnlyList<CraftStock> stocks)
-        {
-            // Null or empty input counts as fully covered, and non-positive requirements are
-            // ignored.
-            if (stocks != null)
-            {
-                foreach (var s in stocks)
-                {
-                    if (s.Required > 0 && s.Available < s.Required)
-                    {
-                        return false;
-                    }
-                }
-            }
-            return true;
-        }
-
-        /// <summary>Alternatives: true when any positive requirement is fully covered,
-        /// or when there is no positive requirement at all.</summary>
-        public static bool HasAny(System.Collections.Generic.IReadOnlyList<CraftStock> stocks)
-        {
-            // Null input has no requirements and so returns true.
-            if (stocks == null)
-            {
-                return true;
-            }
-            var hadPositive = false;
-            foreach (var s in stocks)
-            {
-                if (s.Required > 0)
-                {
-                    hadPositive = true;
-                    if (s.Available >= s.Required)
-                    {
-                        return true;
-                    }
-                }
-            }
-            // No positive requirement: nothing is needed.
-            return !hadPositive;
         }
     }
 }

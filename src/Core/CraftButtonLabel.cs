@@ -1,48 +1,53 @@
-using System;
-using System.Text.RegularExpressions;
-
 namespace EquivalentExchange.Core
 {
-    // Label format of crafting buttons: "х12" (or "x12" on English clients) plus an
-    // optional EMC total — "х4 (480 EMC)". Pure string logic, safe for unit tests.
+    /// <summary>Pure text shaping for crafting buttons: the count prefix and an
+    /// optional total price, which can be recognised and stripped again.</summary>
     public static class CraftButtonLabel
     {
+        /// <summary>
+        /// Matches "x3", "х3 (120 EMC)" and "x3 &lt;color=…&gt;(120 EMC)&lt;/color&gt;", and
+        /// nothing more.
+        /// </summary>
+        private static readonly System.Text.RegularExpressions.Regex OwnPattern = new System.Text.RegularExpressions.Regex(
+            "^[хx]\\d+(?:\\s*(?:<color=[^>]*>)?\\(\\d+\\s*EMC\\)(?:</color>)?)?$",
+            System.Text.RegularExpressions.RegexOptions.Compiled);
+
+        private static readonly System.Text.RegularExpressions.Regex PriceSuffix = new System.Text.RegularExpressions.Regex(
+            "\\s*(?:<color=[^>]*>)?\\(\\d+\\s*EMC\\)(?:</color>)?\\s*$",
+            System.Text.RegularExpressions.RegexOptions.Compiled);
+
+        // RU renders the level as the Cyrillic "х" (U+0445); the Latin "x" stays for EN.
         public static string Prefix => Loc.IsRussian ? "х" : "x";
 
-        public static string Count(int multiplier) => Prefix + Math.Max(1, multiplier);
+        public static string Count(int multiplier)
+        {
+            // Multipliers below 1 are shown as 1.
+            return Prefix + System.Math.Max(1, multiplier);
+        }
 
         public static string CountWithPrice(int multiplier, long? cost, bool affordable)
         {
-            string count = Count(multiplier);
-            // A missing or non-positive cost shows only the count, with no EMC part.
-            if (!cost.HasValue || cost.Value <= 0L)
+            var count = Count(multiplier);
+            // A null or non-positive cost shows only the count.
+            if (!cost.HasValue || cost.Value <= 0)
+            {
                 return count;
+            }
             return affordable
-                ? string.Format("{0} ({1} EMC)", count, cost.Value)
-                : string.Format("{0} <color=#FF6A6A>({1} EMC)</color>", count, cost.Value);
+                ? count + " (" + cost.Value + " EMC)"
+                : count + " <color=#FF6A6A>(" + cost.Value + " EMC)</color>";
         }
 
-        // True if the text is a count/price label the mod wrote itself.
+        // Either prefix, optionally followed by a price that may be coloured.
         public static bool IsOwn(string text)
         {
-            // The text is trimmed first, so surrounding whitespace still matches; the pattern
-            // accepts both the Cyrillic 'х' and the Latin 'x'.
             return !string.IsNullOrEmpty(text) && OwnPattern.IsMatch(text.Trim());
         }
 
-        // Recipe name from a button label: own decoration removed, everything else kept.
         public static string StripPrice(string text)
         {
-            // Only a trailing "(N EMC)", with or without the colour tag, is removed.
+            // Removes only a trailing price. For example, "x3 (120 EMC)" becomes "x3".
             return string.IsNullOrEmpty(text) ? string.Empty : PriceSuffix.Replace(text, string.Empty);
         }
-
-        private static readonly Regex OwnPattern = new Regex(
-            @"^[хx]\d+(?:\s*(?:<color=[^>]*>)?\(\d+\s*EMC\)(?:</color>)?)?$",
-            RegexOptions.Compiled);
-
-        private static readonly Regex PriceSuffix = new Regex(
-            @"\s*(?:<color=[^>]*>)?\(\d+\s*EMC\)(?:</color>)?\s*$",
-            RegexOptions.Compiled);
     }
 }

@@ -2,52 +2,60 @@ using System;
 
 namespace EquivalentExchange.Core
 {
+    // Runtime localization: English and Russian only. The game language is
+    // obtained from the resolver supplied to Init.
     public static class Loc
     {
         private static Func<string> _resolver = () => "English";
         private static string _language;
 
-        /// Console commands and their descriptions live in core and don't evaluate
-        /// the language setting themselves — the companion passes in the resolver
-        /// it uses for every other string in the mod.
+        // Fires when the game language changes at runtime so live UI labels can be rebuilt.
+        public static event Action LanguageChanged;
+
         public static void Init(Func<string> languageResolver)
         {
             _resolver = languageResolver ?? (() => "English");
-            // Clears the cache so the new resolver is used on the next read. This does not raise
-            // LanguageChanged.
+            // Clearing the cache makes the next Language read call the new resolver.
             _language = null;
         }
 
-        /// <summary>
-        /// Resolved once and cached. Only Init or Refresh evaluate the resolver again.
-        /// </summary>
         public static string Language => _language ?? (_language = Resolve());
 
-        public static event Action LanguageChanged;
+        public static bool IsRussian =>
+            string.Equals(Language, "Russian", StringComparison.OrdinalIgnoreCase);
 
-        public static bool IsRussian => string.Equals(Language, "Russian", StringComparison.OrdinalIgnoreCase);
+        // Inline pair for messages: the call sits next to both text variants.
         public static string Tr(string ru, string en) => IsRussian ? ru : en;
 
         /// <summary>
-        /// The arguments must fit the placeholders of both strings. Otherwise string.Format throws.
+        /// The args are applied to the chosen text; when the texts are already interpolated, braces
+        /// in them would break string.Format.
         /// </summary>
-        public static string Fmt(string ru, string en, params object[] args)
-            => string.Format(Tr(ru, en), args);
+        public static string Fmt(string ru, string en, params object[] args) =>
+            string.Format(Tr(ru, en), args);
 
+        // Re-reads the language and notifies subscribers (game language switched).
         public static void Refresh()
         {
-            var resolved = Resolve();
-            // Listeners are notified only when the language actually differs.
-            if (string.Equals(resolved, _language, StringComparison.Ordinal)) return;
-            _language = resolved;
+            string current = Resolve();
+            // The event fires only on a real change, so subscribers don't rebuild without need.
+            if (string.Equals(current, _language, StringComparison.Ordinal))
+                return;
+            _language = current;
             LanguageChanged?.Invoke();
         }
 
         private static string Resolve()
         {
-            // A null result or a throwing resolver falls back to English.
-            try { return _resolver() ?? "English"; }
-            catch { return "English"; }
+            try
+            {
+                // A resolver that throws or returns null falls back to English.
+                return _resolver() ?? "English";
+            }
+            catch
+            {
+                return "English";
+            }
         }
     }
 }

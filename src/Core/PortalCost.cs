@@ -2,20 +2,28 @@ using System;
 
 namespace EquivalentExchange.Core
 {
-    /// Cost of carrying a portal between two points. Taken as scalars so the
-    /// same formula has one implementation across this core and the companion.
+    // Pure cost formula for a teleportation portal, extracted for unit testing.
+    // EMC cost = (base + distance * perMeter) * (1 + weight * weightFactor),
+    // rounded up and clamped so a portal never costs less than minimumCost.
+    // No engine calls: safe for unit tests.
     public static class PortalCost
     {
-        public static long Calculate(double distance, double weight,
-            double baseCost, double costPerMeter, double weightFactor, long minimumCost)
+        public static long Calculate(double distance, double weight, double baseCost,
+            double costPerMeter, double weightFactor, long minimumCost)
         {
-            // Negative inputs count as 0. For example, base 10 plus 100 m at 0.5 is 60; weight 50
-            // at 0.01 gives × 1.5 = 90.
-            var formula = (long)Math.Ceiling(
-                (Math.Max(0, baseCost) + Math.Max(0, distance) * Math.Max(0, costPerMeter))
-                * (1.0 + Math.Max(0, weight) * Math.Max(0, weightFactor)));
-            // A negative minimum acts as 0. The minimum wins when it exceeds the formula.
-            return Math.Max(Math.Max(0L, minimumCost), formula);
+            // Negative inputs are floored at 0 so no term can lower the cost.
+            double sanitizedDistance = Math.Max(0.0, distance);
+            double sanitizedWeight = Math.Max(0.0, weight);
+            double sanitizedBase = Math.Max(0.0, baseCost);
+            double sanitizedPerMeter = Math.Max(0.0, costPerMeter);
+            double sanitizedWeightFactor = Math.Max(0.0, weightFactor);
+
+            // Example: base 10, distance 100 × 0.5, weight 20 × 0.01 gives (10 + 50) × 1.2 = 72.
+            double exact = (sanitizedBase + sanitizedDistance * sanitizedPerMeter)
+                * (1.0 + sanitizedWeight * sanitizedWeightFactor);
+            long cost = (long)Math.Ceiling(exact);
+            // A negative minimum counts as 0, so the result is never negative.
+            return Math.Max(Math.Max(0L, minimumCost), cost);
         }
     }
 }

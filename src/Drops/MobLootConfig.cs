@@ -33,6 +33,9 @@ namespace EquivalentExchange.Drops
         public static bool Enabled { get { return _enabledValue; } }
         public static float BaseChance { get { return _baseChance; } }
         public static float ChancePerStar { get { return _chancePerStar; } }
+        /// <summary>
+        /// Percent settings become fractions clamped to 0..1, e.g. 150 gives 1.
+        /// </summary>
         public static float MinDurabilityFraction { get { return _minDurability; } }
         public static float MaxDurabilityFraction { get { return _maxDurability; } }
         public static bool BossGuaranteed { get { return _bossGuaranteedValue; } }

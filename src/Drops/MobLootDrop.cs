@@ -42,6 +42,10 @@ namespace EquivalentExchange.Drops
         private static bool _noPlayersLogged;
         private static bool _noBiomeLogged;
 
+        /// <summary>
+        /// Data is taken before the original death code runs, while the character still exists; the result
+        /// goes to the postfix in __state.
+        /// </summary>
         public static void OnCharacterDeathPrefix(Character __instance, out DeathState __state)
         {
             __state = null;

@@ -512,6 +512,16 @@ namespace EquivalentExchange.Economy
             registry.Register("YagluthDrop", 512);
             registry.Register("BarberKit", 500);
             registry.Register("BarrelRings", 16);
+            registry.Register("Raspberry", 8);
+            registry.Register("SpiceSwamp", 24);
+            registry.Register("TrophyTroll", 24);
+            registry.Register("TrophyDrake", 32);
+            registry.Register("TrophyDvergrMage", 64);
+            registry.Register("TrophyDvergrRogue", 48);
+            registry.Register("TrophyChicken", 12);
+            registry.Register("TrophySquirrel", 12);
+            registry.Register("TrophyMollusk", 16);
+            registry.Register("TrophyWisp", 16);
         }
     }
 }

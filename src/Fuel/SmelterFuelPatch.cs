@@ -36,7 +36,7 @@ namespace EquivalentExchange.Fuel
             {
                 var s = c?.m_from?.m_itemData?.m_shared;
                 if (s == null) continue;
-                var it = InventoryUi.EmcCell.FindStockItem(s.m_name, -1);
+                var it = InventoryUi.EmcCell.FindStockItem(s.m_name, -1, true);
                 if (it == null) continue;
                 // The full check comes only after a matching cell item is found. With nothing in
                 // the cell, the stock path still runs and shows its own message.
@@ -52,7 +52,7 @@ namespace EquivalentExchange.Fuel
                     : c.m_from.gameObject.name;
                 // Exactly one unit leaves the cell per press. The ore queue itself changes only
                 // through the RPC.
-                InventoryUi.EmcCell.RemoveStock(s.m_name, 1);
+                InventoryUi.EmcCell.RemoveStock(s.m_name, 1, -1, true);
                 GetNview(__instance)?.InvokeRPC("RPC_AddOre", prefab, it.m_cheated);
                 user.Message(MessageHud.MessageType.Center, "$msg_added " + s.m_name);
                 return false; // руда взята из ячейки — штатный путь пропускаем
@@ -146,7 +146,7 @@ namespace EquivalentExchange.Fuel
                 foreach (var c in __instance.m_conversion)
                 {
                     var s = c?.m_from?.m_itemData?.m_shared;
-                    if (s != null && InventoryUi.EmcCell.CountStock(s.m_name) > 0)
+                    if (s != null && InventoryUi.EmcCell.CountStock(s.m_name, -1, true) > 0)
                     { __result = true; return; }
                 }
                 return;
@@ -155,7 +155,7 @@ namespace EquivalentExchange.Fuel
             if (switchRef == __instance.m_addWoodSwitch && !IsFuelFull(__instance))
             {
                 var s = __instance.m_fuelItem?.m_itemData?.m_shared;
-                if (s != null && InventoryUi.EmcCell.CountStock(s.m_name) > 0)
+                if (s != null && InventoryUi.EmcCell.CountStock(s.m_name, -1, true) > 0)
                     __result = true;
             }
         }
@@ -166,11 +166,11 @@ namespace EquivalentExchange.Fuel
         {
             if (!InventoryUi.CellStockConfig.AsInventory) return false;
             var name = fuelItem.m_itemData.m_shared.m_name;
-            if (InventoryUi.EmcCell.CountStock(name) <= 0) return false;
+            if (InventoryUi.EmcCell.CountStock(name, -1, true) <= 0) return false;
 
             // One unit per press, as for ore taken from the cell.
             user.Message(MessageHud.MessageType.Center, "$msg_added " + name);
-            InventoryUi.EmcCell.RemoveStock(name, 1);
+            InventoryUi.EmcCell.RemoveStock(name, 1, -1, true);
             EmcFuelService.InvokeVanillaAddFuel(GetNview(smelter));
             return true;
         }
@@ -179,7 +179,7 @@ namespace EquivalentExchange.Fuel
         {
             if (!InventoryUi.CellStockConfig.AsInventory) return false;
             var s = fuelItem.m_itemData?.m_shared;
-            return s != null && InventoryUi.EmcCell.CountStock(s.m_name) > 0;
+            return s != null && InventoryUi.EmcCell.CountStock(s.m_name, -1, true) > 0;
         }
 
         private static ZNetView GetNview(Smelter smelter)

@@ -40,7 +40,13 @@ namespace EquivalentExchange.InventoryUi
 
         // Ремонт — раз в 30 секунд на 1% прочности
         private const float RepairInterval = 30f;
+        private const float ConvertInterval = 30f;
+        private const int RepairCostPerUnit = 1;
+        private const float RepairDurabilityPerCycle = 1f;
         private const float RepairFraction = 0.01f;
+        /// <summary>
+        /// Damage smaller than this tolerance is ignored by the repair check.
+        /// </summary>
         private const float DamagedEpsilon = 0.01f;
 
         private static Player _owner;
@@ -52,6 +58,7 @@ namespace EquivalentExchange.InventoryUi
         // Предел числа циклов ремонта за один сон
         private const int SleepCycleCap = 2880;
         private static float _nextRepair;
+        private static float _nextConvert;
         // Восстановление содержимого отложено (ObjectDB или префабы ещё не готовы) — данные остаются в сохранении
         private static bool _restorePending;
         private static float _nextRestoreAttempt;
@@ -59,6 +66,7 @@ namespace EquivalentExchange.InventoryUi
         private static float _nextPendingNotice;
         private static bool _syncPaused;
         private static bool _enforcing;
+        private static MethodInfo _inventoryChanged;
         private static readonly HashSet<string> _missingPrefabWarned =
             new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private static int _lastSyncedStacks = -1;
@@ -91,11 +99,13 @@ namespace EquivalentExchange.InventoryUi
             return _blocks[(int)block] ?? (_blocks[(int)block] = CreateBlockInventory(block));
         }
 
+        /// <summary>К какому блоку относится инвентарь (null — не блок custom-ячейки).</summary>
         public static CellBlock? BlockOf(Inventory inv)
         {
-            int index = Array.IndexOf(_blocks, inv);
-            // Any inventory that is not one of the three blocks gives null.
-            return index < 0 ? (CellBlock?)null : (CellBlock)index;
+            int idx = Array.IndexOf(_blocks, inv);
+            // This works only because _blocks is indexed in CellBlock order. An inventory that is
+            // not a block gives -1 and therefore null.
+            return idx < 0 ? (CellBlock?)null : (CellBlock)idx;
         }
 
         /// <summary>Суммарный вес содержимого всех блоков.</summary>
@@ -248,10 +258,12 @@ namespace EquivalentExchange.InventoryUi
             return true;
         }
 
-        /// <summary>Есть ли в блоке кормления хоть одна единица еды.</summary>
+        /// <summary>Есть ли в блоке кормления еда.</summary>
         public static bool HasFeedItems()
         {
-            return FeedInventory.GetAllItems().Any(IsFeedable);
+            foreach (var item in FeedInventory.GetAllItems())
+                if (IsFeedable(item)) return true;
+            return false;
         }
 
         public static string BlockName(CellBlock block)
@@ -766,6 +778,22 @@ namespace EquivalentExchange.InventoryUi
                 $"Repair: {itemName} +{restoredText} durability (−{cost} EMC)"));
         }
 
+        private static void RefreshInventoryUi(Inventory inventory)
+        {
+            try
+            {
+                // The method lookup is cached after the first call. Any failure is logged and not
+                // rethrown, so a UI refresh can never stop a repair that has already been paid
+                // for.
+                _inventoryChanged ??= AccessTools.Method(typeof(Inventory), "Changed");
+                _inventoryChanged?.Invoke(inventory, new object[] { false, false });
+            }
+            catch (Exception ex)
+            {
+                Plugin.Instance?.Log.LogWarning("Не удалось обновить UI после ремонта: " + ex.Message);
+            }
+        }
+
         // === СОН ===
 
         /// <summary>
@@ -1070,7 +1098,7 @@ namespace EquivalentExchange.InventoryUi
                 return false;
 
             Inventory target = GetInventory((CellBlock)block);
-            if (how == CellSlots.RestoreAction.Target)
+            if (how == CellSlots.RestoreAction.Slot)
             {
                 // Только в искомый пустой слот
                 if (target.GetItemAt(x, y) == null && AddItemAtSlot(target, clone, x, y))
@@ -1365,8 +1393,15 @@ namespace EquivalentExchange.InventoryUi
 
         private static void Message(string text)
         {
-            // A HUD failure never interrupts the caller. The text is still written to the log.
-            try { MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft, text, 0, null); } catch { }
+            // HUD errors are swallowed so a message never breaks the caller. The text still goes
+            // to the log below.
+            try
+            {
+                MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft, text);
+            }
+            catch
+            {
+            }
             Plugin.Instance?.Log.LogInfo(text);
         }
     }

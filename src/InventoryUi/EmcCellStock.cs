@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Logging;
 using EquivalentExchange.Core;
-using EquivalentExchange.Cells;   // CellStockConfig
 using HarmonyLib;
 using UnityEngine;
 

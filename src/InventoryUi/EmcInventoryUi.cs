@@ -42,6 +42,7 @@ namespace EquivalentExchange.InventoryUi
         private static bool _haveRequirementsResolved;
         private static ItemDrop.ItemData _upgradeBlockNotified;      // повтор сообщения для того же предмета молчит
 
+        // Кнопка «за EMC» рядом с ванильной кнопкой крафта.
         private static Button _emcCraftButton;
         private static TMP_Text _emcCraftLabel;
         private static TMP_Text _vanillaCraftLabel;
@@ -116,6 +117,7 @@ namespace EquivalentExchange.InventoryUi
         private static Sprite _pillSprite;
         private static readonly Dictionary<GameObject, (GameObject Root, TMP_Text Label, RectTransform Pill)> _emcLabels =
             new Dictionary<GameObject, (GameObject Root, TMP_Text Label, RectTransform Pill)>();
+        // Стат-бокс EMC в панели игрока — между «Броня» и «Вес».
         private static bool _built;
         private static bool _iconApplied;
         private static GameObject _statBox;
@@ -151,6 +153,9 @@ namespace EquivalentExchange.InventoryUi
         private static readonly Color LockIconColor = new Color(0.62f, 0.6f, 0.56f);
         private static readonly Color CoverGold = new Color(1f, 0.85f, 0.4f);
         private static readonly Color CoverRed = new Color(1f, 0.42f, 0.42f);
+        private static readonly Color FeedColor = new Color(0.7f, 0.95f, 0.6f);
+        private static readonly Color RepairColor = new Color(1f, 0.72f, 0.42f);
+        private static readonly Color ConvertColor = new Color(1f, 0.85f, 0.4f);
 
         // ===== Подсказка пустого списка улучшений =====
         private const float UpgradeHintPad = 14f;
@@ -285,6 +290,10 @@ namespace EquivalentExchange.InventoryUi
         // ================================================================
         // 1. Ценник на постройке.
         // ================================================================
+        /// <summary>
+        /// Appends the EMC price to the build selection text. The price is tinted red when the
+        /// balance cannot cover it.
+        /// </summary>
         public static void SetupPieceInfoPostfix(Hud __instance, Piece piece)
         {
             if (piece == null) return;
@@ -337,12 +346,17 @@ namespace EquivalentExchange.InventoryUi
         // ================================================================
         // 2. Крафт за EMC.
         // ================================================================
+        /// <summary>
+        /// Remembers what was prepaid so the periodic guard and DoCraftingPrefix can recheck the
+        /// same recipe, upgrade item and multiplier.
+        /// </summary>
         private static void RememberPaidCraft(Recipe recipe, ItemDrop.ItemData upgrade, int multiplier)
         {
             _paidRecipe = recipe;
             _paidUpgrade = upgrade;
-            // Stored as at least 1, so a paid craft is always checked for a full batch.
-            _paidMultiplier = Mathf.Max(1, multiplier);
+            // The multiplier is clamped to at least 1 so a zero or negative amount never makes the
+            // ingredient check pass trivially.
+            _paidMultiplier = UnityEngine.Mathf.Max(1, multiplier);
         }
 
         private static void ForgetPaidCraft()
@@ -352,6 +366,11 @@ namespace EquivalentExchange.InventoryUi
             _paidMultiplier = 1;
         }
 
+        /// <summary>
+        /// This is the multiplier of a craft that has already started, read from vanilla's own
+        /// multi-craft flag. GetCraftMultiplier instead reads the live input state before the
+        /// start.
+        /// </summary>
         private static int GetStartedCraftMultiplier(InventoryGui gui)
         {
             // The multiplier for a craft that already started comes from the game's multi-craft
@@ -360,6 +379,10 @@ namespace EquivalentExchange.InventoryUi
             return Mathf.Max(1, gui.m_multiCraftAmount);
         }
 
+        /// <summary>
+        /// Checks that the player still holds the ingredients. Paying in EMC keeps them, but the
+        /// craft still requires having them.
+        /// </summary>
         private static bool HaveCraftResources(Player player, Recipe recipe, ItemDrop.ItemData upgrade, int multiplier)
         {
             if (player == null || recipe?.m_resources == null) return false;
@@ -404,6 +427,10 @@ namespace EquivalentExchange.InventoryUi
             }
         }
 
+        /// <summary>
+        /// Resolves once per session. It accepts either (Recipe, bool, int[, int]) or (Recipe,
+        /// enum, int) and records which argument layout TryVanillaRequirementCheck must build.
+        /// </summary>
         private static void ResolveHaveRequirements()
         {
             // Resolved once. The first matching overload wins.
@@ -450,6 +477,11 @@ namespace EquivalentExchange.InventoryUi
             Plugin.Instance?.Log.LogWarning("Крафт за EMC: Player.HaveRequirements не найден — наличие ингредиентов считается по инвентарю.");
         }
 
+        /// <summary>
+        /// Fallback count of the inventory against the recipe. Like vanilla, it ignores
+        /// requirements meant for the other station type (upgrader versus normal) unless the recipe
+        /// accepts any one ingredient.
+        /// </summary>
         private static bool CountIngredients(Player player, Recipe recipe, int qualityLevel, int multiplier)
         {
             var inventory = player.GetInventory();
@@ -578,57 +610,66 @@ namespace EquivalentExchange.InventoryUi
         }
 
         // --- Кнопка крафта за EMC справа от ванильной ---
+        /// <summary>
+        /// Clones the vanilla craft button once so the EMC button inherits its look. The clone's
+        /// copied click handlers and tooltip are removed, so it only starts the EMC flow.
+        /// </summary>
         private static void EnsureEmcCraftButton(InventoryGui gui)
         {
             if (_emcCraftButton != null) return;
-            var vanilla = gui.m_craftButton;
+            Button vanilla = gui.m_craftButton;
             if (vanilla == null) return;
             try
             {
-                var parent = vanilla.transform.parent;
-                // The clone sits directly after the vanilla button in sibling order, which also
-                // sets its place in a layout group.
-                var go = Object.Instantiate(vanilla.gameObject, parent);
+                Transform parent = vanilla.transform.parent;
+                GameObject go = Object.Instantiate(vanilla.gameObject, parent);
                 go.name = "EEV_CraftEmcButton";
+                // Placed right after the vanilla button so a layout group, if there is one, puts
+                // it beside the vanilla button.
                 go.transform.SetSiblingIndex(vanilla.transform.GetSiblingIndex() + 1);
-                var button = go.GetComponent<Button>();
+                Button button = go.GetComponent<Button>();
                 if (button == null)
                 {
                     Object.Destroy(go);
                     return;
                 }
-                var tooltip = go.GetComponent("UITooltip");
+                Component tooltip = go.GetComponent("UITooltip");
                 if (tooltip != null) Object.Destroy(tooltip);
-
                 StripButtonCalls(go);
                 button.onClick.AddListener(OnEmcCraftButtonClicked);
-                var navigation = button.navigation;
-                navigation.mode = Navigation.Mode.Automatic;
-                button.navigation = navigation;
-
+                Navigation nav = button.navigation;
+                nav.mode = Navigation.Mode.Automatic;
+                button.navigation = nav;
                 _emcCraftButton = button;
                 _emcCraftLabel = go.GetComponentInChildren<TMP_Text>(true);
                 _vanillaCraftLabel = vanilla.GetComponentInChildren<TMP_Text>(true);
                 _vanillaCraftRt = vanilla.GetComponent<RectTransform>();
                 _emcCraftRt = go.GetComponent<RectTransform>();
+                // Under a layout group the group positions both buttons, and LayoutCraftButtons
+                // leaves them alone.
                 _craftUnderLayoutGroup = parent != null && parent.GetComponent<LayoutGroup>() != null;
+                // Resets all cached geometry and font fitting, because they belong to the button
+                // that has just been replaced.
                 _craftGeomCaptured = false;
                 _craftSplitApplied = false;
                 _vanillaCraftAuthor = string.Empty;
                 _emcLabelBaseFont = -1f;
                 _fittedText = null;
-                // It stays hidden until RefreshEmcCraftButton decides to show it.
                 go.SetActive(false);
                 Plugin.Instance?.Log.LogInfo(_craftUnderLayoutGroup
                     ? "EmcInventoryUi: кнопка «за EMC» встала в layout-группу ванильной кнопки."
                     : "EmcInventoryUi: кнопка «за EMC» создана справа от ванильной.");
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 Plugin.Instance?.Log.LogWarning("EmcInventoryUi: не удалось создать кнопку крафта за EMC: " + ex.Message);
             }
         }
 
+        /// <summary>
+        /// Records the vanilla button's original geometry once. A width of 1 or less means layout
+        /// has not run yet, so the capture is retried on a later refresh.
+        /// </summary>
         private static void CaptureCraftGeometry()
         {
             if (_craftGeomCaptured || _vanillaCraftRt == null) return;
@@ -686,6 +727,10 @@ namespace EquivalentExchange.InventoryUi
             UpdateUpgradeHint(__instance);
         }
 
+        /// <summary>
+        /// Keeps the EMC button's visibility, enabled state, labels and layout in step with the
+        /// vanilla button and the selected recipe.
+        /// </summary>
         private static void RefreshEmcCraftButton(InventoryGui gui)
         {
             if (gui == null) return;
@@ -738,12 +783,19 @@ namespace EquivalentExchange.InventoryUi
             ApplyCraftLabelFont();
         }
 
+        /// <summary>
+        /// Vanilla uses a negative craft timer to mean idle. AbortCraft stops a craft by writing
+        /// -1.
+        /// </summary>
         private static bool IsCraftRunning(InventoryGui gui)
         {
             // A timer of 0 or more means a craft is running. AbortCraft sets −1 to stop it.
             return CraftTimerField?.GetValue(gui) is float timer && timer >= 0f;
         }
 
+        /// <summary>
+        /// A missing local player counts as free so no price is shown or charged.
+        /// </summary>
         private static bool IsFreeCraft()
         {
             var player = Player.m_localPlayer;
@@ -753,6 +805,10 @@ namespace EquivalentExchange.InventoryUi
             return ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost);
         }
 
+        /// <summary>
+        /// Reads the private selected recipe pair through reflection. Both parts are null when the
+        /// field or its properties are not found.
+        /// </summary>
         private static Recipe GetSelectedRecipe(InventoryGui gui, out ItemDrop.ItemData upgrade)
         {
             upgrade = null;
@@ -762,6 +818,11 @@ namespace EquivalentExchange.InventoryUi
             return PairRecipeProperty?.GetValue(pair) as Recipe;
         }
 
+        /// <summary>
+        /// Validates everything before starting, then starts the craft through the vanilla button.
+        /// The actual charge happens in OnCraftPressedPostfix once vanilla has really started the
+        /// timer.
+        /// </summary>
         private static void OnEmcCraftButtonClicked()
         {
             var gui = InventoryGui.instance;
@@ -877,12 +938,19 @@ namespace EquivalentExchange.InventoryUi
                                 $"Craft for {cost.Value} EMC — charged upfront"));
         }
 
+        /// <summary>
+        /// A finalizer, so the flag is cleared even when the vanilla handler throws.
+        /// </summary>
         public static void OnCraftPressedFinalizer()
         {
             _emcCraftRequested = false;
             EmcCellStock.PopStock();
         }
 
+        /// <summary>
+        /// Stops vanilla's timer and multi-craft state. Reflection failures are ignored, so the
+        /// message is still shown.
+        /// </summary>
         private static void AbortCraft(InventoryGui gui, string reason)
         {
             try
@@ -894,11 +962,19 @@ namespace EquivalentExchange.InventoryUi
             ShowMessage(reason);
         }
 
+        /// <summary>
+        /// The vanilla cancel button refunds a prepaid craft.
+        /// </summary>
         public static void OnCraftCancelPressedPrefix()
         {
             RefundPrepaidCraft();
         }
 
+        /// <summary>
+        /// Prefix on the craft completion. The flag is raised for every completion so
+        /// ConsumeResourcesPrefix and RemoveItemPrefix can recognise it. DoCraftingFinalizer lowers
+        /// it again.
+        /// </summary>
         public static bool DoCraftingPrefix(InventoryGui __instance)
         {
             // Set first, before any early return, so that ConsumeResourcesPrefix and
@@ -949,6 +1025,11 @@ namespace EquivalentExchange.InventoryUi
             EmcCellStock.PopStock();     // EMC-06: grid craft source ends with DoCrafting
         }
 
+        /// <summary>
+        /// After completion, the payment is kept only if vanilla actually tried to consume
+        /// ingredients. Otherwise the craft produced nothing through the paid path, and the EMC is
+        /// returned.
+        /// </summary>
         public static void DoCraftingPostfix()
         {
             if (_upgradeFromCell)
@@ -1055,6 +1136,10 @@ namespace EquivalentExchange.InventoryUi
             if (Mathf.Abs(_emcCraftLabel.fontSize - size) > 0.01f) _emcCraftLabel.fontSize = size;
         }
 
+        /// <summary>
+        /// Prefers TextMeshPro's private margin width, which excludes margins, and falls back to
+        /// the rect width. Returns 0 when neither is known, and the caller then skips shrinking.
+        /// </summary>
         private static float GetCraftLabelWidth()
         {
             // The private margin width is the text area inside the margins. When it is not set,
@@ -1064,6 +1149,10 @@ namespace EquivalentExchange.InventoryUi
             return width > 0f ? width : 0f;
         }
 
+        /// <summary>
+        /// The price shown on the button. Null when the economy data is unavailable, crafting is
+        /// free, or no recipe is selected.
+        /// </summary>
         private static long? GetLabelCost(InventoryGui gui)
         {
             var plugin = Plugin.Instance;
@@ -1110,6 +1199,10 @@ namespace EquivalentExchange.InventoryUi
             return cost;
         }
 
+        /// <summary>
+        /// Multi-craft only applies to new items and only while the multi-craft input is held or
+        /// the touch toggle is on. Otherwise one item is crafted.
+        /// </summary>
         private static int GetCraftMultiplier(InventoryGui gui, ItemDrop.ItemData upgrade)
         {
             // Upgrades are always a single craft.
@@ -1132,6 +1225,10 @@ namespace EquivalentExchange.InventoryUi
             _repositionPending = true;
         }
 
+        /// <summary>
+        /// Closing the inventory closes the cell panels at once and refunds any prepaid craft that
+        /// has not finished.
+        /// </summary>
         public static void OnInventoryGuiHide(InventoryGui __instance)
         {
             // Closing the inventory snaps the cells shut and returns any prepaid EMC that is still
@@ -1143,6 +1240,10 @@ namespace EquivalentExchange.InventoryUi
             RefundPrepaidCraft();
         }
 
+        /// <summary>
+        /// Cell logic and tab animation run every frame. The heavier UI refresh and the prepaid
+        /// guard run at most every 0.25 s.
+        /// </summary>
         public static void Tick()
         {
             EmcCell.Tick();
@@ -1163,6 +1264,11 @@ namespace EquivalentExchange.InventoryUi
             UpdateUpgradeHint(InventoryGui.instance);
         }
 
+        /// <summary>
+        /// Collects requirement amounts and known prices for CraftCost.Compute. An unknown price is
+        /// passed as null rather than dropped, so Compute decides what an unpriced ingredient
+        /// means.
+        /// </summary>
         internal static long? ComputeCost(Piece.Requirement[] requirements, int qualityLevel, int multiplier, CraftingStation station, EmcRegistry registry)
         {
             // At an upgrader station only upgrader resources count. At another station only
@@ -1186,11 +1292,16 @@ namespace EquivalentExchange.InventoryUi
             return CraftCost.Compute(list, multiplier);
         }
 
-        internal static void ShowMessage(string text)
+        private static void ShowMessage(string text)
         {
-            // Any failure of the on-screen message is ignored. The text still goes to the log.
-            try { MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft, text, 0, null, false, true); }
-            catch { }
+            try
+            {
+                // MessageHud failures are ignored. The text is still written to the log.
+                MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft, text, 0, null, false, true);
+            }
+            catch
+            {
+            }
             Plugin.Instance?.Log.LogInfo(text);
         }
 
@@ -1705,6 +1816,7 @@ namespace EquivalentExchange.InventoryUi
             }
         }
 
+        // Плашка: белый овал с плавным краем, цвет задаёт Image.
         private static Sprite GetPillSprite()
         {
             if (_pillSprite != null) return _pillSprite;
@@ -1729,74 +1841,90 @@ namespace EquivalentExchange.InventoryUi
             return _pillSprite;
         }
 
-        private static TMP_Text GetEmcLabel(GameObject slot, InventoryElement element)
+        /// <summary>
+        /// One label per slot object, created lazily and cached. It is recreated only if the cached
+        /// text has been destroyed.
+        /// </summary>
+        private static TMP_Text GetEmcLabel(GameObject slot, InventoryElement el)
         {
-            if (_emcLabels.TryGetValue(slot, out var cached) && cached.Label != null) return cached.Label;
-            var font = ResolveEmcFont(element);
-            if (font == null) return null;
+            if (_emcLabels.TryGetValue(slot, out System.ValueTuple<GameObject, TMP_Text, RectTransform> existing) && existing.Item2 != null) return existing.Item2;
+            TMP_FontAsset fontAsset = ResolveEmcFont(el);
+            if (fontAsset == null) return null;
 
-            var root = new GameObject("emc_value", typeof(RectTransform));
-            root.SetActive(false);
-            root.transform.SetParent(slot.transform, false);
-            var rootRt = root.GetComponent<RectTransform>();
-            var slotRt = slot.GetComponent<RectTransform>();
+            GameObject go = new GameObject("emc_value", new System.Type[] { typeof(RectTransform) });
+            go.SetActive(false);
+            go.transform.SetParent(slot.transform, false);
+            RectTransform rt = go.GetComponent<RectTransform>();
+            RectTransform slotRt = slot.GetComponent<RectTransform>();
             float slotWidth = slotRt != null && slotRt.rect.width > 1f ? slotRt.rect.width : 64f;
-            rootRt.sizeDelta = new Vector2(slotWidth, 20f);
+            float width = slotWidth;
+            rt.sizeDelta = new Vector2(width, 20f);
 
-            var amountRt = element.m_amount != null ? element.m_amount.rectTransform : null;
-            if (amountRt != null)
+            // Плашка встаёт над счётчиком количества слота.
+            RectTransform counter = el != null && el.m_amount != null ? el.m_amount.rectTransform : null;
+            if (counter != null)
             {
-                rootRt.anchorMin = amountRt.anchorMin;
-                rootRt.anchorMax = amountRt.anchorMax;
-                rootRt.pivot = new Vector2(1f, 0.5f);
-                float right = amountRt.anchoredPosition.x + amountRt.rect.width * (1f - amountRt.pivot.x);
-                // With the amount text pivot centred vertically, this is 6 units above the top
-                // edge of the amount text. The label's right edge lines up with the amount's right
-                // edge.
-                float above = amountRt.anchoredPosition.y + amountRt.rect.height * 0.5f + 6f;
-                rootRt.anchoredPosition = new Vector2(right, above);
+                rt.anchorMin = counter.anchorMin;
+                rt.anchorMax = counter.anchorMax;
+                rt.pivot = new Vector2(1f, 0.5f);
+                // The pill's right edge lines up with the amount counter's right edge, with its
+                // centre 6 px above the counter's vertical middle.
+                float pillX = counter.anchoredPosition.x + counter.rect.width * (1f - counter.pivot.x);
+                float pillY = counter.anchoredPosition.y + counter.rect.height * 0.5f + 6f;
+                rt.anchoredPosition = new Vector2(pillX, pillY);
             }
             else
             {
-                rootRt.anchorMin = new Vector2(0.5f, 1f);
-                rootRt.anchorMax = new Vector2(0.5f, 1f);
-                rootRt.pivot = new Vector2(0.5f, 1f);
-                rootRt.anchoredPosition = new Vector2(0f, 0f);
+                rt.anchorMin = new Vector2(0.5f, 1f);
+                rt.anchorMax = new Vector2(0.5f, 1f);
+                rt.pivot = new Vector2(0.5f, 1f);
+                rt.anchoredPosition = new Vector2(0f, 0f);
             }
 
-            var pillGo = new GameObject("bkg", typeof(RectTransform), typeof(Image));
-            pillGo.transform.SetParent(rootRt, false);
-            var pill = pillGo.GetComponent<Image>();
-            pill.sprite = GetPillSprite();
-            pill.color = new Color(0f, 0f, 0f, 0.82f);
-            pill.raycastTarget = false;
-            var pillRt = pillGo.GetComponent<RectTransform>();
-            pillRt.anchorMin = new Vector2(0.5f, 0.5f);
-            pillRt.anchorMax = new Vector2(0.5f, 0.5f);
-            pillRt.pivot = new Vector2(0.5f, 0.5f);
-            pillRt.anchoredPosition = Vector2.zero;
-            pillRt.sizeDelta = new Vector2(26f, 18f);
+            GameObject bkg = new GameObject("bkg", new System.Type[] { typeof(RectTransform), typeof(Image) });
+            bkg.transform.SetParent(rt, false);
+            Image img = bkg.GetComponent<Image>();
+            img.sprite = GetPillSprite();
+            img.color = new Color(0f, 0f, 0f, 0.82f);
+            img.raycastTarget = false;
+            RectTransform brt = bkg.GetComponent<RectTransform>();
+            brt.anchorMin = new Vector2(0.5f, 0.5f);
+            brt.anchorMax = new Vector2(0.5f, 0.5f);
+            brt.pivot = new Vector2(0.5f, 0.5f);
+            brt.anchoredPosition = Vector2.zero;
+            // This is the starting size only. UpdateGuiPostfix resizes the background to fit the
+            // text.
+            brt.sizeDelta = new Vector2(26f, 18f);
 
-            var textGo = new GameObject("txt", typeof(RectTransform));
-            textGo.transform.SetParent(rootRt, false);
-            var text = textGo.AddComponent<TextMeshProUGUI>();
-            text.font = font;
-            text.fontSize = 11f;
-            text.color = new Color(1f, 0.85f, 0.4f);
-            text.alignment = TextAlignmentOptions.Center;
-            text.raycastTarget = false;
-            Stretch(textGo.GetComponent<RectTransform>());
+            GameObject tgo = new GameObject("txt", new System.Type[] { typeof(RectTransform) });
+            tgo.transform.SetParent(rt, false);
+            TextMeshProUGUI txt = tgo.AddComponent<TextMeshProUGUI>();
+            txt.font = fontAsset;
+            txt.fontSize = 11f;
+            txt.color = new Color(1f, 0.85f, 0.4f);
+            txt.alignment = TextAlignmentOptions.Center;
+            txt.raycastTarget = false;
+            RectTransform trt = tgo.GetComponent<RectTransform>();
+            trt.anchorMin = Vector2.zero;
+            trt.anchorMax = Vector2.one;
+            trt.offsetMin = Vector2.zero;
+            trt.offsetMax = Vector2.zero;
 
-            root.SetActive(false);
-            _emcLabels[slot] = (root, text, pillRt);
+            go.SetActive(false);
+            _emcLabels[slot] = new System.ValueTuple<GameObject, TMP_Text, RectTransform>(go, txt, brt);
             if (!_emcLabelDiagLogged)
             {
                 _emcLabelDiagLogged = true;
-                Plugin.Instance?.Log.LogInfo(string.Format("EmcInventoryUi: EMC-подписи готовы (шрифт '{0}', плашка {1:0}×20).", font.name, slotWidth));
+                Plugin.Instance?.Log.LogInfo($"EmcInventoryUi: EMC-подписи готовы (шрифт '{fontAsset.name}', плашка {width:0}×20).");
             }
-            return text;
+            return txt;
         }
 
+        /// <summary>
+        /// Font fallback chain: the slot's amount font, then any loaded Averia font, then the
+        /// container weight font, then the TextMeshPro default. The result is cached for all later
+        /// labels.
+        /// </summary>
         private static TMP_FontAsset ResolveEmcFont(InventoryElement element)
         {
             // Fallback order: the slot's amount font, then any loaded font named with "averia",
@@ -1827,6 +1955,10 @@ namespace EquivalentExchange.InventoryUi
         // ================================================================
         // 6. Стат-бокс с балансом EMC между бронёй и весом.
         // ================================================================
+        /// <summary>
+        /// Runs on every InventoryGui Awake. When the GUI is rebuilt, every cached reference points
+        /// to destroyed objects, so all state is reset before building again.
+        /// </summary>
         public static void OnInventoryGuiAwake(InventoryGui __instance)
         {
             try
@@ -1932,16 +2064,26 @@ namespace EquivalentExchange.InventoryUi
             }
         }
 
+        /// <summary>
+        /// The icon is applied once, when both the image and the cell icon exist. Callers retry
+        /// until it succeeds.
+        /// </summary>
         private static void ApplyEmcIcon()
         {
             if (_iconApplied || _statIconImage == null) return;
-            var icon = EmcPassiveIcon.GetCellIcon();
+
+            Sprite icon = EmcPassiveIcon.GetCellIcon();
             if (icon == null) return;
+
             _statIconImage.sprite = icon;
             SyncEmcIconColor();
             _iconApplied = true;
         }
 
+        /// <summary>
+        /// Copies the vanilla armor icon's tint every refresh, so the EMC icon follows whatever
+        /// recolouring vanilla applies.
+        /// </summary>
         private static void SyncEmcIconColor()
         {
             if (_statIconImage == null || _vanillaIconImage == null) return;
@@ -1955,6 +2097,10 @@ namespace EquivalentExchange.InventoryUi
                 _statText.text = FormatEmc(Plugin.Instance.EmcBalance);
         }
 
+        /// <summary>
+        /// Abbreviates by truncating to one decimal. For example, 12345 becomes 12.3k, 1,250,000
+        /// becomes 1.2m, and values under 10000 are shown in full.
+        /// </summary>
         private static string FormatEmc(long value)
         {
             if (value < 10000L) return value.ToString();
@@ -1966,6 +2112,10 @@ namespace EquivalentExchange.InventoryUi
             return (Math.Floor(value / 1e11) / 10d).ToString("0.#") + "b";
         }
 
+        /// <summary>
+        /// Deferred to a later tick so the vanilla layout has settled. The box is then centred in
+        /// world space halfway between Armor and Weight.
+        /// </summary>
         private static void ApplyPendingPosition()
         {
             if (!_repositionPending || _playerPanel == null) return;
@@ -1985,12 +2135,31 @@ namespace EquivalentExchange.InventoryUi
         // ================================================================
         // 7. Вкладки ячеек под инвентарём персонажа.
         // ================================================================
+        /// <summary>
+        /// The part of each cell panel that stays visible below the inventory, which is the tab
+        /// handle. It matches 186 − 138 for a 64 px grid spacing.
+        /// </summary>
         private static float TabStripHeight => 48f;
 
         internal static bool AnyCellPanelOpen => _activeCellTab >= 0;
 
+        /// <summary>
+        /// Tab index equals the CellBlock value. -1 means no panel is open.
+        /// </summary>
         internal static EmcCell.CellBlock? ActiveCellBlock =>
             _activeCellTab < 0 ? (EmcCell.CellBlock?)null : (EmcCell.CellBlock)_activeCellTab;
+
+        private static Color BlockColor(EmcCell.CellBlock block)
+        {
+            switch (block)
+            {
+                case EmcCell.CellBlock.Feed:
+                    return FeedColor;
+                case EmcCell.CellBlock.Repair:
+                    return RepairColor;
+            }
+            return ConvertColor;
+        }
 
         private static void ResetCellTabs()
         {
@@ -2000,6 +2169,10 @@ namespace EquivalentExchange.InventoryUi
             _coverTemplate = null;
         }
 
+        /// <summary>
+        /// Builds the three tabs once per GUI. They are rebuilt if the first tab's button was
+        /// destroyed. The stack-all button is the preferred template.
+        /// </summary>
         private static void EnsureCellTabs(InventoryGui gui)
         {
             // A destroyed button (a new InventoryGui) makes the check fail and rebuilds the tabs.
@@ -2030,92 +2203,90 @@ namespace EquivalentExchange.InventoryUi
             }
         }
 
+        /// <summary>
+        /// Worked sizes for spacing 64: grid 128, panel 156×186, slide distance 138. Tabs sit at x
+        /// −164, 0 and 164, so the middle one is centred.
+        /// </summary>
         private static CellTab BuildCellTab(InventoryGui gui, Transform playerPanel, Button template, InventoryGrid sourceGrid, EmcCell.CellBlock block, float space)
         {
             int index = (int)block;
+            Color color = BlockColor(block);
             float gridSize = space * 2f;
             float panelWidth = gridSize + 28f;
-            float handleHeight = 38f;
-            float panelHeight = PanelTopPad + gridSize + handleHeight;
-            // The three tabs sit side by side, with block 1 centred. Example with space 64: grid
-            // 128, panel 156, offsets −164, 0 and 164.
+            float tabArea = 38f;
+            float panelHeight = PanelTopPad + gridSize + tabArea;
             float offsetX = (index - 1) * (panelWidth + TabGap);
-            // Example: panel height 20 + 128 + 38 = 186, so the slide is 186 − 38 − 10 = 138. The
-            // closed panel shows 48 units below the mask top, which equals TabStripHeight.
-            float slideHeight = panelHeight - handleHeight - FrameOverhang;
+            float slideHeight = panelHeight - tabArea - FrameOverhang;
+            CellTab tab = new CellTab { Block = block, SlideHeight = slideHeight };
 
-            var tab = new CellTab { Block = block, SlideHeight = slideHeight };
-
-            var slotGo = new GameObject(string.Format("EEV_CellSlot_{0}", block), typeof(RectTransform), typeof(RectMask2D));
+            // Окно-маска: панель выезжает из-под инвентаря вниз.
+            GameObject slotGo = new GameObject($"EEV_CellSlot_{block}", new System.Type[] { typeof(RectTransform), typeof(RectMask2D) });
             slotGo.transform.SetParent(playerPanel, false);
-            // The RectMask2D slot hangs from the bottom of the player panel with its pivot at the
-            // top. It clips the closed panel to the handle strip. As the first sibling it draws
-            // behind the rest of the player panel.
+            // First sibling, so the slot draws behind the player panel's contents.
             slotGo.transform.SetSiblingIndex(0);
-            var slotRt = slotGo.GetComponent<RectTransform>();
+            RectTransform slotRt = slotGo.GetComponent<RectTransform>();
             slotRt.anchorMin = slotRt.anchorMax = new Vector2(0.5f, 0f);
             slotRt.pivot = new Vector2(0.5f, 1f);
-            slotRt.sizeDelta = new Vector2(panelWidth + 24f, panelHeight + 24f);
+            slotRt.sizeDelta = new Vector2(panelWidth + TabHeight, panelHeight + TabHeight);
             slotRt.anchoredPosition = new Vector2(offsetX, 0f);
 
-            var panel = new GameObject(string.Format("EEV_CellPanel_{0}", block), typeof(RectTransform));
+            GameObject panel = new GameObject($"EEV_CellPanel_{block}", new System.Type[] { typeof(RectTransform) });
             panel.transform.SetParent(slotGo.transform, false);
             tab.Panel = panel;
             tab.SlideRt = panel.GetComponent<RectTransform>();
             tab.SlideRt.anchorMin = tab.SlideRt.anchorMax = new Vector2(0.5f, 1f);
             tab.SlideRt.pivot = new Vector2(0.5f, 1f);
             tab.SlideRt.sizeDelta = new Vector2(panelWidth, panelHeight);
-            // The closed position lifts the panel by SlideHeight. Opening lerps this down to
-            // OpenLift.
+            // At the slide height the panel is pushed up out of the mask, so only its bottom 48
+            // px, holding the tab handle, show below the inventory.
             tab.SlideRt.anchoredPosition = new Vector2(0f, slideHeight);
-
             BuildVanillaPanelBackground(panel, gui, gridSize);
 
-            var gridGo = Object.Instantiate(sourceGrid.gameObject, panel.transform);
-            gridGo.name = string.Format("EEV_CellGrid_{0}", block);
+            GameObject gridGo = Object.Instantiate(sourceGrid.gameObject, panel.transform);
+            gridGo.name = $"EEV_CellGrid_{block}";
             gridGo.SetActive(true);
             tab.Grid = gridGo.GetComponent<InventoryGrid>();
-            // The cloned grid reuses the container grid's callbacks, so clicks, drags and
-            // right-clicks go through the same InventoryGui handlers and their patches.
+            // The clone reuses the vanilla grid's callbacks, so clicks, drags and tooltips go
+            // through the normal InventoryGui handlers.
             tab.Grid.m_onSelected = sourceGrid.m_onSelected;
             tab.Grid.m_onReleased = sourceGrid.m_onReleased;
             tab.Grid.m_onRightClick = sourceGrid.m_onRightClick;
             tab.Grid.m_onEnter = sourceGrid.m_onEnter;
             tab.Grid.CanDropDragOntoItem = sourceGrid.CanDropDragOntoItem;
             tab.Grid.OnSetTouchSelection = sourceGrid.OnSetTouchSelection;
-            var gridRt = gridGo.GetComponent<RectTransform>();
+            RectTransform gridRt = gridGo.GetComponent<RectTransform>();
             gridRt.anchorMin = gridRt.anchorMax = new Vector2(0.5f, 1f);
             gridRt.pivot = new Vector2(0.5f, 1f);
             gridRt.sizeDelta = new Vector2(gridSize, gridSize);
-            gridRt.anchoredPosition = new Vector2(0f, -PanelTopPad);
+            gridRt.anchoredPosition = new Vector2(0f, -20f);
             tab.Grid.m_tooltipAnchor = gridRt;
-            var scroll = gridGo.GetComponent<ScrollRect>();
+            ScrollRect scroll = gridGo.GetComponent<ScrollRect>();
             if (scroll != null) scroll.enabled = false;
             tab.Grid.m_ensureVisible = null;
             tab.Grid.m_scrollbar = null;
-            // Elements copied from the container grid are removed, so UpdateInventory rebuilds
-            // elements for the cell inventory only.
+            // Slot elements cloned from the container grid are removed. UpdateInventory then
+            // builds elements for the cell's own inventory.
             foreach (Transform child in tab.Grid.m_gridRoot) Object.Destroy(child.gameObject);
             tab.Grid.UpdateInventory(EmcCell.GetInventory(block), null, null);
 
-            var tabGo = Object.Instantiate(template.gameObject, panel.transform);
-            tabGo.name = string.Format("EEV_CellTab_{0}", block);
-            StripButtonCalls(tabGo);
-            tabGo.SetActive(true);
-            tab.Button = tabGo.GetComponent<Button>();
-            tab.ButtonImage = tabGo.GetComponent<Image>();
+            GameObject buttonGo = Object.Instantiate(template.gameObject, panel.transform);
+            buttonGo.name = $"EEV_CellTab_{block}";
+            StripButtonCalls(buttonGo);
+            buttonGo.SetActive(true);
+            tab.Button = buttonGo.GetComponent<Button>();
+            tab.ButtonImage = buttonGo.GetComponent<Image>();
             if (tab.ButtonImage != null) tab.ButtonBaseColor = tab.ButtonImage.color;
+            // A copy of index is captured so each tab toggles its own block.
             tab.Button.onClick.AddListener(() => ToggleCellTab(index));
-            var navigation = tab.Button.navigation;
-            navigation.mode = Navigation.Mode.Automatic;
-            tab.Button.navigation = navigation;
-            var tabRt = tabGo.GetComponent<RectTransform>();
-            tabRt.anchorMin = tabRt.anchorMax = new Vector2(0.5f, 0f);
-            tabRt.pivot = new Vector2(0.5f, 0f);
-            tabRt.sizeDelta = new Vector2(panelWidth - 24f, TabHeight);
-            tabRt.anchoredPosition = new Vector2(0f, HandleBottomMargin);
-
-            tab.Label = tabGo.GetComponentInChildren<TMP_Text>(true);
+            Navigation nav = tab.Button.navigation;
+            nav.mode = Navigation.Mode.Automatic;
+            tab.Button.navigation = nav;
+            RectTransform buttonRt = buttonGo.GetComponent<RectTransform>();
+            buttonRt.anchorMin = buttonRt.anchorMax = new Vector2(0.5f, 0f);
+            buttonRt.pivot = new Vector2(0.5f, 0f);
+            buttonRt.sizeDelta = new Vector2(panelWidth - TabHeight, TabHeight);
+            buttonRt.anchoredPosition = new Vector2(0f, HandleBottomMargin);
+            tab.Label = buttonGo.GetComponentInChildren<TMP_Text>(true);
             if (tab.Label != null)
             {
                 tab.Label.text = EmcCell.BlockName(block);
@@ -2124,35 +2295,53 @@ namespace EquivalentExchange.InventoryUi
                 tab.Label.textWrappingMode = TextWrappingModes.NoWrap;
                 tab.Label.raycastTarget = false;
             }
-            SetTooltip(tabGo, EmcCell.BlockHint(block));
+            SetTooltip(buttonGo, EmcCell.BlockHint(block));
+
+            // Счётчик предметов в блоке — в правом верхнем углу вкладки.
+            GameObject badgeGo = new GameObject("badge", new System.Type[] { typeof(RectTransform) });
+            badgeGo.SetActive(false);
+            badgeGo.transform.SetParent(buttonGo.transform, false);
+            tab.Badge = badgeGo.AddComponent<TextMeshProUGUI>();
+            tab.Badge.font = ResolveEmcFont(null);
+            tab.Badge.fontSize = 10f;
+            tab.Badge.fontStyle = FontStyles.Bold;
+            tab.Badge.color = color;
+            tab.Badge.alignment = TextAlignmentOptions.TopRight;
+            tab.Badge.raycastTarget = false;
+            RectTransform badgeRt = badgeGo.GetComponent<RectTransform>();
+            badgeRt.anchorMin = badgeRt.anchorMax = new Vector2(1f, 1f);
+            badgeRt.pivot = new Vector2(1f, 1f);
+            badgeRt.sizeDelta = new Vector2(24f, 14f);
+            badgeRt.anchoredPosition = new Vector2(-4f, -2f);
+            badgeGo.SetActive(true);
             return tab;
         }
 
         private static void BuildVanillaPanelBackground(GameObject panelGo, InventoryGui gui, float gridSize)
         {
-            var container = gui.m_container;
-            var background = container != null ? container.Find("Bkg") : null;
-            if (background == null && gui.m_player != null) background = gui.m_player.Find("Bkg");
-            if (background == null)
+            RectTransform container = gui.m_container;
+            Transform bkg = container != null ? container.Find("Bkg") : null;
+            if (bkg == null && gui.m_player != null) bkg = gui.m_player.Find("Bkg");
+            if (bkg == null)
             {
-                panelGo.AddComponent<Image>().color = new Color(0.08f, 0.07f, 0.06f, 0.97f);
+                Image fallback = panelGo.AddComponent<Image>();
+                fallback.color = new Color(0.08f, 0.07f, 0.06f, 0.97f);
                 return;
             }
-            var backgroundGo = Object.Instantiate(background.gameObject, panelGo.transform);
-            backgroundGo.name = "bkg";
-            var backgroundRt = backgroundGo.GetComponent<RectTransform>();
-            backgroundRt.anchorMin = Vector2.zero;
-            backgroundRt.anchorMax = Vector2.one;
-            backgroundRt.pivot = new Vector2(0.5f, 0.5f);
-            backgroundRt.sizeDelta = Vector2.zero;
-            backgroundRt.anchoredPosition = Vector2.zero;
-
-            var sunken = container != null ? container.Find("sunken") : null;
+            GameObject bkgGo = Object.Instantiate(bkg.gameObject, panelGo.transform);
+            bkgGo.name = "bkg";
+            RectTransform bkgRt = bkgGo.GetComponent<RectTransform>();
+            bkgRt.anchorMin = Vector2.zero;
+            bkgRt.anchorMax = Vector2.one;
+            bkgRt.pivot = new Vector2(0.5f, 0.5f);
+            bkgRt.sizeDelta = Vector2.zero;
+            bkgRt.anchoredPosition = Vector2.zero;
+            Transform sunken = container != null ? container.Find("sunken") : null;
             if (sunken != null)
             {
-                var sunkenGo = Object.Instantiate(sunken.gameObject, panelGo.transform);
+                GameObject sunkenGo = Object.Instantiate(sunken.gameObject, panelGo.transform);
                 sunkenGo.name = "sunken";
-                var sunkenRt = sunkenGo.GetComponent<RectTransform>();
+                RectTransform sunkenRt = sunkenGo.GetComponent<RectTransform>();
                 sunkenRt.anchorMin = sunkenRt.anchorMax = new Vector2(0.5f, 1f);
                 sunkenRt.pivot = new Vector2(0.5f, 1f);
                 sunkenRt.sizeDelta = new Vector2(gridSize + 8f, gridSize + 8f);
@@ -2160,6 +2349,10 @@ namespace EquivalentExchange.InventoryUi
             }
         }
 
+        /// <summary>
+        /// Clears both the serialized persistent calls copied from the template and the runtime
+        /// listeners. The persistent calls are not removed by RemoveAllListeners.
+        /// </summary>
         private static void StripButtonCalls(GameObject buttonGo)
         {
             var button = buttonGo.GetComponent<Button>();
@@ -2183,6 +2376,10 @@ namespace EquivalentExchange.InventoryUi
             AccessTools.Field(tooltip.GetType(), "m_text")?.SetValue(tooltip, text);
         }
 
+        /// <summary>
+        /// Only one cell panel is open at a time. Opening one closes any open chest, because both
+        /// would share the area below the inventory.
+        /// </summary>
         private static void ToggleCellTab(int index)
         {
             if (!_cellTabsBuilt) return;
@@ -2205,6 +2402,10 @@ namespace EquivalentExchange.InventoryUi
             tab.Grid.ResetView();
         }
 
+        /// <summary>
+        /// With immediate set, panels snap shut instead of animating. This is used when the
+        /// inventory hides or a chest opens.
+        /// </summary>
         private static void CloseCellPanels(bool immediate)
         {
             _activeCellTab = -1;
@@ -2244,6 +2445,13 @@ namespace EquivalentExchange.InventoryUi
                 {
                     tab.Grid.UpdateInventory(EmcCell.GetInventory(tab.Block), null, dragItem);
                     RefreshSlotCovers(tab);
+                }
+                int count = EmcCell.GetInventory(tab.Block).GetAllItems().Count;
+                if (count != tab.LastCount)
+                {
+                    tab.LastCount = count;
+                    // An empty block shows no badge rather than "0".
+                    if (tab.Badge != null) tab.Badge.text = count > 0 ? count.ToString() : string.Empty;
                 }
                 bool active = _activeCellTab == (int)tab.Block;
                 if (active == tab.LastActive) continue;
@@ -2679,6 +2887,10 @@ namespace EquivalentExchange.InventoryUi
             return false;
         }
 
+        /// <summary>
+        /// Removes pending equip actions and unequips both the clicked and dragged items, so an
+        /// equipped item never ends up stored in another inventory.
+        /// </summary>
         private static void UnequipForMove(Player player, ItemDrop.ItemData item, ItemDrop.ItemData dragItem)
         {
             // Equip actions are removed before unequipping, for both the clicked and the dragged
@@ -2812,6 +3024,7 @@ namespace EquivalentExchange.InventoryUi
             public Button Button;
             public Image ButtonImage;
             public TMP_Text Label;
+            public TMP_Text Badge;
             public GameObject Panel;
             public RectTransform SlideRt;
             public float SlideHeight;
@@ -2820,6 +3033,7 @@ namespace EquivalentExchange.InventoryUi
             public bool TargetOpen;
             public bool LastActive;
             public Color ButtonBaseColor = Color.white;
+            public int LastCount = -1;
             /// <summary>
             /// One cover per slot of the 2×2 cell grid.
             /// </summary>

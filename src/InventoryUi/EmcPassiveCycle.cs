@@ -11,9 +11,11 @@ namespace EquivalentExchange.InventoryUi;
 public static class EmcPassiveCycle
 {
     /// <summary>
-    /// One feeding per 60 seconds of play. The sleep cap below follows from this period.
+    /// A single fixed period drives every feeding; the countdown restarts from this value on each
+    /// reset.
     /// </summary>
     private const float FeedCycleDuration = 60f;
+    /// <summary>Стоимость одного кормления.</summary>
     private const int FeedCost = 1;
 
     /// <summary>Максимум пропущенных циклов за один ночной переход (защита от спама сообщений).</summary>
@@ -75,15 +77,34 @@ public static class EmcPassiveCycle
 
     private static void TryFeed(Player player, Plugin plugin)
     {
-        var food = PickFood(player, plugin);
-        if (food == null)
-            return;
+        if (plugin.EmcBalance < FeedCost) return;
 
-        if (!ConsumeFood(player, plugin, food))
-            return;
+        var edible = new List<ItemDrop.ItemData>();
+        foreach (ItemDrop.ItemData item in EmcCell.FeedInventory.GetAllItems())
+        {
+            if (!EmcCell.IsFeedable(item)) continue;
+            if (!player.CanEat(item, silent: false)) continue;
+            edible.Add(item);
+        }
 
-        var name = Localize(food.m_shared.m_name);
-        Message(Loc.Fmt(
+        if (edible.Count == 0) return;
+
+        ItemDrop.ItemData pick = edible[UnityEngine.Random.Range(0, edible.Count)];
+        // The charge is taken only after an edible item is picked, so an empty candidate list
+        // never costs EMC.
+        if (!plugin.TrySpendEmc(FeedCost, out _)) return;
+
+        // If consuming fails after the charge, the same amount is credited back, leaving the
+        // balance unchanged.
+        if (!player.ConsumeItem(EmcCell.FeedInventory, pick, silent: false))
+        {
+            // Предмет не удалось потребить — возвращаем EMC.
+            plugin.AddEmc(FeedCost);
+            return;
+        }
+
+        string name = Localize(pick.m_shared.m_name);
+        Message(EquivalentExchange.Core.Loc.Fmt(
             $"Кормление: {name} за {FeedCost} EMC",
             $"Feeding: {name} for {FeedCost} EMC"));
     }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using UnityEngine;
 
@@ -41,45 +42,51 @@ public static class EmcPassiveIcon
     {
         try
         {
-            using var stream = typeof(EmcPassiveIcon).Assembly.GetManifestResourceStream(ResourceName);
-            if (stream == null)
+            // The resource name must match the embedded PNG's manifest name, which is namespace
+            // plus folder path; if it doesn't, the stream is null and no icon is shown.
+            using (Stream stream = typeof(EmcPassiveIcon).Assembly
+                .GetManifestResourceStream(ResourceName))
             {
-                Plugin.Instance?.Log?.LogWarning($"Иконка эффекта не найдена: {ResourceName}");
-                return null;
+                if (stream == null)
+                {
+                    Plugin.Instance?.Log?.LogWarning(
+                        $"Иконка эффекта не найдена: {ResourceName}");
+                    return null;
+                }
+
+                // Stream.Read may return fewer bytes than asked, so it loops until the buffer is
+                // full; a short stream yields no sprite rather than a truncated PNG.
+                var bytes = new byte[stream.Length];
+                int read = 0;
+                while (read < bytes.Length)
+                {
+                    int n = stream.Read(bytes, read, bytes.Length - read);
+                    if (n <= 0) break;
+                    read += n;
+                }
+                if (read != bytes.Length) return null;
+
+                // RGBA32, 2×2 заменит LoadImage по размеру и формату.
+                var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+                if (!TryLoadImage(tex, bytes))
+                {
+                    Plugin.Instance?.Log?.LogWarning(
+                        "Иконка эффекта: не удалось декодировать PNG.");
+                    return null;
+                }
+
+                // The name keeps the two textures apart, since the neutral variant is a separate
+                // texture whose pixels are rewritten.
+                tex.name = neutral ? "EEV_CellIcon" : "EEV_PassiveIcon";
+                tex.wrapMode = TextureWrapMode.Clamp;
+                tex.filterMode = FilterMode.Bilinear;
+                // Pixels are grayed before Sprite.Create, so the sprite is built from the already
+                // neutral texture.
+                if (neutral) MakeNeutral(tex);
+                return Sprite.Create(tex,
+                    new Rect(0f, 0f, tex.width, tex.height),
+                    new Vector2(0.5f, 0.5f));
             }
-
-            // Read in a loop because Stream.Read may return fewer bytes than asked for. A short
-            // stream yields no sprite.
-            var bytes = new byte[stream.Length];
-            var offset = 0;
-            while (offset < bytes.Length)
-            {
-                var read = stream.Read(bytes, offset, bytes.Length - offset);
-                if (read <= 0)
-                    break;
-                offset += read;
-            }
-
-            if (offset != bytes.Length)
-                return null;
-
-            // The 2x2 size is a placeholder that LoadImage replaces with the PNG's own dimensions.
-            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            if (!TryLoadImage(tex, bytes))
-            {
-                Plugin.Instance?.Log?.LogWarning("Иконка эффекта: не удалось декодировать PNG.");
-                return null;
-            }
-
-            tex.name = neutral ? "EEV_CellIcon" : "EEV_PassiveIcon";
-            tex.wrapMode = TextureWrapMode.Clamp;
-            tex.filterMode = FilterMode.Bilinear;
-
-            // Both sprites decode the same PNG. The cell icon is the grey copy.
-            if (neutral)
-                MakeNeutral(tex);
-
-            return Sprite.Create(tex, new Rect(0f, 0f, tex.width, tex.height), new Vector2(0.5f, 0.5f));
         }
         catch
         {
@@ -128,15 +135,16 @@ public static class EmcPassiveIcon
         tex.Apply(updateMipmaps: false, makeNoLongerReadable: false);
     }
 
-    internal static bool TryLoadImage(Texture2D tex, byte[] bytes)
+    /// <summary>Загрузка PNG через ImageConversion.LoadImage без ссылки на модуль изображений:
+    /// тип ищется по имени во время выполнения.</summary>
+    private static bool TryLoadImage(Texture2D tex, byte[] bytes)
     {
-        var method = ResolveLoadImage();
-        if (method == null)
-            return false;
-
-        // Static method, so the target is null. Any result other than true counts as a failure.
-        var result = method.Invoke(null, new object[] { tex, bytes });
-        return result is bool loaded && loaded;
+        MethodInfo m = ResolveLoadImage();
+        if (m == null) return false;
+        // LoadImage resizes the texture to the PNG's dimensions, so the initial 2×2 size has no
+        // effect.
+        object r = m.Invoke(null, new object[] { tex, bytes });
+        return r is bool b && b;
     }
 
     private static MethodInfo ResolveLoadImage()

@@ -3,7 +3,9 @@ using EquivalentExchange.Core;
 namespace EquivalentExchange.InventoryUi;
 
 /// <summary>
-/// Ремонт строений за EMC: ванильная панель ремонта отключена, списание при ремонте строения.
+/// Ремонт за EMC. Игровой ремонт изделий в инвентаре отключён, его кнопка и панель скрыты.
+/// Строение под прицелом чинится за EMC префиксом Player.Repair; списание выполняется
+/// постфиксом Player.PieceRepair, когда игра подтвердила ремонт.
 /// </summary>
 public static class EmcRepair
 {
@@ -38,70 +40,72 @@ public static class EmcRepair
             __instance.m_repairPanelSelection.gameObject.SetActive(false);
     }
 
-    /// <summary>Prefix <c>Player.RepairStructure</c>.</summary>
+    /// <summary>Префикс Player.Repair: строение под прицелом чинится за EMC.
+    /// При нехватке баланса ремонт отменяется; иначе стоимость и сведения запоминаются
+    /// для постфикса.</summary>
     public static bool StructureRepairPrefix(Player __instance)
     {
-        // Cleared first, so a call that lets vanilla run without a price never inherits a charge
-        // from an earlier call.
-        _pendingPieceCost = 0;
+        // Pending state is cleared first, so every early return below leaves the postfix with
+        // nothing to charge.
+        _pendingPieceCost = 0L;
         _pendingPiecePrefab = null;
         _pendingPieceDisplay = null;
 
-        var plugin = Plugin.Instance;
+        Plugin plugin = Plugin.Instance;
         if (plugin?.Data == null || !plugin.Data.IsAvailable)
             return true;
-
-        // With the cheat or a no-build-cost world, repair stays free.
+        // With the no-cost cheat or the no-build-cost world key active, repair follows the game's
+        // own rules and is free.
         if (__instance.NoCostCheat()
             || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoBuildCost)))
-        {
-            return true;
-        }
-
-        var piece = __instance.GetHoveringPiece();
-        if (piece == null)
             return true;
 
-        var wnt = piece.GetComponent<WearNTear>();
-        if (wnt == null)
-            return true;
+        Piece piece = __instance.GetHoveringPiece();
+        if (piece == null) return true;
 
-        var maxHealth = wnt.m_health;
-        var current = maxHealth;
-        var nview = piece.GetComponent<ZNetView>();
+        WearNTear wnt = piece.GetComponent<WearNTear>();
+        if (wnt == null) return true;
+
+        float max = wnt.m_health;
+        float current = max;
+        ZNetView nview = piece.GetComponent<ZNetView>();
+        // Current health comes from the networked ZDO; without a valid view the piece is taken as
+        // undamaged, and nothing is charged.
         if (nview != null && nview.IsValid() && nview.GetZDO() != null)
-            current = nview.GetZDO().GetFloat(ZDOVars.s_health, maxHealth);
+            current = nview.GetZDO().GetFloat(ZDOVars.s_health, max);
 
-        var missing = maxHealth - current;
-        // Pieces within 0.01 of full health are treated as undamaged, and vanilla runs without a
+        float missing = max - current;
+        // Missing health within 0.01 counts as undamaged, so rounding residue never triggers a
         // charge.
-        if (missing <= PieceDamagedEpsilon)
-            return true;
+        if (missing <= PieceDamagedEpsilon) return true;
 
-        var cost = EstimateCost(piece, maxHealth, missing);
-        // Only the balance is checked here. Returning false cancels the repair, and the actual
-        // spend happens in the postfix after a successful repair.
+        long cost = EstimateCost(piece, max, missing);
         if (plugin.EmcBalance < cost)
         {
-            Message(Loc.Fmt(
+            Message(EquivalentExchange.Core.Loc.Fmt(
                 $"Недостаточно EMC для ремонта строения (нужно {cost})",
                 $"Not enough EMC to repair the structure ({cost} needed)"));
+            // Blocking the original Player.Repair means the game never repairs a piece the player
+            // can't pay for.
             return false;
         }
 
+        // The cost is only checked here; it is deducted in the PieceRepair postfix once the game
+        // reports success, so a refused repair costs nothing.
         _pendingPieceCost = cost;
         _pendingPiecePrefab = piece.name;
         _pendingPieceDisplay = Localize(piece.m_name);
-        _pendingPieceMax = maxHealth;
+        _pendingPieceMax = max;
         _pendingPieceCurrent = current;
-
         return true;
     }
 
-    /// <summary>Finalizer <c>Player.RepairStructure</c> (на случай исключения между prefix и postfix).</summary>
+    /// <summary>Финализатор Player.Repair: сбрасывает состояние префикса.</summary>
     public static void StructureRepairFinalizer()
     {
-        _pendingPieceCost = 0;
+        // The finaliser clears pending state even if Player.Repair throws, so an unused cost can't
+        // be charged on a later PieceRepair.
+        _pendingPieceCost = 0L;
         _pendingPiecePrefab = null;
         _pendingPieceDisplay = null;
     }
@@ -135,18 +139,19 @@ public static class EmcRepair
             $"Ремонт строения {prefab}: прочность {current:0}/{max:0} HP → −{cost} EMC");
     }
 
+    /// <summary>Стоимость ремонта строения: доля от EMC-стоимости строительства,
+    /// а без прайса — линейная от числа восстанавливаемых единиц здоровья.</summary>
     internal static long EstimateCost(Piece piece, float maxHealth, float missingHealth)
     {
-        // Pieces with a known build price are charged from that price and the share of health
-        // missing. Others use a flat rate per health point.
-        var buildCost = EmcInventoryUi.GetPieceCost(piece);
-        if (buildCost.HasValue)
-            return RepairCost.FromBuildCost(buildCost.Value, missingHealth, maxHealth);
+        long? buildCost = EmcInventoryUi.GetPieceCost(piece);
+        // A priced piece is charged in proportion to its build cost; the per-health rate is used
+        // only when no build price is known.
+        if (buildCost.HasValue) return EquivalentExchange.Core.RepairCost.FromBuildCost(buildCost.Value, missingHealth, maxHealth);
 
-        var plugin = Plugin.Instance;
-        // Fallback rate of 0.02 per health point when there is no plugin instance.
-        var perHealth = plugin != null ? plugin.PieceRepairEmcPerHealth : 0.02f;
-        return RepairCost.PerHealth(missingHealth, perHealth);
+        Plugin plugin = Plugin.Instance;
+        // Without a plugin instance the rate falls back to 0.02 EMC per health point.
+        float perHealth = plugin != null ? plugin.PieceRepairEmcPerHealth : 0.02f;
+        return EquivalentExchange.Core.RepairCost.PerHealth(missingHealth, perHealth);
     }
 
     private static string Localize(string token)

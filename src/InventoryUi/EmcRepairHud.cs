@@ -4,14 +4,18 @@ using UnityEngine;
 namespace EquivalentExchange.InventoryUi;
 
 /// <summary>
-/// Подсказка у прицела: стоимость ремонта строения в EMC рядом с полоской прочности.
+/// Подсказка стоимости EMC-ремонта строения: метка рядом с полоской здоровья строения
+/// под прицелом. Цвет метки показывает, хватает ли баланса.
 /// </summary>
 public static class EmcRepairHud
 {
     private static readonly Color AffordableColor = new(1f, 0.85f, 0.2f);
     private static readonly Color UnaffordableColor = new(1f, 0.4f, 0.35f);
 
-    /// <summary>Ниже этой разницы прочности строение считается целым.</summary>
+    /// <summary>
+    /// The same threshold as in EmcRepair, so the hint appears exactly when a repair would be
+    /// charged.
+    /// </summary>
     private const float DamagedEpsilon = 0.01f;
 
     private static TextMeshProUGUI _label;
@@ -20,7 +24,8 @@ public static class EmcRepairHud
     private static Piece _checkedPiece;
     private static bool _canRepair;
     /// <summary>
-    /// Starts far in the past so the first check is never served from the cache.
+    /// Starting far in the past guarantees that the first CanRepair call computes the check instead
+    /// of using the cache.
     /// </summary>
     private static int _checkedFrame = -1000;
 
@@ -119,14 +124,15 @@ public static class EmcRepairHud
         }
     }
 
-    /// <summary>Проверка доступа, кэшируется на 15 кадров для одного строения.</summary>
+    /// <summary>Результат проверки доступа для одного строения кэшируется на 15 кадров.</summary>
     private static bool CanRepair(Player player, Piece piece)
     {
-        // Re-evaluated when the hovered piece changes or after more than 15 frames.
-        if (_checkedPiece != piece || Time.frameCount - _checkedFrame > 15)
+        // The check is redone when the hovered piece changes or after more than 15 frames, so a
+        // station or ward change shows up within about 15 frames.
+        if (!ReferenceEquals(_checkedPiece, piece) || UnityEngine.Time.frameCount - _checkedFrame > 15)
         {
             _checkedPiece = piece;
-            _checkedFrame = Time.frameCount;
+            _checkedFrame = UnityEngine.Time.frameCount;
             _canRepair = ComputeCanRepair(player, piece);
         }
 

@@ -1,0 +1,26 @@
+// Stand-in for the game's Switch (Valheim): a button on a station (a smelter's add-ore or add-fuel
+// switch) that hands a use, or an item used on it, to its owner's callback.
+using UnityEngine;
+
+public class Switch : MonoBehaviour
+{
+    public delegate bool Callback(Switch caller, Humanoid user, ItemDrop.ItemData item);
+    public delegate string TooltipCallback();
+
+    public Callback m_onUse;
+    public TooltipCallback m_onHover;
+    public string m_name = "";
+    public string m_hoverText = "";
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || m_onUse == null) return false;
+        return m_onUse(this, character, null);
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
+
+    public string GetHoverText() => m_onHover != null ? m_onHover() : m_hoverText;
+
+    public string GetHoverName() => m_name;
+}

@@ -1,0 +1,17 @@
+// Stand-in for the game's UITooltip (Valheim): the hover text of a UI element; nothing is drawn.
+using UnityEngine;
+
+public class UITooltip : MonoBehaviour
+{
+    private string m_topic = "";
+    private string m_text = "";
+
+    public void Set(string topic, string text)
+    {
+        m_topic = topic;
+        m_text = text;
+    }
+
+    /// Stand-in extra: the text, for the tests.
+    public string GetText() => m_text;
+}

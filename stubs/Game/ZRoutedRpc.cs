@@ -1,0 +1,46 @@
+// Stand-in for the game's ZRoutedRpc (Valheim): named calls routed to peers. Every peer lives in
+// this process, so a call is delivered at once to each addressed peer (target 0 = everybody,
+// the sender included), run as that peer, with its own copy of each ZPackage.
+using System;
+using System.Collections.Generic;
+
+public class ZRoutedRpc
+{
+    public const long Everybody = 0L;
+    public static ZRoutedRpc instance;
+    private readonly bool m_server;
+    private readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
+
+    public ZRoutedRpc(bool server)
+    {
+        m_server = server;
+        instance = this;
+    }
+
+    public void Register(string name, Action<long> f) => m_functions[name] = f;
+    public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
+    public void Unregister(string name) => m_functions.Remove(name);
+
+    /// Sent to the server (the host's peer).
+    public void InvokeRoutedRPC(string methodName, params object[] parameters)
+    {
+        InvokeRoutedRPC(ZNet.instance != null ? ZNet.instance.GetHostPeer().m_uid : Everybody, methodName, parameters);
+    }
+
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
+    {
+        long sender = ZNet.GetUID();
+        if (ZNet.instance == null || !m_functions.TryGetValue(methodName, out var f)) return;
+        foreach (var peer in ZNet.instance.GetAllPeers().ToArray())
+        {
+            if (targetPeerID != Everybody && peer.m_uid != targetPeerID) continue;
+            var args = new object[parameters.Length + 1];
+            args[0] = sender;
+            for (int i = 0; i < parameters.Length; i++)
+                args[i + 1] = parameters[i] is ZPackage pkg ? new ZPackage(pkg.GetArray()) : parameters[i];
+            ZNet.RunAs(peer, () => f.DynamicInvoke(args));
+        }
+    }
+}
