@@ -29,8 +29,6 @@ public class Fireplace : MonoBehaviour
 
     public bool IsOn() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_state, 1) == 1;
 
-    public bool IsBurning() => m_infiniteFuel || (GetFuel() > 0f && IsOn());
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {

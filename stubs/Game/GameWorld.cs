@@ -38,7 +38,6 @@ public static class GameWorld
         ZNet.instance.LoadWorld();
 
         var player = SpawnPlayer(ZNet.instance.GetHostPeer(), playerName, new Vector3(0f, 0f, 0f));
-        Player.m_localPlayer = player;
         var bench = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"), new Vector3(3f, 0f, 0f), Quaternion.identity);
         s_objects.Add(bench);
         player.SetCraftingStation(bench.GetComponent<CraftingStation>());
@@ -64,6 +63,8 @@ public static class GameWorld
         player.SetPlayerName(playerName);
         peer.m_player = player;
         peer.m_playerName = playerName;
+        // The peer's own player is its local player (RunAs restores the host's afterwards).
+        Player.m_localPlayer = player;
         if (!ZNet.LoadPlayerProfile(player)) GiveStartingKit(player);
         return player;
     }
@@ -99,7 +100,6 @@ public static class GameWorld
         Player.GetAllPlayers().Clear();
         CraftingStation.ClearAll();
         Terminal.instance = null;
-        Terminal.commands.Clear();
         Localization.Reset();
         ZInput.Reset();
         ZoneSystem.instance = null;

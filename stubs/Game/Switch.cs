@@ -9,7 +9,6 @@ public class Switch : MonoBehaviour
 
     public Callback m_onUse;
     public TooltipCallback m_onHover;
-    public string m_name = "";
     public string m_hoverText = "";
 
     public bool Interact(Humanoid character, bool hold, bool alt)
@@ -21,6 +20,4 @@ public class Switch : MonoBehaviour
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
 
     public string GetHoverText() => m_onHover != null ? m_onHover() : m_hoverText;
-
-    public string GetHoverName() => m_name;
 }

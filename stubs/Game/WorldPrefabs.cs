@@ -1,6 +1,7 @@
 // Stand-in for the game's world content (Valheim's smelter, fire pit, torch, portal, dungeon,
-// trader, fermenter, wood wall and chest prefabs): built once from ObjectDB's item prefabs, and
-// registered by ZNetScene.Awake. Tests and the host place them with Object.Instantiate.
+// trader, fermenter, wood wall and chest prefabs): built from ObjectDB's item prefabs while it
+// wakes, kept inactive under ObjectDB.PrefabRoot, and registered by ZNetScene. Tests and the host
+// place them with Object.Instantiate.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -13,18 +14,27 @@ public static class WorldPrefabs
         GameObject Prefab(string name)
         {
             var go = new GameObject(name);
+            go.transform.SetParent(ObjectDB.PrefabRoot, false);
             go.AddComponent<ZNetView>();
             list.Add(go);
             return go;
         }
-        T Child<T>(GameObject parent, string name, Vector3 localPosition) where T : Component
+        GameObject Node(GameObject parent, string name, Vector3 localPosition)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent.transform, false);
             go.transform.localPosition = localPosition;
-            return go.AddComponent<T>();
+            return go;
         }
+        T Child<T>(GameObject parent, string name, Vector3 localPosition) where T : Component => Node(parent, name, localPosition).AddComponent<T>();
         Piece.Requirement[] Cost(string item, int amount) => new[] { new Piece.Requirement { m_resItem = Item(item), m_amount = amount } };
+        Piece Build(string prefab, string name, string item, int amount)
+        {
+            var piece = Prefab(prefab).AddComponent<Piece>();
+            piece.m_name = name;
+            piece.m_resources = Cost(item, amount);
+            return piece;
+        }
         var workbench = FindStation(db, "$piece_workbench");
 
         // Smelter: copper ore into copper, burning coal.
@@ -33,14 +43,18 @@ public static class WorldPrefabs
         smelter.m_addOreSwitch = Child<Switch>(smelterGo, "add_ore", new Vector3(0.8f, 1f, 0f));
         smelter.m_addWoodSwitch = Child<Switch>(smelterGo, "add_fuel", new Vector3(-0.8f, 1f, 0f));
         smelter.m_emptyOreSwitch = Child<Switch>(smelterGo, "empty", new Vector3(0f, 0.5f, 1f));
-        smelter.m_outputPoint = Child<Transform>(smelterGo, "output", new Vector3(0f, 0.5f, 1.5f));
+        smelter.m_outputPoint = Node(smelterGo, "output", new Vector3(0f, 0.5f, 1.5f)).transform;
         smelter.m_fuelItem = Item("Coal");
         smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = Item("CopperOre"), m_to = Item("Copper") });
 
-        // Fire pit (wood) and standing torch (resin, can be turned off).
-        var fire = Prefab("fire_pit").AddComponent<Fireplace>();
+        // Fire pit and hearth (wood) and standing torch (resin, can be turned off), all build pieces.
+        var fire = Build("fire_pit", "$piece_firepit", "Stone", 5).gameObject.AddComponent<Fireplace>();
         fire.m_fuelItem = Item("Wood");
-        var torch = Prefab("piece_groundtorch_wood").AddComponent<Fireplace>();
+        var hearth = Build("hearth", "$piece_hearth", "Stone", 15).gameObject.AddComponent<Fireplace>();
+        hearth.m_name = "$piece_hearth";
+        hearth.m_fuelItem = Item("Wood");
+        hearth.m_maxFuel = 20f;
+        var torch = Build("piece_groundtorch_wood", "$piece_groundtorchwood", "Wood", 2).gameObject.AddComponent<Fireplace>();
         torch.m_name = "$piece_groundtorchwood";
         torch.m_fuelItem = Item("Resin");
         torch.m_maxFuel = 4f;
@@ -54,6 +68,7 @@ public static class WorldPrefabs
         // Dungeon: the entrance door outside, the interior 5000 m up (the game's interior height)
         // with its rooms, the exit door in the entrance room and a chest with loot in the chamber.
         var crypt = new GameObject("Crypt2");
+        crypt.transform.SetParent(ObjectDB.PrefabRoot, false);
         list.Add(crypt);
         var entrance = Child<Teleport>(crypt, "Entrance", new Vector3(0f, 0f, -4f));
         var interior = Child<DungeonGenerator>(crypt, "Interior", new Vector3(0f, 5000f, 0f));
@@ -64,15 +79,14 @@ public static class WorldPrefabs
         exit.m_hoverText = "$location_exit";
         entrance.m_targetPoint = exit;
         exit.m_targetPoint = entrance;
-        var chestGo = new GameObject("TreasureChest_crypt");
-        chestGo.transform.SetParent(chamber.transform, false);
+        var chestGo = Node(chamber.gameObject, "TreasureChest_crypt", Vector3.zero);
         chestGo.AddComponent<ZNetView>();
         var chest = chestGo.AddComponent<Container>();
         chest.m_defaultItems.Add(Item("Coins") ?? Item("Copper"));
 
         // Trader and his goods.
         var trader = Prefab("Haldor").AddComponent<Trader>();
-        foreach (var (name, stack, price) in new[] { ("YmirRemains", 1, 120), ("BeltStrength", 1, 950), ("FishingBait", 20, 35) })
+        foreach (var (name, stack, price) in new[] { ("HelmetDverger", 1, 620), ("YmirRemains", 1, 120), ("BeltStrength", 1, 950), ("FishingBait", 20, 35) })
             if (Item(name) != null) trader.m_items.Add(new Trader.TradeItem { m_prefab = Item(name), m_stack = stack, m_price = price });
 
         // Fermenter: every mead base in ObjectDB into its mead.
@@ -82,19 +96,13 @@ public static class WorldPrefabs
                 fermenter.m_conversion.Add(new Fermenter.ItemConversion { m_from = go.GetComponent<ItemDrop>(), m_to = Item("Mead" + go.name.Substring(8)), m_producedItems = 6 });
 
         // Build pieces: a wood wall and a wood chest, built at the workbench.
-        var wallGo = Prefab("woodwall");
-        var wall = wallGo.AddComponent<Piece>();
-        wall.m_name = "$piece_woodwall";
-        wall.m_resources = Cost("Wood", 2);
+        var wall = Build("woodwall", "$piece_woodwall", "Wood", 2);
         wall.m_craftingStation = workbench;
-        wallGo.AddComponent<WearNTear>().m_health = 400f;
-        var boxGo = Prefab("piece_chest_wood");
-        var box = boxGo.AddComponent<Piece>();
-        box.m_name = "$piece_chestwood";
-        box.m_resources = Cost("Wood", 10);
+        wall.gameObject.AddComponent<WearNTear>().m_health = 400f;
+        var box = Build("piece_chest_wood", "$piece_chestwood", "Wood", 10);
         box.m_craftingStation = workbench;
-        boxGo.AddComponent<Container>().m_width = 5;
-        boxGo.AddComponent<WearNTear>().m_health = 200f;
+        box.gameObject.AddComponent<Container>().m_width = 5;
+        box.gameObject.AddComponent<WearNTear>().m_health = 200f;
         return list;
     }
 

@@ -3,6 +3,7 @@
 // the sender included), run as that peer, with its own copy of each ZPackage.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 public class ZRoutedRpc
 {
@@ -40,7 +41,9 @@ public class ZRoutedRpc
             args[0] = sender;
             for (int i = 0; i < parameters.Length; i++)
                 args[i + 1] = parameters[i] is ZPackage pkg ? new ZPackage(pkg.GetArray()) : parameters[i];
-            ZNet.RunAs(peer, () => f.DynamicInvoke(args));
+            // A handler that throws is logged, as the game's network layer does, and the others still run.
+            try { ZNet.RunAs(peer, () => f.DynamicInvoke(args)); }
+            catch (TargetInvocationException e) { ZLog.LogError(e.InnerException); }
         }
     }
 }

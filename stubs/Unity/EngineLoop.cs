@@ -29,12 +29,14 @@ namespace UnityEngine
             for (int i = 0; i < count; i++) Frame(deltaTime);
         }
 
-        /// <summary>Destroys every object (OnDestroy runs) and resets Time and Input.</summary>
+        /// <summary>Destroys every object but those kept with DontDestroyOnLoad (OnDestroy runs) and resets
+        /// Time and Input.</summary>
         public static void Reset()
         {
             foreach (var o in Object.s_All.ToArray())
-                if (o is GameObject go && (object)go.transform.parent == null) go.DestroyNow();
-            foreach (var o in Object.s_All.ToArray()) o.DestroyNow();
+                if (o is GameObject go && (object)go.transform.parent == null && !Object.IsPersistent(go)) go.DestroyNow();
+            foreach (var o in Object.s_All.ToArray())
+                if (!Object.IsPersistent(o)) o.DestroyNow();
             Object.s_DestroyQueue.Clear();
             Time.s_Time = 0;
             Time.deltaTime = Time.unscaledDeltaTime = 0f;

@@ -47,6 +47,7 @@ namespace UnityEngine
 
             var root = (GameObject)map[rootOrig];
             root.m_Name = rootOrig.m_Name + "(Clone)";
+            root.hideFlags = HideFlags.None;
             root.m_Transform.m_Parent = null;
             root.m_Transform.Attach(parent);
             if (place)

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): Object, GameObject, Component, Behaviour, MonoBehaviour,
-// ScriptableObject, Resources, Debug. Destroyed objects compare == null; Destroy is deferred to the end of
+// ScriptableObject, Resources. Destroyed objects compare == null; Destroy is deferred to the end of
 // the frame (EngineLoop); AddComponent runs Awake; Unity messages are called by name through reflection.
 using System;
 using System.Collections.Generic;
@@ -73,12 +73,28 @@ namespace UnityEngine
             if (IsAlive(obj)) s_DestroyQueue.Add(obj);
         }
 
+        internal static readonly HashSet<GameObject> s_Persistent = new HashSet<GameObject>();
+
+        /// <summary>The object survives EngineLoop.Reset, as Unity keeps it across scene loads.</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target as GameObject ?? (target as Component)?.gameObject;
+            if ((object)go != null) s_Persistent.Add(go);
+        }
+
+        internal static bool IsPersistent(Object o)
+        {
+            var go = o as GameObject ?? (o as Component)?.gameObject;
+            if ((object)go == null) return false;
+            var t = go.transform;
+            while ((object)t.parent != null) t = t.parent;
+            return s_Persistent.Contains(t.gameObject);
+        }
+
         public static void DestroyImmediate(Object obj)
         {
             if (IsAlive(obj)) obj.DestroyNow();
         }
-
-        public static void DontDestroyOnLoad(Object target) { }
 
         internal static void ProcessDestroys()
         {
@@ -123,13 +139,18 @@ namespace UnityEngine
         /// objects under a GameObject with HideFlags.DontSave (e.g. a prefab root) are left out.</summary>
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
         {
+            return Find<T>(findObjectsInactive == FindObjectsInactive.Include, false);
+        }
+
+        internal static T[] Find<T>(bool includeInactive, bool includeAssets) where T : Object
+        {
             var list = new List<T>();
             foreach (var o in s_All.ToArray())
             {
                 if (!(o is T t) || o.m_Destroyed) continue;
                 var go = o as GameObject ?? (o as Component)?.m_GameObject;
-                if (findObjectsInactive == FindObjectsInactive.Exclude && (object)go != null && !go.activeInHierarchy) continue;
-                if (sortMode != (FindObjectsSortMode)(-1) && (object)go != null && go.IsDontSave()) continue;
+                if (!includeInactive && (object)go != null && !go.activeInHierarchy) continue;
+                if (!includeAssets && (object)go != null && go.IsDontSave()) continue;
                 list.Add(t);
             }
             return list.ToArray();
@@ -139,12 +160,6 @@ namespace UnityEngine
         {
             return FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            var all = FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-            return all.Length > 0 ? all[0] : null;
-        }
     }
 
     public static class Resources
@@ -152,16 +167,12 @@ namespace UnityEngine
         /// <summary>Every live object of type T, inactive ones and prefabs included.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
         {
-            return Object.FindObjectsByType<T>(FindObjectsInactive.Include, (FindObjectsSortMode)(-1));
+            return Object.Find<T>(true, true);
         }
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject
-        {
-            return (T)Activator.CreateInstance(typeof(T), true);
-        }
     }
 
     /// <summary>Components named here are added first by AddComponent, as in Unity.</summary>
@@ -171,15 +182,6 @@ namespace UnityEngine
         public Type m_Type0;
 
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) { Console.WriteLine(message); }
-
-        public static void LogWarning(object message) { Console.WriteLine(message); }
-
-        public static void LogError(object message) { Console.Error.WriteLine(message); }
     }
 
     public sealed class GameObject : Object
@@ -207,8 +209,6 @@ namespace UnityEngine
         public GameObject gameObject { get { return this; } }
 
         public int layer { get; set; }
-
-        public string tag { get; set; } = "Untagged";
 
         public bool activeSelf { get { return m_Active; } }
 
@@ -306,12 +306,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -376,15 +370,11 @@ namespace UnityEngine
 
         public Transform transform { get { return m_GameObject?.m_Transform; } }
 
-        public string tag { get { return m_GameObject.tag; } set { m_GameObject.tag = value; } }
-
         public T GetComponent<T>() { return m_GameObject.GetComponent<T>(); }
 
         public Component GetComponent(Type type) { return m_GameObject.GetComponent(type); }
 
         public Component GetComponent(string type) { return m_GameObject.GetComponent(type); }
-
-        public bool TryGetComponent<T>(out T component) { return m_GameObject.TryGetComponent(out component); }
 
         public T[] GetComponents<T>() { return m_GameObject.GetComponents<T>(); }
 
@@ -438,8 +428,6 @@ namespace UnityEngine
                     mb.Call(value ? "OnEnable" : "OnDisable");
             }
         }
-
-        public bool isActiveAndEnabled { get { return m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy; } }
     }
 
     public class MonoBehaviour : Behaviour

@@ -18,8 +18,6 @@ namespace UnityEngine
             float t = (GroundHeight - origin.y) / dir.y;
             if (t < 0f || t > maxDistance) return false;
             hitInfo.point = origin + dir * t;
-            hitInfo.normal = Vector3.up;
-            hitInfo.distance = t;
             return true;
         }
     }
@@ -30,10 +28,6 @@ namespace UnityEngine
 
         public Vector3 point { get; set; }
 
-        public Vector3 normal { get; set; }
-
-        public float distance { get; set; }
-
         public Collider collider { get { return m_Collider; } }
     }
 
@@ -41,8 +35,6 @@ namespace UnityEngine
     {
         /// <summary>Unity's built-in layers; other names get the next free layer from 8 on first use.</summary>
         private static readonly List<string> s_Names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "" };
-
-        public int value;
 
         public static int NameToLayer(string layerName)
         {
@@ -52,8 +44,6 @@ namespace UnityEngine
             s_Names.Add(layerName);
             return s_Names.Count - 1;
         }
-
-        public static string LayerToName(int layer) { return layer >= 0 && layer < s_Names.Count ? s_Names[layer] : ""; }
 
         public static int GetMask(params string[] layerNames)
         {
@@ -65,22 +55,14 @@ namespace UnityEngine
             }
             return mask;
         }
-
-        public static implicit operator int(LayerMask mask) { return mask.value; }
-
-        public static implicit operator LayerMask(int intVal) { return new LayerMask { value = intVal }; }
     }
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
-
-        public bool isTrigger { get; set; }
     }
 
     public class SphereCollider : Collider
     {
-        public float radius { get; set; } = 0.5f;
     }
 
     public class BoxCollider : Collider
@@ -90,9 +72,5 @@ namespace UnityEngine
     public sealed class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
-
-        public bool isKinematic { get; set; }
-
-        public bool useGravity { get; set; } = true;
     }
 }

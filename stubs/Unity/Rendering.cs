@@ -57,10 +57,6 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
 
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
-
         /// <summary>The stand-in's shaders take every property.</summary>
         public bool HasProperty(string name) { return (object)shader != null; }
 
@@ -77,8 +73,6 @@ namespace UnityEngine
         public Texture GetTexture(string name) { object v; return m_Properties.TryGetValue(name, out v) ? v as Texture : null; }
 
         public void EnableKeyword(string keyword) { m_Keywords.Add(keyword); }
-
-        public void DisableKeyword(string keyword) { m_Keywords.Remove(keyword); }
 
         public bool IsKeywordEnabled(string keyword) { return m_Keywords.Contains(keyword); }
     }
@@ -100,13 +94,10 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            format = textureFormat;
             Resize(width, height);
         }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
-        public TextureFormat format { get; private set; }
 
         internal void Resize(int width, int height)
         {
@@ -117,8 +108,6 @@ namespace UnityEngine
 
         /// <summary>Rows run bottom to top, as in Unity.</summary>
         public void SetPixel(int x, int y, Color color) { m_Pixels[y * width + x] = color; }
-
-        public Color GetPixel(int x, int y) { return m_Pixels[y * width + x]; }
 
         public void SetPixels32(Color32[] colors) { Array.Copy(colors, m_Pixels, m_Pixels.Length); }
 

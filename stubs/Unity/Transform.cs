@@ -40,8 +40,6 @@ namespace UnityEngine
 
         public Vector3 up { get { return rotation * Vector3.up; } }
 
-        public Vector3 right { get { return rotation * Vector3.right; } }
-
         public Vector3 TransformPoint(Vector3 position) { return this.position + Vector3.Scale(lossyScale, position); }
 
         public Vector3 InverseTransformPoint(Vector3 position)
@@ -51,8 +49,6 @@ namespace UnityEngine
         }
 
         public Transform parent { get { return m_Parent; } set { SetParent(value, true); } }
-
-        public Transform root { get { var t = this; while ((object)t.m_Parent != null) t = t.m_Parent; return t; } }
 
         public void SetParent(Transform parent) { SetParent(parent, true); }
 
@@ -129,8 +125,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
-
-        public void SetAsFirstSibling() { SetSiblingIndex(0); }
 
         /// <summary>Over a copy of the children, so the loop may reparent or destroy them.</summary>
         public IEnumerator GetEnumerator() { return m_Children.ToArray().GetEnumerator(); }
@@ -243,14 +237,6 @@ namespace UnityEngine
         public float xMax { get { return m_XMin + m_Width; } }
 
         public float yMax { get { return m_YMin + m_Height; } }
-
-        public Vector2 position { get { return new Vector2(m_XMin, m_YMin); } }
-
-        public Vector2 size { get { return new Vector2(m_Width, m_Height); } }
-
-        public Vector2 center { get { return new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f); } }
-
-        public bool Contains(Vector2 point) { return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax; }
 
         public override string ToString() { return "(x:" + x.ToString("F2") + ", y:" + y.ToString("F2") + ", width:" + width.ToString("F2") + ", height:" + height.ToString("F2") + ")"; }
     }
