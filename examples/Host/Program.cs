@@ -15,7 +15,7 @@ Directory.CreateDirectory(folder);
 // BepInEx loads the plugin when the game starts, before any world: a manager object carries it.
 GameWorld.Boot(folder);
 var manager = new GameObject("BepInEx_Manager");
-Object.DontDestroyOnLoad(manager);
+UnityEngine.Object.DontDestroyOnLoad(manager);
 manager.AddComponent<Plugin>();
 
 GameWorld.Start(folder, playerName);
