@@ -63,14 +63,12 @@ public class InventoryGui : MonoBehaviour
         public Recipe Recipe { get; }
         public ItemData ItemData { get; }
         public GameObject InterfaceElement { get; }
-        public bool CanCraft { get; }
 
-        public RecipeDataPair(Recipe recipe, ItemData itemData, GameObject interfaceElement, bool canCraft)
+        public RecipeDataPair(Recipe recipe, ItemData itemData, GameObject interfaceElement)
         {
             Recipe = recipe;
             ItemData = itemData;
             InterfaceElement = interfaceElement;
-            CanCraft = canCraft;
         }
     }
 
@@ -362,7 +360,7 @@ public class InventoryGui : MonoBehaviour
         string name = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name);
         var label = UiText("name", image.transform, Vector2.zero, new Vector2(290f, 30f), item != null ? name + " " + (item.m_quality + 1) : name, 16f);
         label.color = canCraft ? Color.white : new Color(0.6f, 0.6f, 0.6f);
-        var pair = new RecipeDataPair(recipe, item, image.gameObject, canCraft);
+        var pair = new RecipeDataPair(recipe, item, image.gameObject);
         image.gameObject.AddComponent<Button>().onClick.AddListener(() => m_selectedRecipe = pair);
         m_availableRecipes.Add(pair);
     }

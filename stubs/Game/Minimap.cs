@@ -32,6 +32,4 @@ public class Minimap : MonoBehaviour
         m_pins.Add(pin);
         return pin;
     }
-
-    public void RemovePin(PinData pin) => m_pins.Remove(pin);
 }
