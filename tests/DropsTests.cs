@@ -40,6 +40,7 @@ namespace EquivalentExchange.Tests
         public void KilledMobsDropWornGearOfTheirBiome()
         {
             TestGame.Start();
+            // [Drops] comes first in the file, so "Enabled" and "BaseChancePercent" are its entries.
             TestGame.EditConfig("BaseChancePercent", "0");
             TestGame.EditConfig("ChancePerStarPercent", "100");
             try

@@ -35,7 +35,8 @@ namespace EquivalentExchange.Tests
             Assert.Equal(20, haldor.m_items.Find(t => t.m_prefab.name == "FishingBait").m_price);
             Assert.Contains("BronzeNails;10;recipe", File.ReadAllText(Path.Combine(Paths.ConfigPath, "EquivalentExchange_registry.csv")));
 
-            // In the main menu the fermenter's outputs are left alone.
+            // In the main menu recipes are priced, the fermenter's outputs are left alone.
+            TestGame.Plugin.Registry.Unregister("Bronze");
             TestGame.Plugin.Registry.Unregister("MeadHealthMinor");
             new GameObject("_Menu").AddComponent<FejdStartup>();
             new GameObject("_MenuObjectDB").AddComponent<ObjectDB>();
@@ -97,6 +98,7 @@ namespace EquivalentExchange.Tests
         [Fact]
         public void NewCharactersTakeTheOldFileOrOnceTheConfigBalance()
         {
+            GameWorld.Boot(TestGame.Folder); // BepInEx's paths, before the first world
             string dat = Path.Combine(Paths.PluginPath, "EquivalentExchange", "data", "Migrant.dat");
             Directory.CreateDirectory(Path.GetDirectoryName(dat));
             File.WriteAllText(dat, "balance=1500\ncell=Wood:5\n");
@@ -208,6 +210,7 @@ namespace EquivalentExchange.Tests
         [Fact]
         public void TheOldDataFileIsReadLineByLine()
         {
+            GameWorld.Boot(TestGame.Folder); // BepInEx's paths, before the first world
             string dat = Path.Combine(Paths.PluginPath, "EquivalentExchange", "data", "Oldtimer.dat");
             Directory.CreateDirectory(Path.GetDirectoryName(dat));
             // Lines without a key or '=' are skipped, an unreadable balance is ignored, the last one wins.

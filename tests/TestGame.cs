@@ -54,11 +54,15 @@ namespace EquivalentExchange.Tests
             return string.Join("\n", buffer.GetRange(from, buffer.Count - from));
         }
 
-        /// <summary>Sets a config entry in the file, as a player edits it, and reloads with ee_config.</summary>
+        /// <summary>Sets a config entry ("Key" or "Section.Key") in the file, as a player edits it, and
+        /// reloads with ee_config.</summary>
         public static void EditConfig(string key, string value)
         {
             var lines = new List<string>(File.ReadAllLines(ConfigPath));
-            int i = lines.FindIndex(l => l.StartsWith(key + " ="));
+            int dot = key.IndexOf('.');
+            int start = dot < 0 ? 0 : lines.IndexOf("[" + key.Substring(0, dot) + "]");
+            key = key.Substring(dot + 1);
+            int i = lines.FindIndex(start, l => l.StartsWith(key + " ="));
             Assert.True(i >= 0, key);
             lines[i] = key + " = " + value;
             File.WriteAllLines(ConfigPath, lines);

@@ -1,6 +1,4 @@
-using Console = System.Console;
 using System.Collections.Generic;
-using System.IO;
 using EquivalentExchange.Core;
 using EquivalentExchange.Fuel;
 using EquivalentExchange.InventoryUi;
@@ -28,14 +26,6 @@ namespace EquivalentExchange.Tests
         private static bool CanUse(object device, params object[] args) => Traverse.Create(device).Method("CanUseItems", args).GetValue<bool>();
 
         private static string LastMessage() => MessageHud.instance.Messages[MessageHud.instance.Messages.Count - 1];
-
-        // The engine's clock starts again with each test world; the pins' half-second check follows it.
-        private static Player StartAtTimeZero()
-        {
-            var player = TestGame.Start();
-            Traverse.Create(typeof(Plugin).Assembly.GetType("EquivalentExchange.World.DungeonPins")).Field("_nextCheck").SetValue(0f);
-            return player;
-        }
 
         private static List<Minimap.PinData> Pins() => (List<Minimap.PinData>)AccessTools.Field(typeof(Minimap), "m_pins").GetValue(Minimap.instance);
 
@@ -138,7 +128,7 @@ namespace EquivalentExchange.Tests
         [Fact]
         public void DungeonPinIsAddedAtTheEntranceAndTickedWhenLooted()
         {
-            var player = StartAtTimeZero();
+            var player = TestGame.Start();
             var crypt = Object.Instantiate(ZNetScene.instance.GetPrefab("Crypt2"), new Vector3(100f, 0f, 100f), Quaternion.identity);
             var door = crypt.transform.Find("Entrance").GetComponent<Teleport>();
             var exit = door.m_targetPoint;
@@ -165,20 +155,14 @@ namespace EquivalentExchange.Tests
         }
 
         [Fact]
-        public void BiomeStillFollowsThePlayerWithoutTheGetBiomeErrorLine()
+        public void BiomeStillFollowsThePlayerWithItsLogLineCut()
         {
+            // The stand-in always finds a biome, so the cut line itself is checked in
+            // StartTests.UpdateBiomeLosesOnlyItsLogCall; here the cut method still runs its frames.
             var player = TestGame.Start();
-            var console = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                player.TeleportTo(new Vector3(1500f, 0f, 0f), Quaternion.identity, false);
-                EngineLoop.Frames(60);
-            }
-            finally { Console.SetOut(console); }
+            player.TeleportTo(new Vector3(1500f, 0f, 0f), Quaternion.identity, false);
+            EngineLoop.Frames(60);
             Assert.Equal(Heightmap.Biome.BlackForest, player.GetCurrentBiome());
-            Assert.DoesNotContain("GetBiome error", output.ToString());
         }
 
         [Fact]
@@ -212,7 +196,7 @@ namespace EquivalentExchange.Tests
         [Fact]
         public void RoomsWithoutAGeneratorClusterAndOnlyChestsInTheirBoxesCount()
         {
-            var player = StartAtTimeZero();
+            var player = TestGame.Start();
             Room AddRoom(Vector3 at, bool entrance)
             {
                 var room = new GameObject("Room").AddComponent<Room>();

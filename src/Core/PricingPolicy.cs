@@ -8,7 +8,10 @@ namespace EquivalentExchange.Core
     // No engine calls: safe for unit tests.
     public static class PricingPolicy
     {
-        public static bool IsTradable(long registryPrice) => registryPrice > 0L;
+        /// <summary>
+        /// EMC 0 means "no usable exact EMC" and must never be purchasable.
+        /// </summary>
+        public static bool IsTradable(long registryPrice) => registryPrice > 0;
 
         public static long BuyPrice(long registryPrice, double buyMultiplier)
         {
@@ -20,18 +23,18 @@ namespace EquivalentExchange.Core
             return (long)Math.Ceiling(registryPrice * m);
         }
 
+        /// <summary>Sell price for an item: EMC plus the added value of its upgrades,
+        /// scaled down by the sell multiplier.</summary>
         public static long SellPrice(long registryPrice, long addedValue, double sellMultiplier)
         {
-            if (!IsTradable(registryPrice))
-                return 0L;
-            if (addedValue < 0L)
-                addedValue = 0L;
-            // The sum base + added must fit in long; a value that would overflow sells for 0.
-            if (addedValue > long.MaxValue - registryPrice)
-                return 0L; // A fake metadata value must not overflow back to a cheap sale.
-            double m = Math.Min(1.0, Math.Max(0.0, sellMultiplier));
-            // Example: (100 + 40) × 0.8 = 112.
-            return (long)Math.Floor((registryPrice + addedValue) * m);
+            if (!IsTradable(registryPrice)) return 0;
+            if (addedValue < 0) addedValue = 0;
+            // A sum that would overflow makes the item untradable, returning 0.
+            if (addedValue > long.MaxValue - registryPrice) return 0; // guard the sum
+            // Clamped to [0, 1] and rounded down. For example, (7 + 3) × 0.25 = 2.5, which becomes
+            // 2.
+            double multiplier = Math.Min(1.0, Math.Max(0.0, sellMultiplier));
+            return (long)Math.Floor((registryPrice + addedValue) * multiplier);
         }
 
         // Per-output-unit share of a total cost, rounded UP so rounding never

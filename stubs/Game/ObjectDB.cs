@@ -18,7 +18,8 @@ public class ObjectDB : MonoBehaviour
     public List<GameObject> m_worldPrefabs = new List<GameObject>();
     private static GameObject s_prefabRoot;
 
-    /// Stand-in extra: the inactive parent of all prefabs (so they never run or get found).
+    /// Stand-in extra: the inactive parent of all prefabs; like Unity's assets they never run and
+    /// scene searches don't find them.
     public static Transform PrefabRoot
     {
         get
@@ -27,6 +28,7 @@ public class ObjectDB : MonoBehaviour
             {
                 s_prefabRoot = new GameObject("_Prefabs");
                 s_prefabRoot.SetActive(false);
+                s_prefabRoot.hideFlags = HideFlags.DontSave;
             }
             return s_prefabRoot.transform;
         }

@@ -69,6 +69,7 @@ public static class WorldPrefabs
         // with its rooms, the exit door in the entrance room and a chest with loot in the chamber.
         var crypt = new GameObject("Crypt2");
         crypt.transform.SetParent(ObjectDB.PrefabRoot, false);
+        // A prefab is an asset: its rooms and doors are not found among the world's objects.
         list.Add(crypt);
         var entrance = Child<Teleport>(crypt, "Entrance", new Vector3(0f, 0f, -4f));
         var interior = Child<DungeonGenerator>(crypt, "Interior", new Vector3(0f, 5000f, 0f));

@@ -29,8 +29,8 @@ namespace UnityEngine
             for (int i = 0; i < count; i++) Frame(deltaTime);
         }
 
-        /// <summary>Destroys every object but those kept with DontDestroyOnLoad (OnDestroy runs) and resets
-        /// Time and Input.</summary>
+        /// <summary>Unloads the scene: destroys every object but those kept with DontDestroyOnLoad (OnDestroy
+        /// runs) and resets Input. Time goes on, as in Unity.</summary>
         public static void Reset()
         {
             foreach (var o in Object.s_All.ToArray())
@@ -38,9 +38,6 @@ namespace UnityEngine
             foreach (var o in Object.s_All.ToArray())
                 if (!Object.IsPersistent(o)) o.DestroyNow();
             Object.s_DestroyQueue.Clear();
-            Time.s_Time = 0;
-            Time.deltaTime = Time.unscaledDeltaTime = 0f;
-            Time.frameCount = 0;
             Input.s_Held.Clear();
             Input.s_PressFrame.Clear();
         }
