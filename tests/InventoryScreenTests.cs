@@ -24,7 +24,7 @@ namespace EquivalentExchange.Tests
         // The engine's clock starts again with each test world; the UI's quarter-second refresh follows it.
         private static Player Start()
         {
-            var player = Start();
+            var player = TestGame.Start();
             Traverse.Create(typeof(EmcInventoryUi)).Field("_nextTextRefresh").SetValue(0f);
             return player;
         }
@@ -102,7 +102,7 @@ namespace EquivalentExchange.Tests
         [Fact]
         public void CraftForEmcChargesFirstKeepsTheIngredientsAndRefundsOnCancelOrClose()
         {
-            var player = Start();
+            Start();
             long cost = 3 * 8 + 2 * 4;   // the hammer: 3 wood, 2 stone
             TestGame.Plugin.AddEmc(cost - 1);
             Gui.Show(null);
@@ -181,14 +181,23 @@ namespace EquivalentExchange.Tests
             EngineLoop.Frame();
             Assert.Equal("Wood wall <color=#FF6A6A>(16 EMC)</color>", Hud.instance.m_buildSelection.text);
 
-            TestGame.Plugin.AddEmc(20);
+            TestGame.Plugin.AddEmc(36);
             EngineLoop.Frame();
             Assert.Equal("Wood wall (16 EMC)", Hud.instance.m_buildSelection.text);
             player.m_placeRequested = true;
             EngineLoop.Frame();
             Assert.NotNull(player.m_lastPlacedPiece);
-            Assert.Equal(4, Balance);
+            Assert.Equal(20, Balance);
             Assert.Equal(30, TestGame.Count("Wood"));
+            // EMC pays instead of the materials, so none need be carried.
+            var wood = player.GetInventory().GetItem("$item_wood");
+            player.GetInventory().RemoveItem(wood);
+            player.m_lastPlacedPiece = null;
+            player.m_placeRequested = true;
+            EngineLoop.Frame();
+            Assert.NotNull(player.m_lastPlacedPiece);
+            Assert.Equal(4, Balance);
+            player.GetInventory().AddItem(wood);
 
             player.m_lastPlacedPiece = null;
             table.SetSelectedPiece("piece_wishbone_shrine");

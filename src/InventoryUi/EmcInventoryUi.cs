@@ -223,7 +223,7 @@ namespace EquivalentExchange.InventoryUi
 
         /// <summary>Префикс Player.HaveRequirements(Piece, RequirementMode): в режиме EMC постройка
         /// доступна, если баланса хватает на цену постройки.</summary>
-        public static bool HaveRequirementsPrefix(Player __instance, Piece piece, Player.RequirementMode mode)
+        public static bool HaveRequirementsPrefix(Player __instance, Piece piece, Player.RequirementMode mode, ref bool __result)
         {
             if (mode != Player.RequirementMode.CanBuild) return true;
             // Only the local player's build check is changed.
@@ -239,9 +239,9 @@ namespace EquivalentExchange.InventoryUi
 
             var cost = ComputeCost(piece.m_resources, 0, 1, __instance.GetCurrentCraftingStation(), plugin.Registry);
             if (cost is null) return false;                                 // рецепт не ценится — не построить
-            // A zero cost is always buildable.
-            if (cost.Value <= 0L) return true;
-            return plugin.EmcBalance >= cost.Value;
+            // A zero cost is always buildable; otherwise the balance decides instead of the materials.
+            __result = cost.Value <= 0L || plugin.EmcBalance >= cost.Value;
+            return false;
         }
 
         /// <summary>Префикс Player.UpdatePlacement: отмечает шаг постройки и переключает режим по Ctrl.</summary>

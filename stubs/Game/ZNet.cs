@@ -2,6 +2,9 @@
 // the host's own peer and those added with AddPeer; RunAs makes another peer the current one
 // (GetUID, Player.m_localPlayer). It keeps the game time and saves the world and the player
 // profiles (<gameFolder>/characters/<name>.fch) through Player.Save.
+// Another player's game can run beside it in its own AssemblyLoadContext (its own copy of the
+// game and the mod, as a separate game process): while OpenWire is on, each ZNet joins the wire on
+// Awake, lists the other games' peers as connected and takes their routed calls (ZRoutedRpc).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,10 +21,30 @@ public class ZNet : MonoBehaviour
     private ZNetPeer m_hostPeer;
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private double m_netTime = 2040.0;
+    // The wire between the games in this process (CoreLib types only, so every load context shares
+    // it): each game's peer uids and its receiver of routed calls (sender, target, method, package).
+    private const string WireKey = "ZNet.wire";
+    private (Func<long[]> Peers, Action<long, long, string, byte[]> Receive) m_port;
+
+    /// Stand-in extra: opens (or closes) the wire; games whose ZNet wakes while it is open join it.
+    public static void OpenWire(bool open) =>
+        AppDomain.CurrentDomain.SetData(WireKey, open ? new List<(Func<long[]>, Action<long, long, string, byte[]>)>() : null);
+
+    private static List<(Func<long[]> Peers, Action<long, long, string, byte[]> Receive)> Wire =>
+        AppDomain.CurrentDomain.GetData(WireKey) as List<(Func<long[]>, Action<long, long, string, byte[]>)>;
 
     private void Awake()
     {
         instance = this;
+        var wire = Wire;
+        if (wire != null)
+        {
+            // Uids stay unique across the games on the wire.
+            foreach (var game in wire) foreach (long uid in game.Peers()) s_nextUid = Math.Max(s_nextUid, uid);
+            m_port = (() => m_peers.ConvertAll(p => p.m_uid).ToArray(),
+                (sender, target, method, data) => ZRoutedRpc.instance?.Receive(sender, target, method, new object[] { new ZPackage(data) }));
+            wire.Add(m_port);
+        }
         m_hostPeer = new ZNetPeer(++s_nextUid, "");
         m_peers.Add(m_hostPeer);
         s_current = m_hostPeer;
@@ -31,6 +54,7 @@ public class ZNet : MonoBehaviour
     private void OnDestroy()
     {
         if (instance != this) return;
+        Wire?.Remove(m_port);
         instance = null;
         s_current = null;
         ZRoutedRpc.instance = null;
@@ -48,12 +72,20 @@ public class ZNet : MonoBehaviour
     public void SetNetTime(double time) => m_netTime = time;
     public DateTime GetTime() => new DateTime(2020, 1, 1).AddSeconds(m_netTime);
 
-    /// The peers connected to the current one (all others in this process).
+    /// The peers connected to the current one (all others in this process, the other games' too).
     public List<ZNetPeer> GetConnectedPeers()
     {
         var list = new List<ZNetPeer>();
         foreach (var p in m_peers) if (p != s_current) list.Add(p);
+        foreach (var game in Wire ?? new()) if (!game.Equals(m_port)) foreach (long uid in game.Peers()) list.Add(new ZNetPeer(uid, ""));
         return list;
+    }
+
+    /// Stand-in extra: hands a routed call on to the other games on the wire.
+    public void SendToOtherGames(long sender, long target, string method, byte[] data)
+    {
+        var wire = Wire;
+        if (wire != null) foreach (var game in wire.ToArray()) if (!game.Equals(m_port)) game.Receive(sender, target, method, data);
     }
 
     /// Stand-in extra: every peer, the host's own first.

@@ -1,6 +1,7 @@
 // Stand-in for the game's ZRoutedRpc (Valheim): named calls routed to peers. Every peer lives in
 // this process, so a call is delivered at once to each addressed peer (target 0 = everybody,
-// the sender included), run as that peer, with its own copy of each ZPackage.
+// the sender included), run as that peer, with its own copy of each ZPackage. A call whose one
+// parameter is a ZPackage also goes, as bytes, to the other games on ZNet's wire.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -33,6 +34,14 @@ public class ZRoutedRpc
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         long sender = ZNet.GetUID();
+        Receive(sender, targetPeerID, methodName, parameters);
+        if (ZNet.instance != null && parameters.Length == 1 && parameters[0] is ZPackage data)
+            ZNet.instance.SendToOtherGames(sender, targetPeerID, methodName, data.GetArray());
+    }
+
+    /// Delivers a call to the addressed peers of this game.
+    public void Receive(long sender, long targetPeerID, string methodName, object[] parameters)
+    {
         if (ZNet.instance == null || !m_functions.TryGetValue(methodName, out var f)) return;
         foreach (var peer in ZNet.instance.GetAllPeers().ToArray())
         {
