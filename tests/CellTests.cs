@@ -64,6 +64,7 @@ namespace EquivalentExchange.Tests
             Open(Block.Feed);
             Assert.True(SlideY(Block.Feed) < closed - 100f);
             Assert.Equal(4, Grid(Block.Feed).m_gridRoot.childCount);
+            Assert.Equal("Feed", Tab(Block.Feed).GetComponentInChildren<TMP_Text>().text);
             Open(Block.Repair);
             Assert.Equal(closed, SlideY(Block.Feed));
             Assert.True(SlideY(Block.Repair) < closed - 100f);
@@ -288,6 +289,18 @@ namespace EquivalentExchange.Tests
             Assert.Equal(15 * 6 - 10 - 1, TestGame.Plugin.EmcBalance);
             Assert.Equal(new[] { "Sleep: extracted 15 items → +90 EMC", "Sleep: repaired 1 items, −10 EMC", "Sleep: ate 1 food for 1 EMC" },
                 MessageHud.instance.Messages.GetRange(before, MessageHud.instance.Messages.Count - before).FindAll(m => m.StartsWith("Sleep")));
+
+            // A sleep counts one day at most: at 10000 s a unit, three days extract the unit begun
+            // before and 8 more.
+            try
+            {
+                TestGame.EditConfig("ExtractSecondsPerWeight", "5000");
+                int left = InCell(Block.Convert, "$item_wood");
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 3 * 86400);
+                EngineLoop.Frames(2);
+                Assert.Equal(9, left - InCell(Block.Convert, "$item_wood"));
+            }
+            finally { TestGame.EditConfig("ExtractSecondsPerWeight", "10"); }
         }
 
         [Fact]

@@ -21,13 +21,7 @@ namespace EquivalentExchange.Tests
         private static Transform Find(Transform root, string name) => root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
         private static void Refresh() => EngineLoop.Frames(15);
 
-        // The engine's clock starts again with each test world; the UI's quarter-second refresh follows it.
-        private static Player Start()
-        {
-            var player = TestGame.Start();
-            Traverse.Create(typeof(EmcInventoryUi)).Field("_nextTextRefresh").SetValue(0f);
-            return player;
-        }
+        private static Player Start() => TestGame.Start();
 
         private static void Spend(long amount) => Assert.True(TestGame.Plugin.TrySpendEmc(amount, out _));
 
