@@ -155,14 +155,14 @@ namespace EquivalentExchange.Tests
         }
 
         [Fact]
-        public void BiomeStillFollowsThePlayerWithItsLogLineCut()
+        public void PastTheWorldsEdgeUpdateBiomeLogsNoError()
         {
-            // The stand-in always finds a biome, so the cut line itself is checked in
-            // StartTests.UpdateBiomeLosesOnlyItsLogCall; here the cut method still runs its frames.
             var player = TestGame.Start();
-            player.TeleportTo(new Vector3(1500f, 0f, 0f), Quaternion.identity, false);
             EngineLoop.Frames(60);
-            Assert.Equal(Heightmap.Biome.BlackForest, player.GetCurrentBiome());
+            player.TeleportTo(new Vector3(12000f, 0f, 0f), Quaternion.identity, false);
+            EngineLoop.Frames(60);
+            Assert.Equal(Heightmap.Biome.Meadows, player.GetCurrentBiome());
+            Assert.DoesNotContain(ZLog.Lines, l => l.Contains("GetBiome error"));
         }
 
         [Fact]

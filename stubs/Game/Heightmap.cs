@@ -25,6 +25,7 @@ public class Heightmap : MonoBehaviour
         if (point.z < -7000f) return Biome.AshLands;
         if (point.z > 7000f) return Biome.DeepNorth;
         float r = Mathf.Sqrt(point.x * point.x + point.z * point.z);
+        if (r > 10500f) return Biome.None; // past the world's edge: no heightmap
         if (r < 1000f) return Biome.Meadows;
         if (r < 2000f) return Biome.BlackForest;
         if (r < 3000f) return Biome.Swamp;

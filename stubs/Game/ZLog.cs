@@ -1,9 +1,19 @@
 // Stand-in for the game's ZLog (Valheim): its log calls, written to the console.
 using System;
+using System.Collections.Generic;
 
 public static class ZLog
 {
-    public static void Log(object o) => Console.Out.WriteLine(o);
-    public static void LogWarning(object o) => Console.Out.WriteLine("Warning: " + o);
-    public static void LogError(object o) => Console.Out.WriteLine("Error: " + o);
+    /// Stand-in extra: every line logged.
+    public static readonly List<string> Lines = new List<string>();
+
+    public static void Log(object o) => Write(o.ToString());
+    public static void LogWarning(object o) => Write("Warning: " + o);
+    public static void LogError(object o) => Write("Error: " + o);
+
+    private static void Write(string line)
+    {
+        Lines.Add(line);
+        Console.Out.WriteLine(line);
+    }
 }
