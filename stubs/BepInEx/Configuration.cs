@@ -37,7 +37,7 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; }
         public string Description { get; }
         public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
 
         protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, object defaultValue, string description)
         {
@@ -48,12 +48,13 @@ namespace BepInEx.Configuration
         }
 
         internal string GetSerializedValue() => ConfigFile.Serialize(BoxedValue);
-        internal void SetSerializedValue(string text, bool notify)
+        /// <summary>Takes the value read from the file, without raising SettingChanged.</summary>
+        internal void SetSerializedValue(string text)
         {
             object value;
             try { value = ConfigFile.Deserialize(text, DefaultValue.GetType()); }
             catch (FormatException) { return; }
-            if (notify) BoxedValue = value; else SetSilently(value);
+            SetSilently(value);
         }
         internal abstract void SetSilently(object value);
     }
@@ -79,7 +80,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        public override object BoxedValue => Value;
         internal override void SetSilently(object value) => _value = (T)value;
     }
 
@@ -89,7 +90,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> _orphans = new Dictionary<ConfigDefinition, string>();
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
         public event EventHandler ConfigReloaded;
@@ -109,7 +109,7 @@ namespace BepInEx.Configuration
             _entries[def] = entry;
             if (_orphans.TryGetValue(def, out var text))
             {
-                entry.SetSerializedValue(text, false);
+                entry.SetSerializedValue(text);
                 _orphans.Remove(def);
             }
             Save();
@@ -177,14 +177,14 @@ namespace BepInEx.Configuration
                 if (eq < 0) continue;
                 var def = new ConfigDefinition(section, line.Substring(0, eq).Trim());
                 var text = line.Substring(eq + 1).Trim();
-                if (_entries.TryGetValue(def, out var entry)) entry.SetSerializedValue(text, false);
+                if (_entries.TryGetValue(def, out var entry)) entry.SetSerializedValue(text);
                 else _orphans[def] = text;
             }
         }
 
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
-            if (SaveOnConfigSet) Save();
+            Save();
             SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
         }
 
