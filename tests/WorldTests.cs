@@ -103,6 +103,7 @@ namespace EquivalentExchange.Tests
             var to = Place<TeleportWorld>("portal_wood", new Vector3(100f, 0f, 0f));
             from.SetText("home");
             to.SetText("home");
+            EngineLoop.Frame();
             long cost = PortalCost.Calculate(100, player.GetInventory().GetTotalWeight(), 10, 0.5, 0.01, 10);
 
             Assert.EndsWith($"Teleport: need {cost} EMC (balance 0)</color>", from.GetHoverText());
@@ -123,6 +124,11 @@ namespace EquivalentExchange.Tests
             to.Teleport(player);
             Assert.Equal(cost + 5, TestGame.Plugin.EmcBalance);
             Assert.Equal($"Portal: teleport did not start — {cost} EMC refunded", LastMessage());
+
+            // Another tag unlinks the pair: no trip, no price.
+            to.SetText("away");
+            EngineLoop.Frame();
+            Assert.DoesNotContain("EMC", from.GetHoverText());
         }
 
         [Fact]

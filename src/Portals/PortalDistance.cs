@@ -8,8 +8,11 @@ namespace EquivalentExchange.Portals
         /// <summary>Позиция связанного портала; false, если портал не связан.</summary>
         public static bool TryGetDestination(TeleportWorld portal, out Vector3 destination)
         {
-            var target = portal != null ? portal.GetTarget() : null;
-            destination = target != null ? target.transform.position : Vector3.zero;
+            var nview = portal != null ? portal.GetComponent<ZNetView>() : null;
+            var target = nview != null && nview.IsValid()
+                ? ZDOMan.instance.GetZDO(nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal))
+                : null;
+            destination = target != null ? target.GetPosition() : Vector3.zero;
             return target != null;
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for the game's TeleportWorld (Valheim): a portal. Its tag is kept in its ZDO; two
-// portals with the same tag are linked, and Teleport sends the player out in front of the other.
+// portals with the same tag are linked through their ZDOs (Game links them), and Teleport sends the
+// player out in front of the other.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -21,19 +22,11 @@ public class TeleportWorld : MonoBehaviour
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_tag, text ?? "");
     }
 
-    /// Stand-in extra: the linked portal, the other live portal with the same tag (null when unlinked).
-    public TeleportWorld GetTarget()
-    {
-        string tag = GetText();
-        foreach (var other in Object.FindObjectsByType<TeleportWorld>(FindObjectsSortMode.None))
-        {
-            if (other != this && other.m_nview != null && other.m_nview.IsValid() && other.GetText() == tag)
-                return other;
-        }
-        return null;
-    }
+    // The ZDO of the portal this one is linked to (Game links them by tag); null when unlinked.
+    private ZDO GetTargetZDO() => m_nview != null && m_nview.IsValid()
+        ? ZDOMan.instance.GetZDO(m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal)) : null;
 
-    public bool TargetFound() => GetTarget() != null;
+    public bool TargetFound() => GetTargetZDO() != null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
@@ -45,9 +38,9 @@ public class TeleportWorld : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Teleport(Player player)
     {
-        var target = GetTarget();
+        var target = GetTargetZDO();
         if (target == null || player == null) return;
-        var t = target.transform;
-        player.TeleportTo(t.position + t.forward * m_exitDistance + Vector3.up, t.rotation, true);
+        var rotation = target.GetRotation();
+        player.TeleportTo(target.GetPosition() + rotation * Vector3.forward * m_exitDistance + Vector3.up, rotation, true);
     }
 }

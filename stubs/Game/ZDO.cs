@@ -1,12 +1,31 @@
-// Stand-in for the game's ZDO (Valheim): a networked object's values, kept by name hash.
+// Stand-in for the game's ZDO (Valheim): a networked object's id, place and values (kept by name
+// hash), and its connections to other ZDOs.
 using System.Collections.Generic;
+using UnityEngine;
 
 public class ZDO
 {
     private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    private readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> m_connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
+    public readonly ZDOID m_uid;
+    private readonly Vector3 m_position;
+    private readonly Quaternion m_rotation;
     public long m_owner;
     /// Counts the changes of the values (a reader reloads when it moved on).
     public uint DataRevision;
+
+    public ZDO(ZDOID uid, Vector3 position, Quaternion rotation)
+    {
+        m_uid = uid;
+        m_position = position;
+        m_rotation = rotation;
+    }
+
+    public Vector3 GetPosition() => m_position;
+    public Quaternion GetRotation() => m_rotation;
+
+    public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => m_connections.TryGetValue(type, out var id) ? id : ZDOID.None;
+    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) => m_connections[type] = target;
 
     /// The stable hash of a value name (what the game's GetStableHashCode gives).
     public static int Hash(string name)

@@ -49,6 +49,7 @@ public class ZNet : MonoBehaviour
         m_peers.Add(m_hostPeer);
         s_current = m_hostPeer;
         new ZRoutedRpc(true);
+        new ZDOMan();
     }
 
     private void OnDestroy()
@@ -58,6 +59,7 @@ public class ZNet : MonoBehaviour
         instance = null;
         s_current = null;
         ZRoutedRpc.instance = null;
+        ZDOMan.instance = null;
     }
 
     private void Update()

@@ -19,7 +19,7 @@ public class ZNetView : MonoBehaviour
         if (m_self == this) return;
         m_self = this;
         m_destroyed = false;
-        m_zdo = new ZDO();
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, transform.rotation);
         m_zdo.SetOwner(ZNet.GetUID());
         m_functions = new Dictionary<string, Delegate>();
     }
@@ -35,7 +35,11 @@ public class ZNetView : MonoBehaviour
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZNet.GetUID()); }
 
     /// Stand-in extra: marks the ZDO gone (ZNetScene.Destroy).
-    public void ResetZDO() => m_destroyed = true;
+    public void ResetZDO()
+    {
+        if (IsValid()) ZDOMan.instance.DestroyZDO(m_zdo);
+        m_destroyed = true;
+    }
 
     public void Register(string name, Action<long> f) { Init(); m_functions[name] = f; }
     public void Register<T>(string name, Action<long, T> f) { Init(); m_functions[name] = f; }
