@@ -139,7 +139,12 @@ namespace EquivalentExchange
             DungeonPins.Tick();
 
             // Сон: игровое время прыгает вперёд сразу на пропущенные часы.
-            if (ZNet.instance == null) return;
+            // Outside a world the last time is forgotten: only a jump inside one world is sleep.
+            if (ZNet.instance == null)
+            {
+                _lastGameTime = -1;
+                return;
+            }
             double now = ZNet.instance.GetTimeSeconds();
             double skipped = now - _lastGameTime - UnityEngine.Time.deltaTime;
             if (_lastGameTime >= 0 && skipped > SleepSkipThreshold)

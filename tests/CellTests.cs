@@ -301,6 +301,15 @@ namespace EquivalentExchange.Tests
                 Assert.Equal(9, left - InCell(Block.Convert, "$item_wood"));
             }
             finally { TestGame.EditConfig("ExtractSecondsPerWeight", "10"); }
+
+            // Entering a world whose clock is ahead is no sleep.
+            int kept = InCell(Block.Convert, "$item_wood");
+            double now = ZNet.instance.GetTimeSeconds();
+            ZNet.instance.SetNetTime(now + 3600);
+            ZNet.instance.Save(true);
+            ZNet.instance.SetNetTime(now);
+            TestGame.Start(keepSave: true);
+            Assert.Equal(kept, InCell(Block.Convert, "$item_wood"));
         }
 
         [Fact]

@@ -143,14 +143,29 @@ namespace EquivalentExchange.Tests
             Gui.Show(null);
             Gui.m_tabUpgrade.onClick.Invoke();
             Assert.True(Gui.SelectRecipe(RecipeOf("Club"), club));
+            Gui.m_craftButton.onClick.Invoke();
+            EngineLoop.Frames(60);
+            Assert.Equal(2, club.m_quality);
+            // The upgraded club, now worn, does not refuse a new craft.
+            club.m_durability = club.GetMaxDurability() / 2f;
+            Gui.m_tabCraft.onClick.Invoke();
+            Assert.True(Gui.SelectRecipe(RecipeOf("Hammer")));
+            Gui.m_craftButton.onClick.Invoke();
+            EngineLoop.Frames(60);
+            Assert.Equal(2, TestGame.Count("Hammer"));
+
+            club.m_durability = club.GetMaxDurability();
+            Gui.m_tabUpgrade.onClick.Invoke();
+            Assert.True(Gui.SelectRecipe(RecipeOf("Club"), club));
             club.m_durability = club.GetMaxDurability() / 2f;
             Refresh();
             Assert.Equal("Only fully repaired items can be upgraded — repair the item in the Repair block", LastMessage());
             Assert.False(Gui.m_craftButton.interactable);
+            MessageHud.instance.Messages.Clear();
             Gui.m_craftButton.onClick.Invoke();
             EngineLoop.Frames(60);
-            Assert.Equal(1, club.m_quality);
-            Assert.Contains("Upgrade cancelled: the item is damaged — repair it fully first", MessageHud.instance.Messages);
+            Assert.Equal(2, club.m_quality);
+            Assert.Equal(new[] { "Only fully repaired items can be upgraded — repair the item in the Repair block" }, MessageHud.instance.Messages);
 
             Gui.m_tabUpgrade.onClick.Invoke();
             Refresh();
@@ -183,6 +198,21 @@ namespace EquivalentExchange.Tests
             Assert.NotNull(player.m_lastPlacedPiece);
             Assert.Equal(20, Balance);
             Assert.Equal(30, TestGame.Count("Wood"));
+            // Far from the workbench nothing is built, unless the world has NoWorkbench.
+            player.m_lastPlacedPiece = null;
+            player.transform.position = new Vector3(60f, 0f, 0f);
+            player.m_placeRequested = true;
+            EngineLoop.Frame();
+            Assert.Null(player.m_lastPlacedPiece);
+            Assert.Equal(20, Balance);
+            ZoneSystem.instance.SetGlobalKey(GlobalKeys.NoWorkbench);
+            player.m_placeRequested = true;
+            EngineLoop.Frame();
+            Assert.NotNull(player.m_lastPlacedPiece);
+            Assert.Equal(4, Balance);
+            ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoWorkbench);
+            player.transform.position = Vector3.zero;
+            TestGame.Plugin.AddEmc(16);
             // EMC pays instead of the materials, so none need be carried.
             var wood = player.GetInventory().GetItem("$item_wood");
             player.GetInventory().RemoveItem(wood);

@@ -23,7 +23,12 @@ namespace EquivalentExchange.Tests
         /// <summary>Starts the world with a character; a fresh one unless <paramref name="keepSave"/>.</summary>
         public static Player Start(string playerName = "Tester", bool keepSave = false)
         {
-            if (_running) GameWorld.Stop();
+            if (_running)
+            {
+                // The game runs its menu between two worlds.
+                GameWorld.Stop();
+                EngineLoop.Frame();
+            }
             if (!_loaded)
             {
                 GameWorld.Boot(Folder);

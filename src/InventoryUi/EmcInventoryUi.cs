@@ -234,6 +234,12 @@ namespace EquivalentExchange.InventoryUi
             var plugin = Plugin.Instance;
             if (plugin?.Registry == null || plugin.Data == null || !plugin.Data.IsAvailable) return true;
             if (piece == null || piece.m_resources == null) return true;
+            // Only the materials are replaced by the price: a piece whose crafting station is not in
+            // range is left to the game's check, which refuses it unless the world has NoWorkbench.
+            if (piece.m_craftingStation != null
+                && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, __instance.transform.position) == null
+                && (ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoWorkbench)))
+                return true;
             if (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(piece.FreeBuildKey()))
                 return true;                                                // free-build ключ
 
@@ -585,7 +591,10 @@ namespace EquivalentExchange.InventoryUi
             if (IsFreeCraft()) return true;
             // Damaged upgrade items are blocked only when crafting has a cost. In creative mode or
             // with the NoCraftCost key, the vanilla press proceeds.
-            if (!IsUpgradeBlocked(CraftUpgradeItemField?.GetValue(__instance) as ItemDrop.ItemData)) return true;
+            // The press takes the selected recipe's upgrade item: m_craftUpgradeItem is set only
+            // inside OnCraftPressed, after this prefix.
+            GetSelectedRecipe(__instance, out var upgrade);
+            if (!IsUpgradeBlocked(upgrade)) return true;
             ShowMessage(UpgradeBlockedMessage());
             return false;
         }
