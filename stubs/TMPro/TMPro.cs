@@ -47,7 +47,6 @@ namespace TMPro
         public string text { get; set; }
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
-        public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
         public bool enableAutoSizing { get; set; }
         public FontStyles fontStyle { get; set; }

@@ -71,8 +71,6 @@ namespace UnityEngine
             if (!down) s_Held.Remove(key);
         }
 
-        public static bool GetKey(KeyCode key) { return s_Held.Contains(key); }
-
         public static bool GetKeyDown(KeyCode key)
         {
             int frame;

@@ -44,13 +44,9 @@ namespace UnityEngine
             set { var c = this as Component; if ((object)c != null && (object)c.m_GameObject != null) c.m_GameObject.m_Name = value; else m_Name = value; }
         }
 
-        public int GetInstanceID() { return m_InstanceID; }
-
         public HideFlags hideFlags { get; set; }
 
         internal static bool IsAlive(Object o) { return (object)o != null && !o.m_Destroyed; }
-
-        public static implicit operator bool(Object exists) { return IsAlive(exists); }
 
         public static bool operator ==(Object x, Object y)
         {
@@ -91,11 +87,6 @@ namespace UnityEngine
             return s_Persistent.Contains(t.gameObject);
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (IsAlive(obj)) obj.DestroyNow();
-        }
-
         internal static void ProcessDestroys()
         {
             while (s_DestroyQueue.Count > 0)
@@ -113,21 +104,9 @@ namespace UnityEngine
             s_All.Remove(this);
         }
 
-        public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, (Transform)null); }
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             return (T)Cloner.Clone(original, parent, false, Vector3.zero, Quaternion.identity);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            return (T)Cloner.Clone(original, null, true, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)Cloner.Clone(original, parent, true, position, rotation);
         }
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
@@ -190,8 +169,6 @@ namespace UnityEngine
         internal Transform m_Transform;
         internal bool m_Active = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
         /// <summary>typeof(RectTransform) among the components makes the transform a RectTransform.</summary>
@@ -205,8 +182,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return m_Transform; } }
-
-        public GameObject gameObject { get { return this; } }
 
         public int layer { get; set; }
 
@@ -314,15 +289,11 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
-
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             var all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default(T);
         }
-
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
 
         /// <summary>This object and its descendants, depth first; inactive ones only with includeInactive.</summary>
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -371,12 +342,6 @@ namespace UnityEngine
         public Transform transform { get { return m_GameObject?.m_Transform; } }
 
         public T GetComponent<T>() { return m_GameObject.GetComponent<T>(); }
-
-        public Component GetComponent(Type type) { return m_GameObject.GetComponent(type); }
-
-        public Component GetComponent(string type) { return m_GameObject.GetComponent(type); }
-
-        public T[] GetComponents<T>() { return m_GameObject.GetComponents<T>(); }
 
         public T GetComponentInChildren<T>() { return m_GameObject.GetComponentInChildren<T>(false); }
 

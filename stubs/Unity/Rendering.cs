@@ -66,15 +66,11 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) { m_Properties[name] = value; }
 
-        public float GetFloat(string name) { object v; return m_Properties.TryGetValue(name, out v) && v is float f ? f : 0f; }
-
         public void SetTexture(string name, Texture value) { m_Properties[name] = value; }
 
         public Texture GetTexture(string name) { object v; return m_Properties.TryGetValue(name, out v) ? v as Texture : null; }
 
         public void EnableKeyword(string keyword) { m_Keywords.Add(keyword); }
-
-        public bool IsKeywordEnabled(string keyword) { return m_Keywords.Contains(keyword); }
     }
 
     public class Texture : Object
@@ -96,8 +92,6 @@ namespace UnityEngine
         {
             Resize(width, height);
         }
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         internal void Resize(int width, int height)
         {
@@ -154,16 +148,12 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public class Renderer : Component
     {
         private Material m_SharedMaterial;
         private bool m_OwnMaterial;
-
-        public bool enabled { get; set; } = true;
 
         public bool receiveShadows { get; set; } = true;
 

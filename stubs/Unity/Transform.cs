@@ -18,8 +18,6 @@ namespace UnityEngine
 
         public virtual Vector3 localPosition { get { return m_LocalPosition; } set { m_LocalPosition = value; } }
 
-        public Quaternion localRotation { get { return m_LocalRotation; } set { m_LocalRotation = value; } }
-
         public Vector3 localScale { get { return m_LocalScale; } set { m_LocalScale = value; } }
 
         public Vector3 lossyScale { get { return (object)m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale); } }
@@ -49,8 +47,6 @@ namespace UnityEngine
         }
 
         public Transform parent { get { return m_Parent; } set { SetParent(value, true); } }
-
-        public void SetParent(Transform parent) { SetParent(parent, true); }
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -89,8 +85,6 @@ namespace UnityEngine
         }
 
         public int childCount { get { return m_Children.Count; } }
-
-        public Transform GetChild(int index) { return m_Children[index]; }
 
         /// <summary>A child by name, or a descendant by a path of names separated by '/'; inactive ones included.</summary>
         public Transform Find(string n)
