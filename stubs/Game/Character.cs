@@ -24,14 +24,11 @@ public class Character : MonoBehaviour
     public int GetLevel() => m_level;
     public void SetLevel(int level) => m_level = level;
     public static bool InInterior(Vector3 position) => position.y > 3000f;
-    public bool InInterior() => InInterior(transform.position);
     public bool IsBoss() => m_boss;
     public bool IsDead() => m_dead;
     public bool IsOwner() => m_nview == null || m_nview.IsOwner();
     public virtual bool IsPlayer() => false;
     public bool IsTamed() => m_tamed;
-    public float GetHealth() => m_health;
-    public string GetHoverName() => Localization.instance.Localize(m_name);
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {

@@ -40,6 +40,5 @@ public class CharacterDrop : MonoBehaviour
         public int m_amountMax = 1;
         public float m_chance = 1f;
         public bool m_levelMultiplier = true;
-        public bool m_onePerPlayer;
     }
 }

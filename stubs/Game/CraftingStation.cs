@@ -9,12 +9,9 @@ public class CraftingStation : MonoBehaviour
     public string m_name = "";
     public float m_rangeBuild = 20f;
     public bool m_upgrader;
-    public bool m_craftRequireRoof;
 
     private void Awake() => m_allStations.Add(this);
     private void OnDestroy() => m_allStations.Remove(this);
-
-    public int GetLevel() => 1;
 
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
     {
@@ -22,23 +19,6 @@ public class CraftingStation : MonoBehaviour
             if (s != null && s.gameObject.activeInHierarchy && s.m_name == name
                 && Vector3.Distance(s.transform.position, point) <= s.m_rangeBuild) return s;
         return null;
-    }
-
-    /// The station whose range the point is in.
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        foreach (var s in m_allStations)
-            if (s != null && s.gameObject.activeInHierarchy && Vector3.Distance(s.transform.position, point) <= s.m_rangeBuild) return s;
-        return null;
-    }
-
-    /// The player uses the station: it becomes the current one and the crafting screen opens.
-    public bool Interact(Humanoid user, bool repeat, bool alt)
-    {
-        if (!(user is Player player)) return false;
-        player.SetCraftingStation(this);
-        if (InventoryGui.instance != null) InventoryGui.instance.Show(null);
-        return true;
     }
 
     public static void ClearAll() => m_allStations.Clear();

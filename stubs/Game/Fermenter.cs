@@ -5,8 +5,6 @@ using UnityEngine;
 
 public class Fermenter : MonoBehaviour
 {
-    public string m_name = "$piece_fermenter";
-    public float m_fermentationDuration = 2400f;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
 
     [System.Serializable]

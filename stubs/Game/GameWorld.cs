@@ -101,7 +101,6 @@ public static class GameWorld
         CraftingStation.ClearAll();
         Terminal.instance = null;
         Localization.Reset();
-        ZInput.Reset();
         ZoneSystem.instance = null;
         MessageHud.instance = null;
         Hud.instance = null;

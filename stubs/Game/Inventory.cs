@@ -23,7 +23,6 @@ public class Inventory
     }
 
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public int NrOfItems() => m_inventory.Count;
@@ -82,7 +81,6 @@ public class Inventory
     }
 
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
 
     public Vector2i FindEmptySlot(bool topFirst = true)
     {

@@ -103,15 +103,6 @@ public class ItemDrop : MonoBehaviour
         Save();
     }
 
-    /// Stand-in extra: a player picks the item up into the inventory; the object goes.
-    public bool Pickup(Humanoid character)
-    {
-        if (!character.GetInventory().AddItem(m_itemData)) return false;
-        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
-        else Object.Destroy(gameObject);
-        return true;
-    }
-
     public class ItemData
     {
         public int m_stack = 1;
@@ -173,7 +164,6 @@ public class ItemDrop : MonoBehaviour
             public float m_weight = 1f;
             public int m_value;
             public bool m_questItem;
-            public bool m_teleportable = true;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;

@@ -51,28 +51,12 @@ public class ObjectDB : MonoBehaviour
         return null;
     }
 
-    public GameObject GetItemPrefab(int hash)
-    {
-        foreach (var go in m_items) if (go != null && ZDO.Hash(go.name) == hash) return go;
-        return null;
-    }
-
     public Recipe GetRecipe(ItemDrop.ItemData item)
     {
         foreach (var r in m_recipes)
             if (r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return r;
         return null;
     }
-
-    /// Stand-in extra: a build piece prefab by name (also those ZNetScene adds to the hammer).
-    public GameObject GetPiecePrefab(string name)
-    {
-        foreach (var go in m_pieces) if (go != null && go.name == name) return go;
-        return null;
-    }
-
-    /// Stand-in extra: the hammer's piece table.
-    public PieceTable GetHammerTable() => GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
 
     private static GameObject NewPrefab(string name)
     {

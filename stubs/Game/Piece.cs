@@ -8,13 +8,11 @@ public class Piece : MonoBehaviour
     public string m_description = "";
     public CraftingStation m_craftingStation;
     public bool m_repairPiece;
-    public bool m_canBeRemoved = true;
     public Requirement[] m_resources = new Requirement[0];
     private long m_creator;
 
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
     public void SetCreator(long uid) => m_creator = uid;
-    public long GetCreator() => m_creator;
 
     public class Requirement
     {
@@ -22,7 +20,6 @@ public class Piece : MonoBehaviour
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
         public int m_extraAmountOnlyOneIngredient;
-        public bool m_recover = true;
         public bool m_upgraderResource;
 
         /// The amount for a quality level: the base amount at level 1, per level above it.

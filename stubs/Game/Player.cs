@@ -75,7 +75,6 @@ public class Player : Humanoid
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_playerName;
     public void SetPlayerName(string name) => m_playerName = name;
-    public long GetPlayerID() => m_playerID;
     public float GetMaxCarryWeight() => m_maxCarryWeight;
     public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
     public List<Food> GetFoods() => m_foods;
@@ -107,7 +106,6 @@ public class Player : Humanoid
     }
 
     public bool NoCostCheat() => m_noPlacementCost;
-    public void ToggleNoPlacementCost() => m_noPlacementCost = !m_noPlacementCost;
 
     private bool FreeKey(GlobalKeys key) => ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(key);
 

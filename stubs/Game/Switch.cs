@@ -1,5 +1,5 @@
 // Stand-in for the game's Switch (Valheim): a button on a station (a smelter's add-ore or add-fuel
-// switch) that hands a use, or an item used on it, to its owner's callback.
+// switch) that hands a use to its owner's callback.
 using UnityEngine;
 
 public class Switch : MonoBehaviour
@@ -16,8 +16,6 @@ public class Switch : MonoBehaviour
         if (hold || m_onUse == null) return false;
         return m_onUse(this, character, null);
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
 
     public string GetHoverText() => m_onHover != null ? m_onHover() : m_hoverText;
 }

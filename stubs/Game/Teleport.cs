@@ -7,8 +7,6 @@ public class Teleport : MonoBehaviour
     public Teleport m_targetPoint;
     public string m_hoverText = "$location_enter";
 
-    public string GetHoverText() => m_hoverText;
-
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || m_targetPoint == null || !(character is Player player)) return false;

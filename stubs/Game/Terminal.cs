@@ -83,23 +83,10 @@ public class Terminal : MonoBehaviour
         public int Length => Args.Length;
         public string this[int i] => Args[i];
 
-        public bool TryParameterInt(int parameterIndex, out int value)
-        {
-            value = 0;
-            return parameterIndex < Args.Length && int.TryParse(Args[parameterIndex], out value);
-        }
-
         public bool TryParameterLong(int parameterIndex, out long value)
         {
             value = 0;
             return parameterIndex < Args.Length && long.TryParse(Args[parameterIndex], out value);
-        }
-
-        public bool TryParameterFloat(int parameterIndex, out float value)
-        {
-            value = 0;
-            return parameterIndex < Args.Length && float.TryParse(Args[parameterIndex], System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out value);
         }
     }
 }

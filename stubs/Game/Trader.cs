@@ -5,7 +5,6 @@ using UnityEngine;
 
 public class Trader : MonoBehaviour
 {
-    public string m_name = "$npc_haldor";
     public List<TradeItem> m_items = new List<TradeItem>();
 
     [System.Serializable]

@@ -11,7 +11,4 @@ public class UITooltip : MonoBehaviour
         m_topic = topic;
         m_text = text;
     }
-
-    /// Stand-in extra: the text, for the tests.
-    public string GetText() => m_text;
 }

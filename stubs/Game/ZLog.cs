@@ -7,7 +7,6 @@ public static class ZLog
     /// Stand-in extra: every line logged.
     public static readonly List<string> Lines = new List<string>();
 
-    public static void Log(object o) => Write(o.ToString());
     public static void LogWarning(object o) => Write("Warning: " + o);
     public static void LogError(object o) => Write("Error: " + o);
 

@@ -67,10 +67,8 @@ public class ZNet : MonoBehaviour
 
     public static long GetUID() => s_current != null ? s_current.m_uid : 0L;
     public bool IsServer() => s_current == m_hostPeer;
-    public bool IsDedicated() => false;
     public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double time) => m_netTime = time;
-    public DateTime GetTime() => new DateTime(2020, 1, 1).AddSeconds(m_netTime);
 
     /// The peers connected to the current one (all others in this process, the other games' too).
     public List<ZNetPeer> GetConnectedPeers()
@@ -91,13 +89,6 @@ public class ZNet : MonoBehaviour
     /// Stand-in extra: every peer, the host's own first.
     public List<ZNetPeer> GetAllPeers() => m_peers;
     public ZNetPeer GetHostPeer() => m_hostPeer;
-    public static ZNetPeer GetCurrentPeer() => s_current;
-
-    public ZNetPeer GetPeer(long uid)
-    {
-        foreach (var p in m_peers) if (p.m_uid == uid) return p;
-        return null;
-    }
 
     /// Stand-in extra: connects another peer (its player is set by GameWorld.AddPeer).
     public ZNetPeer AddPeer(string playerName)
@@ -106,8 +97,6 @@ public class ZNet : MonoBehaviour
         m_peers.Add(peer);
         return peer;
     }
-
-    public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
 
     /// Stand-in extra: runs the action as that peer: GetUID and Player.m_localPlayer are its own.
     public static void RunAs(ZNetPeer peer, Action action)

@@ -31,12 +31,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => name != null && m_namedPrefabs.TryGetValue(name, out var go) ? go : null;
 
-    public GameObject GetPrefab(int hash)
-    {
-        foreach (var go in m_prefabs) if (ZDO.Hash(go.name) == hash) return go;
-        return null;
-    }
-
     /// Removes a networked object: its ZDO is gone and the object is destroyed.
     public void Destroy(GameObject go)
     {

@@ -19,17 +19,7 @@ public class ZRoutedRpc
         instance = this;
     }
 
-    public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
-    public void Unregister(string name) => m_functions.Remove(name);
-
-    /// Sent to the server (the host's peer).
-    public void InvokeRoutedRPC(string methodName, params object[] parameters)
-    {
-        InvokeRoutedRPC(ZNet.instance != null ? ZNet.instance.GetHostPeer().m_uid : Everybody, methodName, parameters);
-    }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {

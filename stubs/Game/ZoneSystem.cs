@@ -22,8 +22,6 @@ public class ZoneSystem : MonoBehaviour
 
     public void SetGlobalKey(GlobalKeys key) => m_globalKeysEnums.Add(key);
 
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeysEnums.Remove(key);
-
     public bool GetGroundHeight(Vector3 p, out float height)
     {
         height = Physics.GroundHeight;
