@@ -27,8 +27,6 @@ namespace BepInEx.Configuration
 
     public sealed class SettingChangedEventArgs : EventArgs
     {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
     }
 
     public abstract class ConfigEntryBase
@@ -76,7 +74,7 @@ namespace BepInEx.Configuration
             {
                 if (Equals(_value, value)) return;
                 _value = value;
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.OnSettingChanged();
             }
         }
 
@@ -182,10 +180,10 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
+        internal void OnSettingChanged()
         {
             Save();
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
         }
 
         internal static string Serialize(object value) =>

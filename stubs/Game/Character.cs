@@ -5,7 +5,6 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public string m_name = "";
     public float m_health = 100f;
     public float m_speed = 2f;
     public bool m_boss;

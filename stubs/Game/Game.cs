@@ -3,11 +3,5 @@ using UnityEngine;
 
 public class Game : MonoBehaviour
 {
-    public static Game instance;
     public static int m_worldLevel;
-
-    private void Awake()
-    {
-        instance = this;
-    }
 }

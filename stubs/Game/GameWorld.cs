@@ -93,7 +93,6 @@ public static class GameWorld
         ZRoutedRpc.instance = null;
         ObjectDB.instance = null;
         ZNetScene.instance = null;
-        Game.instance = null;
         Game.m_worldLevel = 0;
         FejdStartup.instance = null;
         Player.m_localPlayer = null;

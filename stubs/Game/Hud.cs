@@ -10,7 +10,6 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance;
 
-    public GameObject m_rootObject;
     public GameObject m_buildHud;
     public TMP_Text m_buildSelection;
     public TMP_Text m_pieceDescription;
@@ -19,14 +18,11 @@ public class Hud : MonoBehaviour
     public Image m_pieceHealthBar;
     public GameObject m_gpRoot;
     public Image m_gpIcon;
-    public TMP_Text m_gpName;
-    public TMP_Text m_gpCooldown;
 
     private void Awake()
     {
         instance = this;
         var root = InventoryGui.UiRect("hudroot", transform, Vector2.zero, new Vector2(1920f, 1080f));
-        m_rootObject = root.gameObject;
         m_hoverName = InventoryGui.UiText("HoverName", root, new Vector2(0f, -40f), new Vector2(400f, 30f), "", 18f);
         m_pieceHealthRoot = InventoryGui.UiRect("PieceHealthRoot", root, new Vector2(0f, 60f), new Vector2(64f, 64f));
         m_pieceHealthBar = InventoryGui.UiImage("bar", m_pieceHealthRoot, Vector2.zero, new Vector2(64f, 8f), new Color(0.3f, 0.9f, 0.3f));
@@ -39,8 +35,8 @@ public class Hud : MonoBehaviour
         var gp = InventoryGui.UiRect("GuardianPower", root, new Vector2(-880f, -440f), new Vector2(64f, 64f));
         m_gpRoot = gp.gameObject;
         m_gpIcon = InventoryGui.UiImage("Icon", gp, Vector2.zero, new Vector2(56f, 56f), Color.white);
-        m_gpName = InventoryGui.UiText("Name", gp, new Vector2(0f, -40f), new Vector2(120f, 20f), "", 14f);
-        m_gpCooldown = InventoryGui.UiText("TimeText", gp, Vector2.zero, new Vector2(64f, 20f), "", 14f);
+        InventoryGui.UiText("Name", gp, new Vector2(0f, -40f), new Vector2(120f, 20f), "", 14f);
+        InventoryGui.UiText("TimeText", gp, Vector2.zero, new Vector2(64f, 20f), "", 14f);
     }
 
     private void OnDestroy()

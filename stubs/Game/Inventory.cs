@@ -8,7 +8,6 @@ using ItemData = ItemDrop.ItemData;
 public class Inventory
 {
     private string m_name;
-    private Sprite m_bkg;
     private int m_width;
     private int m_height;
     private List<ItemData> m_inventory = new List<ItemData>();
@@ -17,7 +16,6 @@ public class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }

@@ -29,7 +29,6 @@ public class InventoryGui : MonoBehaviour
     public Button m_craftButton;
     public Button m_craftCancelButton;
     public Button m_repairButton;
-    public Button m_takeAllButton;
     public Button m_stackAllButton;
     public Button m_tabCraft;
     public Button m_tabUpgrade;
@@ -98,7 +97,7 @@ public class InventoryGui : MonoBehaviour
         m_containerName = UiText("container_name", m_container, new Vector2(-40f, 140f), new Vector2(400f, 24f), "", 18f);
         m_containerWeight = UiText("container_weight", m_container, new Vector2(320f, 100f), new Vector2(100f, 24f), "0", 16f);
         m_containerGrid = Grid("ContainerGrid", m_container, new Vector2(-40f, -10f), 8, 4);
-        m_takeAllButton = UiButton("TakeAll", m_container, new Vector2(300f, 40f), new Vector2(140f, 40f), "Take all", OnTakeAll);
+        UiButton("TakeAll", m_container, new Vector2(300f, 40f), new Vector2(140f, 40f), "Take all", OnTakeAll);
         m_stackAllButton = UiButton("StackAll", m_container, new Vector2(300f, -20f), new Vector2(140f, 40f), "Stack all", OnStackAll);
         m_container.gameObject.SetActive(false);
 
@@ -282,7 +281,6 @@ public class InventoryGui : MonoBehaviour
         if (index < 0 || index >= m_uiGroups.Length) return;
         if (playSound) ClickSounds++;
         m_activeGroup = index;
-        for (int i = 0; i < m_uiGroups.Length; i++) m_uiGroups[i].m_active = i == index;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

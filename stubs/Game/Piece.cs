@@ -9,10 +9,8 @@ public class Piece : MonoBehaviour
     public CraftingStation m_craftingStation;
     public bool m_repairPiece;
     public Requirement[] m_resources = new Requirement[0];
-    private long m_creator;
 
     public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
-    public void SetCreator(long uid) => m_creator = uid;
 
     public class Requirement
     {

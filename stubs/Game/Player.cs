@@ -22,7 +22,6 @@ public class Player : Humanoid
     public Piece m_lastPlacedPiece;
 
     private string m_playerName = "";
-    private long m_playerID;
     private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     private readonly List<Food> m_foods = new List<Food>();
     private bool m_noPlacementCost;
@@ -49,7 +48,6 @@ public class Player : Humanoid
     protected override void Awake()
     {
         base.Awake();
-        m_playerID = ZNet.GetUID();
         s_players.Add(this);
     }
 
@@ -275,7 +273,6 @@ public class Player : Humanoid
         }
         var go = Object.Instantiate(piece.gameObject, transform.position + transform.forward * 2f, transform.rotation);
         m_lastPlacedPiece = go.GetComponent<Piece>();
-        m_lastPlacedPiece.SetCreator(m_playerID);
         if (!m_noPlacementCost && !FreeKey(piece.FreeBuildKey()))
             ConsumeResources(piece.m_resources, 0, -1);
         return true;

@@ -5,7 +5,6 @@ using UnityEngine;
 public class Teleport : MonoBehaviour
 {
     public Teleport m_targetPoint;
-    public string m_hoverText = "$location_enter";
 
     public bool Interact(Humanoid character, bool hold, bool alt)
     {

@@ -43,11 +43,6 @@ public class Terminal : MonoBehaviour
     {
         public string Command;
         public string Description;
-        public bool IsCheat;
-        public bool IsNetwork;
-        public bool OnlyServer;
-        public bool IsSecret;
-        public bool AllowInDevBuild;
         private readonly ConsoleEvent action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
@@ -56,11 +51,6 @@ public class Terminal : MonoBehaviour
             Command = command.ToLowerInvariant();
             Description = description;
             this.action = action;
-            IsCheat = isCheat;
-            IsNetwork = isNetwork;
-            OnlyServer = onlyServer;
-            IsSecret = isSecret;
-            AllowInDevBuild = allowInDevBuild;
             commands[Command] = this;
         }
 
@@ -70,12 +60,10 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
         }

@@ -4,6 +4,4 @@ using UnityEngine;
 
 public class UIGroupHandler : MonoBehaviour
 {
-    /// Set by InventoryGui.SetActiveGroup.
-    public bool m_active;
 }

@@ -3,12 +3,10 @@ using UnityEngine;
 
 public class UITooltip : MonoBehaviour
 {
-    private string m_topic = "";
     private string m_text = "";
 
     public void Set(string topic, string text)
     {
-        m_topic = topic;
         m_text = text;
     }
 }

@@ -77,7 +77,6 @@ public static class WorldPrefabs
         hall.m_entrance = true;
         var chamber = Child<Room>(interior.gameObject, "Room_chamber", new Vector3(0f, 0f, 8f));
         var exit = Child<Teleport>(hall.gameObject, "Exit", new Vector3(0f, 0f, -2f));
-        exit.m_hoverText = "$location_exit";
         entrance.m_targetPoint = exit;
         exit.m_targetPoint = entrance;
         var chestGo = Node(chamber.gameObject, "TreasureChest_crypt", Vector3.zero);

@@ -43,13 +43,12 @@ public class ZNetScene : MonoBehaviour
     private static List<GameObject> CreateMobs(ObjectDB db)
     {
         var list = new List<GameObject>();
-        void Mob(string prefab, string name, float health, bool boss, params (string item, int min, int max, float chance)[] drops)
+        void Mob(string prefab, float health, bool boss, params (string item, int min, int max, float chance)[] drops)
         {
             var go = new GameObject(prefab);
             go.transform.SetParent(ObjectDB.PrefabRoot, false);
             go.AddComponent<ZNetView>();
             var c = go.AddComponent<Character>();
-            c.m_name = name;
             c.m_health = health;
             c.m_boss = boss;
             var cd = go.AddComponent<CharacterDrop>();
@@ -57,11 +56,11 @@ public class ZNetScene : MonoBehaviour
                 cd.m_drops.Add(new CharacterDrop.Drop { m_prefab = db.GetItemPrefab(d.item), m_amountMin = d.min, m_amountMax = d.max, m_chance = d.chance });
             list.Add(go);
         }
-        Mob("Deer", "$enemy_deer", 10f, false, ("TrophyDeer", 1, 1, 0.5f), ("DeerHide", 1, 2, 1f), ("RawMeat", 1, 2, 1f));
-        Mob("Boar", "$enemy_boar", 10f, false, ("TrophyBoar", 1, 1, 0.2f), ("LeatherScraps", 1, 2, 1f), ("RawMeat", 1, 1, 1f));
-        Mob("Neck", "$enemy_neck", 5f, false, ("TrophyNeck", 1, 1, 0.2f));
-        Mob("Greydwarf", "$enemy_greydwarf", 40f, false, ("TrophyGreydwarf", 1, 1, 0.05f), ("Resin", 1, 1, 0.5f), ("Wood", 1, 1, 0.5f));
-        Mob("Eikthyr", "$enemy_eikthyr", 500f, true, ("TrophyEikthyr", 1, 1, 1f), ("HardAntler", 1, 1, 1f));
+        Mob("Deer", 10f, false, ("TrophyDeer", 1, 1, 0.5f), ("DeerHide", 1, 2, 1f), ("RawMeat", 1, 2, 1f));
+        Mob("Boar", 10f, false, ("TrophyBoar", 1, 1, 0.2f), ("LeatherScraps", 1, 2, 1f), ("RawMeat", 1, 1, 1f));
+        Mob("Neck", 5f, false, ("TrophyNeck", 1, 1, 0.2f));
+        Mob("Greydwarf", 40f, false, ("TrophyGreydwarf", 1, 1, 0.05f), ("Resin", 1, 1, 0.5f), ("Wood", 1, 1, 0.5f));
+        Mob("Eikthyr", 500f, true, ("TrophyEikthyr", 1, 1, 1f), ("HardAntler", 1, 1, 1f));
         return list;
     }
 }

@@ -10,12 +10,10 @@ public class ZRoutedRpc
 {
     public const long Everybody = 0L;
     public static ZRoutedRpc instance;
-    private readonly bool m_server;
     private readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
 
     public ZRoutedRpc(bool server)
     {
-        m_server = server;
         instance = this;
     }
 
