@@ -1,10 +1,8 @@
 // Stand-in for the Unity engine (UnityEngine, UnityEngine.Rendering, UnityEngine.ImageConversion): shaders,
 // materials, textures, sprites, meshes and renderers hold their data and draw nothing; ImageConversion
-// decodes a PNG (8-bit RGB/RGBA, non-interlaced) into a texture's pixels.
+// gives a texture a PNG's size, read from its header, and leaves it blank.
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
@@ -191,80 +189,16 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        /// <summary>Decodes a PNG (8-bit RGB or RGBA, non-interlaced) into the texture, resizing it to the image.</summary>
+        /// <summary>Resizes the texture to the PNG's width and height, read from its header (big-endian at
+        /// bytes 16..23), and leaves it blank: the mod only ever loads its blank placeholder icon.</summary>
         public static bool LoadImage(Texture2D tex, byte[] data)
         {
-            try
-            {
-                if (data == null || data.Length < 8 || data[1] != (byte)'P' || data[2] != (byte)'N' || data[3] != (byte)'G') return false;
-                int w = 0, h = 0, colorType = -1;
-                var idat = new MemoryStream();
-                for (int p = 8; p + 8 <= data.Length;)
-                {
-                    int len = (data[p] << 24) | (data[p + 1] << 16) | (data[p + 2] << 8) | data[p + 3];
-                    string type = System.Text.Encoding.ASCII.GetString(data, p + 4, 4);
-                    int d = p + 8;
-                    if (type == "IHDR")
-                    {
-                        w = (data[d] << 24) | (data[d + 1] << 16) | (data[d + 2] << 8) | data[d + 3];
-                        h = (data[d + 4] << 24) | (data[d + 5] << 16) | (data[d + 6] << 8) | data[d + 7];
-                        colorType = data[d + 9];
-                        if (data[d + 8] != 8 || data[d + 12] != 0 || (colorType != 2 && colorType != 6)) return false;
-                    }
-                    else if (type == "IDAT") idat.Write(data, d, len);
-                    else if (type == "IEND") break;
-                    p = d + len + 4;
-                }
-                if (w <= 0 || h <= 0) return false;
-                int bpp = colorType == 6 ? 4 : 3, stride = w * bpp;
-                var raw = new byte[h * (stride + 1)];
-                idat.Position = 0;
-                using (var z = new ZLibStream(idat, CompressionMode.Decompress))
-                {
-                    int read = 0, n;
-                    while (read < raw.Length && (n = z.Read(raw, read, raw.Length - read)) > 0) read += n;
-                    if (read < raw.Length) return false;
-                }
-                var cur = new byte[stride];
-                var prev = new byte[stride];
-                tex.Resize(w, h);
-                for (int y = 0; y < h; y++)
-                {
-                    int filter = raw[y * (stride + 1)];
-                    Array.Copy(raw, y * (stride + 1) + 1, cur, 0, stride);
-                    for (int i = 0; i < stride; i++)
-                    {
-                        int a = i >= bpp ? cur[i - bpp] : 0, b = prev[i], c = i >= bpp ? prev[i - bpp] : 0;
-                        int add;
-                        switch (filter)
-                        {
-                            case 0: add = 0; break;
-                            case 1: add = a; break;
-                            case 2: add = b; break;
-                            case 3: add = (a + b) / 2; break;
-                            case 4: add = Paeth(a, b, c); break;
-                            default: return false;
-                        }
-                        cur[i] = (byte)(cur[i] + add);
-                    }
-                    // PNG rows run top to bottom, the texture's bottom to top.
-                    int row = (h - 1 - y) * w;
-                    for (int x = 0; x < w; x++)
-                        tex.m_Pixels[row + x] = new Color32(cur[x * bpp], cur[x * bpp + 1], cur[x * bpp + 2], bpp == 4 ? cur[x * bpp + 3] : (byte)255);
-                    var t = prev; prev = cur; cur = t;
-                }
-                return true;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
-        }
-
-        private static int Paeth(int a, int b, int c)
-        {
-            int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-            return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
+            if (data == null || data.Length < 24 || data[1] != (byte)'P' || data[2] != (byte)'N' || data[3] != (byte)'G') return false;
+            int w = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
+            int h = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
+            if (w <= 0 || h <= 0) return false;
+            tex.Resize(w, h);
+            return true;
         }
     }
 }
