@@ -158,7 +158,7 @@ namespace UnityEngine
                 map[v] = ne;
                 return ne;
             }
-            if (t.IsSerializable && t.Assembly != typeof(object).Assembly)
+            if (t.IsDefined(typeof(SerializableAttribute), false) && t.Assembly != typeof(object).Assembly)
             {
                 var copy = RuntimeHelpers.GetUninitializedObject(t);
                 map[v] = copy;
