@@ -24,7 +24,6 @@ public class Player : Humanoid
     private string m_playerName = "";
     private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     private readonly List<Food> m_foods = new List<Food>();
-    private bool m_noPlacementCost;
     private CraftingStation m_currentStation;
     private PieceTable m_buildPieces;
     private Heightmap.Biome m_currentBiome;
@@ -103,7 +102,8 @@ public class Player : Humanoid
         }
     }
 
-    public bool NoCostCheat() => m_noPlacementCost;
+    /// The no-cost cheat is never switched on here.
+    public bool NoCostCheat() => false;
 
     private bool FreeKey(GlobalKeys key) => ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(key);
 
@@ -114,7 +114,7 @@ public class Player : Humanoid
         if (piece.m_craftingStation != null && !FreeKey(GlobalKeys.NoWorkbench)
             && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position) == null)
             return false;
-        if (m_noPlacementCost || FreeKey(piece.FreeBuildKey())) return true;
+        if (FreeKey(piece.FreeBuildKey())) return true;
         foreach (var req in piece.m_resources)
         {
             if (req.m_resItem == null || req.m_amount <= 0) continue;
@@ -132,7 +132,7 @@ public class Player : Humanoid
                 if (req.m_resItem != null && m_inventory.HaveItem(req.m_resItem.m_itemData.m_shared.m_name)) return true;
             return false;
         }
-        if (m_noPlacementCost || FreeKey(GlobalKeys.NoCraftCost)) return true;
+        if (FreeKey(GlobalKeys.NoCraftCost)) return true;
         bool any = false;
         foreach (var req in recipe.m_resources)
         {
@@ -273,7 +273,7 @@ public class Player : Humanoid
         }
         var go = Object.Instantiate(piece.gameObject, transform.position + transform.forward * 2f, transform.rotation);
         m_lastPlacedPiece = go.GetComponent<Piece>();
-        if (!m_noPlacementCost && !FreeKey(piece.FreeBuildKey()))
+        if (!FreeKey(piece.FreeBuildKey()))
             ConsumeResources(piece.m_resources, 0, -1);
         return true;
     }
