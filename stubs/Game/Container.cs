@@ -9,7 +9,6 @@ using UnityEngine;
 public class Container : MonoBehaviour
 {
     public string m_name = "$piece_chest";
-    public Sprite m_bkg;
     public int m_width = 4;
     public int m_height = 2;
     /// Stand-in for the game's drop table: items put in once, when the chest is first created.
@@ -22,7 +21,7 @@ public class Container : MonoBehaviour
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
         m_inventory.m_onChanged += OnContainerChanged;
         if (m_nview == null || !m_nview.IsValid()) return;
         if (m_nview.GetZDO().GetString(ZDOVars.s_items) != "")

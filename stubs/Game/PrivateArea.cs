@@ -1,5 +1,5 @@
-// Stand-in for the game's PrivateArea (Valheim): a ward. Inside an enabled ward's radius only
-// permitted players may build or repair.
+// Stand-in for the game's PrivateArea (Valheim): a ward. Inside an enabled ward's radius no one
+// may build or repair (no player is on a ward's permitted list here).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -8,8 +8,6 @@ public class PrivateArea : MonoBehaviour
     private static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
     public float m_radius = 32f;
     public bool m_enabled = true;
-    /// Stand-in extra: whether the local player is on the ward's permitted list.
-    public bool m_permitted;
 
     private void Awake() => m_allAreas.Add(this);
 
@@ -19,7 +17,7 @@ public class PrivateArea : MonoBehaviour
     {
         foreach (var area in m_allAreas)
         {
-            if (area != null && area.m_enabled && !area.m_permitted
+            if (area != null && area.m_enabled
                 && Vector3.Distance(area.transform.position, point) < area.m_radius + radius)
                 return false;
         }
