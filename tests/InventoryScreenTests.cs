@@ -210,7 +210,6 @@ namespace EquivalentExchange.Tests
             EngineLoop.Frame();
             Assert.NotNull(player.m_lastPlacedPiece);
             Assert.Equal(4, Balance);
-            ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoWorkbench);
             player.transform.position = Vector3.zero;
             TestGame.Plugin.AddEmc(16);
             // EMC pays instead of the materials, so none need be carried.

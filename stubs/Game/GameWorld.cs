@@ -93,7 +93,6 @@ public static class GameWorld
         ZRoutedRpc.instance = null;
         ObjectDB.instance = null;
         ZNetScene.instance = null;
-        Game.instance = null;
         Game.m_worldLevel = 0;
         FejdStartup.instance = null;
         Player.m_localPlayer = null;
@@ -101,7 +100,6 @@ public static class GameWorld
         CraftingStation.ClearAll();
         Terminal.instance = null;
         Localization.Reset();
-        ZInput.Reset();
         ZoneSystem.instance = null;
         MessageHud.instance = null;
         Hud.instance = null;

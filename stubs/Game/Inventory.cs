@@ -8,7 +8,6 @@ using ItemData = ItemDrop.ItemData;
 public class Inventory
 {
     private string m_name;
-    private Sprite m_bkg;
     private int m_width;
     private int m_height;
     private List<ItemData> m_inventory = new List<ItemData>();
@@ -17,13 +16,11 @@ public class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
 
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public int NrOfItems() => m_inventory.Count;
@@ -82,7 +79,6 @@ public class Inventory
     }
 
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
 
     public Vector2i FindEmptySlot(bool topFirst = true)
     {

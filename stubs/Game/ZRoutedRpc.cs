@@ -10,26 +10,14 @@ public class ZRoutedRpc
 {
     public const long Everybody = 0L;
     public static ZRoutedRpc instance;
-    private readonly bool m_server;
     private readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
 
     public ZRoutedRpc(bool server)
     {
-        m_server = server;
         instance = this;
     }
 
-    public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
-    public void Unregister(string name) => m_functions.Remove(name);
-
-    /// Sent to the server (the host's peer).
-    public void InvokeRoutedRPC(string methodName, params object[] parameters)
-    {
-        InvokeRoutedRPC(ZNet.instance != null ? ZNet.instance.GetHostPeer().m_uid : Everybody, methodName, parameters);
-    }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
