@@ -100,6 +100,12 @@ namespace EquivalentExchange.Tests
                 EngineLoop.Frames(100);
                 Assert.InRange(orb.transform.position.y, 0.3f, 0.6f);
 
+                // Hidden and shown again in one frame: the old orb's late destroy leaves the new one listed.
+                SoulOrb.Hide(orb.Id);
+                SoulOrb.Show(new OrbLedger.Entry { Id = orb.Id, Value = orb.Value, X = 20, Y = 0.45, SpawnY = 0.45 });
+                EngineLoop.Frame();
+                orb = Assert.Single(Orbs());
+
                 TestGame.Player.transform.position = new Vector3(17f, 0f, 0f);
                 EngineLoop.Frames(200);
                 Assert.Empty(Orbs());

@@ -440,8 +440,9 @@ namespace EquivalentExchange.Drops
         {
             // Only the per-orb copy is destroyed. Cached shared materials must outlive the orb.
             if (_shellMaterial != null) Destroy(_shellMaterial); // per-orb copy
-            // Id is null if Setup never ran.
-            if (!string.IsNullOrEmpty(Id)) ById.Remove(Id);
+            // Id is null if Setup never ran. An orb shown again under the same id before this
+            // deferred destroy keeps its entry.
+            if (!string.IsNullOrEmpty(Id) && ById.TryGetValue(Id, out SoulOrb listed) && ReferenceEquals(listed, this)) ById.Remove(Id);
         }
 
         // ---------- pickup burst (purely client visual) ----------
