@@ -123,6 +123,8 @@ namespace EquivalentExchange.Tests
                 TestGame.EditConfig("MaxMultiplier", "50");
                 Assert.Equal(100f * 50f, club.GetMaxDurability());
                 Assert.Equal(2500f, club.m_durability);
+                Assert.Equal(2500f, chest.GetInventory().GetItem("$item_club").m_durability);
+                Assert.Equal(2500f, dropped.m_itemData.m_durability);
 
                 // The chest and the item as the world loads them again from their saved data.
                 var reloaded = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), new Vector3(1f, 0f, 3f), Quaternion.identity).GetComponent<Container>();

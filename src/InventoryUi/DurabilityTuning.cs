@@ -87,6 +87,17 @@ namespace EquivalentExchange.InventoryUi
             MigrateInventory(EmcCell.FeedInventory);
             MigrateInventory(EmcCell.RepairInventory);
             MigrateInventory(EmcCell.ConvertInventory);
+            // Loaded chests and items lying in the world too, or their next save stamps the new
+            // factor on durability at the old scale.
+            foreach (Container container in Object.FindObjectsByType<Container>(FindObjectsSortMode.None))
+            {
+                MigrateInventory(container.GetInventory());
+            }
+
+            foreach (ItemDrop drop in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+            {
+                Migrate(drop.m_itemData);
+            }
 
             EmcCell.SyncNow();
         }
