@@ -1188,7 +1188,8 @@ namespace EquivalentExchange.InventoryUi
                 }
             }
 
-            return false;
+            // Without any positional AddItem the game's own AddItem fills the slots.
+            return AddItemAtMethod == null && AddItemAtPosMethod == null && inv.AddItem(item);
         }
 
         /// <summary>Позиционная укладка через игровой AddItem. True только при подтверждённом факте укладки.</summary>

@@ -2691,9 +2691,10 @@ namespace EquivalentExchange.InventoryUi
             var background = container.Find("Bkg") as RectTransform;
             (background != null ? background : container).GetWorldCorners(_worldCorners);
             // GetWorldCorners fills bottom-left, top-left, top-right, bottom-right, so [0].y is
-            // the player panel bottom and [1].y is the container top. Example: bottom 300, top 280
+            // the player panel bottom and [1].y is the container top. The strip and gap are in
+            // canvas units, scaled to world units. Example at scale 1: bottom 300, top 280
             // gives a shift of 300 − 48 − 12 − 280 = −40.
-            float shift = playerBottom - TabStripHeight - ContainerGap - _worldCorners[1].y;
+            float shift = playerBottom - (TabStripHeight + ContainerGap) * playerPanel.lossyScale.y - _worldCorners[1].y;
             // The container only ever moves down, to keep the tab strip plus gap clear. A
             // container that is already low enough stays where it is.
             if (shift < -0.5f) container.position += new Vector3(0f, shift, 0f);
