@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace EquivalentExchange.Core
 {
     /// <summary>Custom values to apply to a loaded database: warnings, prefabs to
-    /// revert and prefabs to register with their value and source mod.</summary>
+    /// revert and prefabs to register with their value and raw entry.</summary>
     public sealed class CustomValuesPlan
     {
         /// <summary>
@@ -11,6 +11,6 @@ namespace EquivalentExchange.Core
         /// </summary>
         public List<string> Warnings = new List<string>();
         public List<string> Removes = new List<string>();
-        public List<(string Prefab, long Value, string SourceMod)> Registers = new List<(string, long, string)>();
+        public List<(string Prefab, long Value, string RawEntry)> Registers = new List<(string, long, string)>();
     }
 }
