@@ -110,7 +110,7 @@ namespace EquivalentExchange.Economy
             // Example: a trophy at 100 EMC gives 100 for a boss and ⌈100 / 8⌉ = 13 otherwise.
             emc = isBoss
                 ? trophyEmc
-                : Core.PricingPolicy.PerUnitCeiling(trophyEmc, 8);
+                : PricingPolicy.PerUnitCeiling(trophyEmc, 8);
             // A trophy priced 0 fails here, so Resolve falls through to the biome price.
             return emc > 0;
         }

@@ -27,7 +27,7 @@ namespace EquivalentExchange.Economy
                 {
                     // The value is capped at int.MaxValue so the int cast below cannot wrap.
                     long sell = System.Math.Min(
-                        EquivalentExchange.Core.TraderCost.PriceForEmc(unit, emcPerCoin, entry.Stack),
+                        TraderCost.PriceForEmc(unit, emcPerCoin, entry.Stack),
                         int.MaxValue);
                     // Only real changes are counted, so a second run with the same values returns
                     // 0.

@@ -212,7 +212,7 @@ namespace EquivalentExchange.Economy
             int maxStack = Math.Max(1, itemDrop.m_itemData.m_shared.m_maxStackSize);
             // Items are added in batches of at most one stack at a time; maxStack is at least 1,
             // so items that report no stack size still get added.
-            added = Core.ItemGrant.AddAll(amount, maxStack, batch => inventory.AddItem(prefab, batch));
+            added = ItemGrant.AddAll(amount, maxStack, batch => inventory.AddItem(prefab, batch));
 
             if (added <= 0)
             {
