@@ -11,7 +11,7 @@ namespace EquivalentExchange.Economy
     public static class RecipePricing
     {
         // Предел числа проходов по рецептам.
-        private const int MaxVacuumRounds = 8;
+        private const int MaxRecipeRounds = 8;
 
         /// <summary>
         /// Returns the number of items registered over all rounds. Returns 0 when ObjectDB or its
@@ -33,7 +33,7 @@ namespace EquivalentExchange.Economy
             // Цена рецепта считается только по уже оценённым ингредиентам, поэтому проходим
             // несколько раз: новые оценки одного прохода открывают рецепты следующего.
             // Останавливаемся, когда проход ничего не добавил.
-            for (int round = 1; round <= MaxVacuumRounds; round++)
+            for (int round = 1; round <= MaxRecipeRounds; round++)
             {
                 int added = 0;
 
