@@ -252,9 +252,9 @@ namespace EquivalentExchange
                 // branch. An ObjectDB.Awake in the main menu therefore prices just valuables,
                 // traders and recipes. When no potion is priced, the log reports how many
                 // Fermenter objects Unity has loaded, including inactive ones.
-                int deferredDumpRecipes = FermenterPricing.Apply();
-                if (deferredDumpRecipes > 0)
-                    instance.Log?.LogInfo($"FermenterPricing: {deferredDumpRecipes} зелий оценены по похлёбкам. Всего в реестре: {instance.Registry.Count}");
+                int fermenterCount = FermenterPricing.Apply();
+                if (fermenterCount > 0)
+                    instance.Log?.LogInfo($"FermenterPricing: {fermenterCount} зелий оценены по похлёбкам. Всего в реестре: {instance.Registry.Count}");
                 else
                     instance.Log?.LogInfo($"FermenterPricing: новых зелий не найдено (бродильня в памяти: {Resources.FindObjectsOfTypeAll<Fermenter>().Length}). Всего в реестре: {instance.Registry.Count}");
 
