@@ -19,8 +19,8 @@ public static class FireplaceFuelPatch
 
         // These prefixes return true to let vanilla Interact run, and false to skip it after
         // refuelling here.
-        var prefab = __instance.m_fuelItem;
-        if (prefab?.m_itemData?.m_shared == null)
+        var fuelItem = __instance.m_fuelItem;
+        if (fuelItem?.m_itemData?.m_shared == null)
             return true;
 
         // Read from the object's shared data. An invalid view reads as 0, meaning not burning and
@@ -32,7 +32,7 @@ public static class FireplaceFuelPatch
             return true;
 
         // Топливо есть в инвентаре игрока — ванильная дозаправка.
-        if (EmcFuelService.PlayerHasFuel(user, prefab))
+        if (EmcFuelService.PlayerHasFuel(user, fuelItem))
             return true;
 
         // Полный бак — вызов без дозаправки, не трогаем ячейку.
@@ -40,7 +40,7 @@ public static class FireplaceFuelPatch
             return true;
 
         // 1. Топливо из ячейки.
-        if (TakeFuelFromCell(__instance, prefab, user))
+        if (TakeFuelFromCell(__instance, fuelItem, user))
             return false;
 
         // Cell stock is used even when paid fuel is off. Only the currency step depends on the
@@ -49,16 +49,16 @@ public static class FireplaceFuelPatch
             return true;
 
         // 2. Оплата EMC по реестровой цене за единицу.
-        var unitCost = EmcFuelService.FuelPrefabName(prefab);
+        var prefab = EmcFuelService.FuelPrefabName(fuelItem);
         // If payment fails, vanilla Interact runs unchanged.
-        if (!EmcFuelService.TryPayForFuel(unitCost, out var cost))
+        if (!EmcFuelService.TryPayForFuel(prefab, out var cost))
             return true;
 
         // Exactly one unit is added per paid interaction.
         EmcFuelService.InvokeVanillaAddFuel(__instance.GetComponent<ZNetView>());
         EmcFuelService.Message(Core.Loc.Fmt(
-            $"Заправка оплачена: −{cost} EMC ({unitCost})",
-            $"Fuel paid: −{cost} EMC ({unitCost})"));
+            $"Заправка оплачена: −{cost} EMC ({prefab})",
+            $"Fuel paid: −{cost} EMC ({prefab})"));
 
         return false;
     }
@@ -73,8 +73,8 @@ public static class FireplaceFuelPatch
         if (!__instance.m_canRefill || __instance.m_infiniteFuel)
             return;
 
-        var prefab = __instance.m_fuelItem;
-        if (prefab?.m_itemData?.m_shared == null)
+        var fuelItem = __instance.m_fuelItem;
+        if (fuelItem?.m_itemData?.m_shared == null)
             return;
 
         var player = Player.m_localPlayer;
@@ -82,11 +82,11 @@ public static class FireplaceFuelPatch
             return;
 
         // Топливо у игрока уже есть — ванильная подсказка корректна, ЕМС-плашка не нужна.
-        if (EmcFuelService.PlayerHasFuel(player, prefab))
+        if (EmcFuelService.PlayerHasFuel(player, fuelItem))
             return;
 
         // Топливо есть в ячейке — следующая дозаправка запасом, без списания EMC; заполненное устройство тоже не трогаем.
-        if (HasFuelInCell(prefab))
+        if (HasFuelInCell(fuelItem))
             return;
 
         // Rounding up treats a nearly full device as full: 9.2 of 10 counts as 10, so no hint is
@@ -94,8 +94,8 @@ public static class FireplaceFuelPatch
         if (Mathf.CeilToInt(GetFuel(__instance)) >= __instance.m_maxFuel)
             return;
 
-        var unitCost = EmcFuelService.FuelPrefabName(prefab);
-        var cost = EmcFuelService.GetFuelEmcPrice(unitCost);
+        var prefab = EmcFuelService.FuelPrefabName(fuelItem);
+        var cost = EmcFuelService.GetFuelEmcPrice(prefab);
         if (cost <= 0L)
             return;
 
@@ -140,17 +140,17 @@ public static class FireplaceFuelPatch
             return false;
 
         // The cell stock is keyed by the shared item name.
-        var prefab = fuelItem.m_itemData.m_shared.m_name;
-        if (EmcCell.CountStock(prefab, -1, true) <= 0)
+        var name = fuelItem.m_itemData.m_shared.m_name;
+        if (EmcCell.CountStock(name, -1, true) <= 0)
             return false;
 
         // Ванильное сообщение о добавлении топлива
         user.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$msg_fireadding", new string[]
         {
-            prefab
+            name
         }));
         // One unit is removed per interaction, matching the single RPC below.
-        EmcCell.RemoveStock(prefab, 1, -1, true);
+        EmcCell.RemoveStock(name, 1, -1, true);
         EmcFuelService.InvokeVanillaAddFuel(fireplace.GetComponent<ZNetView>());
         return true;
     }
