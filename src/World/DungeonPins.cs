@@ -137,8 +137,8 @@ internal static class DungeonPins
 
         var gPos = gateway.transform.position;
         // y is zeroed so that keys compare by XZ only, like the other dungeon keys.
-        var center2 = new Vector3(gPos.x, 0f, gPos.z);
-        if (_insideDungeon && center2 == _currentDungeon)
+        var gatewayCenter = new Vector3(gPos.x, 0f, gPos.z);
+        if (_insideDungeon && gatewayCenter == _currentDungeon)
         {
             return;
         }
@@ -147,10 +147,10 @@ internal static class DungeonPins
             TryMarkCleared();
         }
         _insideDungeon = true;
-        _currentDungeon = center2;
+        _currentDungeon = gatewayCenter;
         _currentRooms = null;
         _currentGateway = gPos;
-        EnsurePin(center2, PinPositionForGateway(gateway), "статический интерьер, вход через гейтвей");
+        EnsurePin(gatewayCenter, PinPositionForGateway(gateway), "статический интерьер, вход через гейтвей");
     }
 
     /// <summary>Комната, чей box содержит точку (Inactive Room'ы входят — игрок может быть не во всех клонах).</summary>
@@ -209,8 +209,8 @@ internal static class DungeonPins
         // Inactive rooms are included, as in FindRoomAt.
         _currentRooms = generator.GetComponentsInChildren<Room>(true);
         _currentGateway = Vector3.zero;
-        var pin = PinPosition(generator);
-        EnsurePin(center, pin, $"комнат в данже: {_currentRooms.Length} (генератор {gPos.x:0},{gPos.z:0})");
+        var pinPos = PinPosition(generator);
+        EnsurePin(center, pinPos, $"комнат в данже: {_currentRooms.Length} (генератор {gPos.x:0},{gPos.z:0})");
     }
 
     private static Teleport FindInteriorGateway(Vector3 playerPos)
