@@ -37,11 +37,11 @@ namespace EquivalentExchange.Commands
                     {
                         // Entries can be null or lack an ItemDrop. The null-conditional chain
                         // turns any missing link into a null, and that entry is skipped.
-                        ItemDrop id = item != null ? item.GetComponent<ItemDrop>() : null;
-                        ItemDrop.ItemData.SharedData sd = id?.m_itemData?.m_shared;
-                        if (sd == null ||
-                            (sd.m_itemType != ItemDrop.ItemData.ItemType.Trinket &&
-                             sd.m_itemType != ItemDrop.ItemData.ItemType.Utility))
+                        ItemDrop itemDrop = item != null ? item.GetComponent<ItemDrop>() : null;
+                        ItemDrop.ItemData.SharedData shared = itemDrop?.m_itemData?.m_shared;
+                        if (shared == null ||
+                            (shared.m_itemType != ItemDrop.ItemData.ItemType.Trinket &&
+                             shared.m_itemType != ItemDrop.ItemData.ItemType.Utility))
                             continue;
 
                         // The prefab name is the registry key, so a renamed prefab shows as not
