@@ -18,7 +18,7 @@ namespace EquivalentExchange.Commands
                     string prefab = args.Args[1];
                     // -1 is the sentinel TrySell reads as "sell everything"; "all" or a missing
                     // amount keeps it.
-                    int amount = -1; // -1 = sell everything the player owns
+                    int amount = TransmutationService.All; // -1 = sell everything the player owns
                     if (args.Args.Length >= 3 && !string.Equals(args.Args[2], "all", System.StringComparison.OrdinalIgnoreCase)
                         && (!int.TryParse(args.Args[2], out amount) || amount <= 0))
                     {
