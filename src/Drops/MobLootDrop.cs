@@ -135,8 +135,8 @@ namespace EquivalentExchange.Drops
             // random value is at most the chance.
             if (!state.IsBoss || !MobLootConfig.BossGuaranteed)
             {
-                double C1 = DropChance.For(state.Stars, MobLootConfig.BaseChance, MobLootConfig.ChancePerStar);
-                if (UnityEngine.Random.value > C1)
+                double chance = DropChance.For(state.Stars, MobLootConfig.BaseChance, MobLootConfig.ChancePerStar);
+                if (UnityEngine.Random.value > chance)
                 {
                     return;
                 }
@@ -166,9 +166,9 @@ namespace EquivalentExchange.Drops
             ItemDrop selected = null;
             // Each entry is equally likely to be tried first. Entries without a prefab, an
             // ItemDrop or a recipe are passed over, and if none qualify nothing drops.
-            foreach (int col in ShuffledIndexes(pool.Count))
+            foreach (int index in ShuffledIndexes(pool.Count))
             {
-                GameObject prefab = objectDb.GetItemPrefab(pool[col]);
+                GameObject prefab = objectDb.GetItemPrefab(pool[index]);
                 if (prefab == null)
                 {
                     continue;
@@ -270,9 +270,9 @@ namespace EquivalentExchange.Drops
                 return;
             }
             // Остаточная прочность — случайная доля между минимумом и максимумом из конфига.
-            float min = Mathf.Min(MobLootConfig.MinDurabilityFraction, MobLootConfig.MaxDurabilityFraction);
-            float max2 = Mathf.Max(MobLootConfig.MinDurabilityFraction, MobLootConfig.MaxDurabilityFraction);
-            data.m_durability = Mathf.Clamp(max * UnityEngine.Random.Range(min, max2), 0f, max);
+            float minFraction = Mathf.Min(MobLootConfig.MinDurabilityFraction, MobLootConfig.MaxDurabilityFraction);
+            float maxFraction = Mathf.Max(MobLootConfig.MinDurabilityFraction, MobLootConfig.MaxDurabilityFraction);
+            data.m_durability = Mathf.Clamp(max * UnityEngine.Random.Range(minFraction, maxFraction), 0f, max);
         }
 
         // Индексы 0..count-1 в случайном порядке.
