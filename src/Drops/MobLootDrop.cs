@@ -212,7 +212,7 @@ namespace EquivalentExchange.Drops
         /// <summary>
         /// A player whose check throws is treated as not knowing the recipe.
         /// </summary>
-        private static bool KnownByAnyone(System.Collections.Generic.List<Player> players, string recipeName)
+        private static bool KnownByAnyone(List<Player> players, string recipeName)
         {
             if (string.IsNullOrEmpty(recipeName))
             {
@@ -276,9 +276,9 @@ namespace EquivalentExchange.Drops
         }
 
         // Индексы 0..count-1 в случайном порядке.
-        private static System.Collections.Generic.List<int> ShuffledIndexes(int count)
+        private static List<int> ShuffledIndexes(int count)
         {
-            var indexes = new System.Collections.Generic.List<int>(count);
+            var indexes = new List<int>(count);
             for (int i = 0; i < count; i++)
             {
                 indexes.Add(i);
