@@ -178,13 +178,13 @@ namespace EquivalentExchange.Drops
         private Transform CreateSphereChild(string name, float diameter, Material material)
         {
             // CreatePrimitive gives a unit-diameter sphere mesh; its collider is not needed.
-            GameObject core = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            Destroy(core.GetComponent<Collider>());
-            core.name = name;
-            core.transform.SetParent(_t, false);
-            core.transform.localPosition = Vector3.zero;
-            core.transform.localScale = Vector3.one * diameter;
-            MeshRenderer r = core.GetComponent<MeshRenderer>();
+            GameObject sphere = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            Destroy(sphere.GetComponent<Collider>());
+            sphere.name = name;
+            sphere.transform.SetParent(_t, false);
+            sphere.transform.localPosition = Vector3.zero;
+            sphere.transform.localScale = Vector3.one * diameter;
+            MeshRenderer r = sphere.GetComponent<MeshRenderer>();
             r.shadowCastingMode = ShadowCastingMode.Off;
             r.receiveShadows = false;
             if (material != null)
@@ -193,7 +193,7 @@ namespace EquivalentExchange.Drops
                 // its own copy of the material.
                 r.sharedMaterial = material;
             }
-            return core.transform;
+            return sphere.transform;
         }
 
         private void Update()
@@ -215,11 +215,11 @@ namespace EquivalentExchange.Drops
             }
 
             // Fade in while arming, fade out during the last seconds of life.
-            float levity = _lifetime - age;
-            // Example: lifetime 120 s at age 115 gives levity 5 and a fade of 0.5; age 0.6 gives a
+            float remaining = _lifetime - age;
+            // Example: lifetime 120 s at age 115 gives remaining 5 and a fade of 0.5; age 0.6 gives a
             // spawn fraction of 0.5. The smaller value wins. Lifetime can be as low as 5 s, under
             // FadeSeconds, so such orbs are partly faded from the start.
-            float fadeFraction = levity < FadeSeconds ? levity / FadeSeconds : 1f;
+            float fadeFraction = remaining < FadeSeconds ? remaining / FadeSeconds : 1f;
             float spawnFraction = age < ArmDelaySeconds ? age / ArmDelaySeconds : 1f;
             ApplyLook(Mathf.Min(fadeFraction, spawnFraction));
 
@@ -229,13 +229,13 @@ namespace EquivalentExchange.Drops
 
             if (_falling)
             {
-                Vector3 np = _t.position;
+                Vector3 current = _t.position;
                 // While falling there is no bobbing, magnet or pickup until Step reports arrival
-                // in Item3.
-                var step = OrbFall.Step(np.y, _fallVelocity, _homeY, Time.deltaTime, FallGravity, MaxFallSpeed, RiseSpeed);
-                _fallVelocity = (float)step.Item2;
-                _t.position = new Vector3(np.x, (float)step.Item1, np.z);
-                if (step.Item3) _falling = false;
+                // in landed.
+                var step = OrbFall.Step(current.y, _fallVelocity, _homeY, Time.deltaTime, FallGravity, MaxFallSpeed, RiseSpeed);
+                _fallVelocity = (float)step.velocity;
+                _t.position = new Vector3(current.x, (float)step.y, current.z);
+                if (step.landed) _falling = false;
                 return;
             }
             Vector3 feet = _owner.transform.position;
@@ -270,14 +270,14 @@ namespace EquivalentExchange.Drops
                 // Aims at the nearest point on the feet-to-head line. The orb closes in at its own
                 // height instead of diving to the feet.
                 _t.position = Vector3.MoveTowards(_t.position, ClosestOnBodyAxis(_t.position), speed * Time.deltaTime);
-                Vector3 returned = _t.position;
+                Vector3 moved = _t.position;
                 // A flying orb is held at least 0.45 m above the floor or water below it.
-                double? floor = FlightFloor(returned);
-                if (floor.HasValue && returned.y < (float)floor.Value + GroundOffset)
-                    _t.position = new Vector3(returned.x, (float)floor.Value + GroundOffset, returned.z);
+                double? floor = FlightFloor(moved);
+                if (floor.HasValue && moved.y < (float)floor.Value + GroundOffset)
+                    _t.position = new Vector3(moved.x, (float)floor.Value + GroundOffset, moved.z);
                 // Within 0.35 m of the axis counts as arrival. The server still decides whether
                 // the orb is credited.
-                if (OnBodyAxis(returned, ArriveRadius)) TryPickup();
+                if (OnBodyAxis(moved, ArriveRadius)) TryPickup();
                 return;
             }
 
@@ -581,7 +581,7 @@ namespace EquivalentExchange.Drops
         private static Material GetShellMaterial(Color color)
         {
             int key = ColorKey(color);
-            if (_shellMaterials.TryGetValue(key, out Material target) && target != null) return target;
+            if (_shellMaterials.TryGetValue(key, out Material cached) && cached != null) return cached;
 
             if (_shellShader == null)
             {
@@ -596,13 +596,13 @@ namespace EquivalentExchange.Drops
 
             Color c = Neon(color);
             c.a = ShellAlpha;
-            Material skinMaterial = new Material(_shellShader);
-            skinMaterial.name = "EEV_SoulShell_" + key.ToString("X6");
-            if (skinMaterial.HasProperty("_Color")) skinMaterial.SetColor("_Color", c);
-            if (skinMaterial.HasProperty("_TintColor")) skinMaterial.SetColor("_TintColor", c);
+            Material material = new Material(_shellShader);
+            material.name = "EEV_SoulShell_" + key.ToString("X6");
+            if (material.HasProperty("_Color")) material.SetColor("_Color", c);
+            if (material.HasProperty("_TintColor")) material.SetColor("_TintColor", c);
 
-            _shellMaterials[key] = skinMaterial;
-            return skinMaterial;
+            _shellMaterials[key] = material;
+            return material;
         }
 
         private static Shader FindShader(params string[] names)
@@ -621,9 +621,9 @@ namespace EquivalentExchange.Drops
             // A near-grey colour has no meaningful hue, so it is given hue 0.5. The result always
             // has saturation of at least 0.9, value 1 and full alpha.
             if (s < 0.05f) h = 0.5f;
-            Color nih = Color.HSVToRGB(h, Mathf.Max(s, 0.9f), 1f);
-            nih.a = 1f;
-            return nih;
+            Color neon = Color.HSVToRGB(h, Mathf.Max(s, 0.9f), 1f);
+            neon.a = 1f;
+            return neon;
         }
 
         private sealed class BurstParticle : MonoBehaviour
