@@ -104,7 +104,7 @@ namespace EquivalentExchange.Drops
             if (orb == null) return;
             // The burst plays at the player's feet, where a collected orb was heading. It plays at
             // the orb only if the owner is gone.
-            SpawnPickupBurst((orb._owner != null ? orb._owner.transform.position : orb._t.position), orb._color, orb._scale);
+            SpawnPickupBurst(orb._owner != null ? orb._owner.transform.position : orb._t.position, orb._color, orb._scale);
             GameObject.Destroy(orb.gameObject);
         }
 
@@ -125,7 +125,7 @@ namespace EquivalentExchange.Drops
         {
             _owner = owner;
             Id = entry.Id;
-            Value = (entry.Value);
+            Value = entry.Value;
             _colorKey = entry.ColorKey;
             _color = ColorOf(entry.ColorKey);
             _lifetime = SoulOrbConfig.LifetimeSeconds;
