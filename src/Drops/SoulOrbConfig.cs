@@ -72,7 +72,7 @@ namespace EquivalentExchange.Drops
                 "Радиус магнита, метров: орб сам летит к игроку, пока тот в этом радиусе; игрок вышел — орб отлипает и остаётся лежать. Больше PickupRadius, чтобы не топтаться над каждым орбом.");
             _includeTamed = config.Bind("Souls", "IncludeTamed", false,
                 "Платить за прирученных мобов (убой своих кабанов ради EMC).");
-            _messages = config.Bind<bool>("Souls", "Messages", false,
+            _messages = config.Bind("Souls", "Messages", false,
                 "Сообщение в HUD при подборе орба (баланс и так виден в плашке над способностью).");
             _starBonusPercentEntry = config.Bind("Souls", "StarBonusPercent", 100f,
                 "Прибавка цены орба за каждую звезду моба, процент (100 = 1★ вдвое дороже).");
