@@ -6,8 +6,6 @@ using EquivalentExchange.Core;
 
 namespace EquivalentExchange.InventoryUi
 {
-    using CoreCellSlots = Core.CellSlots;
-
     /// <summary>
     /// Конфиг мержа ячеек в инвентарь, стоимости ступенчатого открытия слотов каждого блока и времени извлечения EMC.
     /// </summary>
@@ -21,7 +19,7 @@ namespace EquivalentExchange.InventoryUi
         /// <summary>
         /// Cloned, so the exposed list never shares an array with Core's defaults.
         /// </summary>
-        private static long[] _slotUnlockCostsValue = (long[])CoreCellSlots.DefaultCosts.Clone();
+        private static long[] _slotUnlockCostsValue = (long[])CellSlots.DefaultCosts.Clone();
         private static float _extractSecondsPerWeightValue = 10f;
         /// <summary>
         /// These defaults match the Bind defaults, so the getters return the same values before
@@ -80,10 +78,10 @@ namespace EquivalentExchange.InventoryUi
             _asInventoryValue = _asInventory == null || _asInventory.Value;
             // When TryParseCosts fails, the costs reset to a fresh copy of the defaults. The
             // previous value is not kept.
-            _slotUnlockCostsValue = CoreCellSlots.TryParseCosts(
+            _slotUnlockCostsValue = CellSlots.TryParseCosts(
                 _slotUnlockCosts != null ? _slotUnlockCosts.Value : null, out long[] costs)
                 ? costs
-                : (long[])CoreCellSlots.DefaultCosts.Clone();
+                : (long[])CellSlots.DefaultCosts.Clone();
             // Negative values are clamped to 0.
             _extractSecondsPerWeightValue = _extractSecondsPerWeight != null
                 ? Math.Max(0f, _extractSecondsPerWeight.Value)
