@@ -32,7 +32,7 @@ namespace EquivalentExchange.InventoryUi
             Convert
         }
 
-        private static readonly Inventory[] _blocks = new Inventory[3];
+        private static readonly Inventory[] _blocks = new Inventory[CellLayout.BlockCount];
 
         public static Inventory FeedInventory => GetInventory(CellBlock.Feed);
         public static Inventory RepairInventory => GetInventory(CellBlock.Repair);
@@ -122,7 +122,7 @@ namespace EquivalentExchange.InventoryUi
 
         private static Inventory CreateBlockInventory(CellBlock block)
         {
-            Inventory inv = new Inventory(BlockName(block), null, 2, 2);
+            Inventory inv = new Inventory(BlockName(block), null, CellLayout.BlockColumns, CellLayout.BlockRows);
             // The change event is reached by reflection and combined with any delegate the
             // constructor already set. If the field is not found, block changes trigger no
             // automatic enforcement or sync.
@@ -357,9 +357,9 @@ namespace EquivalentExchange.InventoryUi
             if (item.m_stack > 0)
             {
                 bool placed = false;
-                for (int y = 0; y < 2 && !placed; y++)
+                for (int y = 0; y < CellLayout.BlockRows && !placed; y++)
                 {
-                    for (int x = 0; x < 2 && !placed; x++)
+                    for (int x = 0; x < CellLayout.BlockColumns && !placed; x++)
                     {
                         if (!IsSlotUnlocked(block, x, y) || blockInv.GetItemAt(x, y) != null)
                             continue;
@@ -1178,9 +1178,9 @@ namespace EquivalentExchange.InventoryUi
             CellBlock? block = BlockOf(inv);
             if (block == null)
                 return false;
-            for (int y = 0; y < 2; y++)
+            for (int y = 0; y < CellLayout.BlockRows; y++)
             {
-                for (int x = 0; x < 2; x++)
+                for (int x = 0; x < CellLayout.BlockColumns; x++)
                 {
                     if (IsSlotUnlocked(block.Value, x, y) && inv.GetItemAt(x, y) == null &&
                         AddItemAtSlot(inv, item, x, y))
