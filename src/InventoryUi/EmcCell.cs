@@ -127,9 +127,9 @@ namespace EquivalentExchange.InventoryUi
             // constructor already set. If the field is not found, block changes trigger no
             // automatic enforcement or sync.
             FieldInfo changed = AccessTools.Field(typeof(Inventory), "m_onChanged");
-            Action fromData = changed?.GetValue(inv) as Action;
+            Action existing = changed?.GetValue(inv) as Action;
             if (changed != null)
-                changed.SetValue(inv, (Action)Delegate.Combine(fromData, (Action)(() => OnBlockInventoryChanged(block))));
+                changed.SetValue(inv, (Action)Delegate.Combine(existing, (Action)(() => OnBlockInventoryChanged(block))));
             return inv;
         }
 
@@ -575,8 +575,8 @@ namespace EquivalentExchange.InventoryUi
                 _enforcing = true;
                 try
                 {
-                    foreach (CellBlock b2 in Enum.GetValues(typeof(CellBlock)))
-                        BounceAllItems(b2);
+                    foreach (CellBlock block in Enum.GetValues(typeof(CellBlock)))
+                        BounceAllItems(block);
                 }
                 finally
                 {
@@ -1032,15 +1032,15 @@ namespace EquivalentExchange.InventoryUi
                 // the next snapshot.
                 if (ci == null || string.IsNullOrEmpty(ci.Prefab) || ci.Stack <= 0)
                     continue;
-                GameObject p = db.GetItemPrefab(ci.Prefab);
-                if (p == null || p.GetComponent<ItemDrop>() == null)
+                GameObject prefab = db.GetItemPrefab(ci.Prefab);
+                if (prefab == null || prefab.GetComponent<ItemDrop>() == null)
                 {
                     if (_missingPrefabWarned.Add(ci.Prefab))
                         Plugin.Instance?.Log.LogWarning(
                             $"Ячейка: префаб '{ci.Prefab}' не найден или без ItemDrop — восстановление отложено, данные сохранены.");
                     return false;
                 }
-                resolved.Add((ci, p));
+                resolved.Add((ci, prefab));
             }
 
             int ejected = 0;
