@@ -104,7 +104,7 @@ public static class EmcPassiveCycle
         }
 
         string name = Localize(pick.m_shared.m_name);
-        Message(EquivalentExchange.Core.Loc.Fmt(
+        Message(Loc.Fmt(
             $"Кормление: {name} за {FeedCost} EMC",
             $"Feeding: {name} for {FeedCost} EMC"));
     }

@@ -82,7 +82,7 @@ public static class EmcRepair
         long cost = EstimateCost(piece, max, missing);
         if (plugin.EmcBalance < cost)
         {
-            Message(EquivalentExchange.Core.Loc.Fmt(
+            Message(Loc.Fmt(
                 $"Недостаточно EMC для ремонта строения (нужно {cost})",
                 $"Not enough EMC to repair the structure ({cost} needed)"));
             // Blocking the original Player.Repair means the game never repairs a piece the player
@@ -146,12 +146,12 @@ public static class EmcRepair
         long? buildCost = EmcInventoryUi.GetPieceCost(piece);
         // A priced piece is charged in proportion to its build cost; the per-health rate is used
         // only when no build price is known.
-        if (buildCost.HasValue) return EquivalentExchange.Core.RepairCost.FromBuildCost(buildCost.Value, missingHealth, maxHealth);
+        if (buildCost.HasValue) return RepairCost.FromBuildCost(buildCost.Value, missingHealth, maxHealth);
 
         Plugin plugin = Plugin.Instance;
         // Without a plugin instance the rate falls back to 0.02 EMC per health point.
         float perHealth = plugin != null ? plugin.PieceRepairEmcPerHealth : 0.02f;
-        return EquivalentExchange.Core.RepairCost.PerHealth(missingHealth, perHealth);
+        return RepairCost.PerHealth(missingHealth, perHealth);
     }
 
     private static string Localize(string token)
