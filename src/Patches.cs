@@ -163,7 +163,7 @@ namespace EquivalentExchange
             log.LogInfo("Harmony: вкладки крафта — эффект смены группы приглушён (один клик на вкладку).");
 
             // SetActiveGroup: группа клона ячейки отождествляется с инвентарём.
-            EmcInventoryUi.ApplyGroupSfx(harmony, log);
+            EmcInventoryUi.ApplyGroupRedirect(harmony, log);
             log.LogInfo("Harmony: SetActiveGroup — группа клона ячейки отождествлена с инвентарём (один клик на операцию).");
         }
 

@@ -65,7 +65,7 @@ namespace EquivalentExchange.InventoryUi
         private static string _fittedText;
         private static float _fittedWidth;
         private static float _fittedSize;
-        private static string _vanillaCraftAuthor = string.Empty;
+        private static string _vanillaCraftCaption = string.Empty;
         private static bool _emcCraftRequested;
         private static bool _emcCraftActive;
         private static long _prepaidCraftCost;
@@ -661,7 +661,7 @@ namespace EquivalentExchange.InventoryUi
                 // that has just been replaced.
                 _craftGeomCaptured = false;
                 _craftSplitApplied = false;
-                _vanillaCraftAuthor = string.Empty;
+                _vanillaCraftCaption = string.Empty;
                 _emcLabelBaseFont = -1f;
                 _fittedText = null;
                 go.SetActive(false);
@@ -754,7 +754,7 @@ namespace EquivalentExchange.InventoryUi
             // Only text written by the game is remembered, with its price stripped. It is put back
             // when the EMC button hides. Text this code wrote itself is never taken as the vanilla
             // caption.
-            if (!CraftButtonLabel.IsOwn(vanillaText)) _vanillaCraftAuthor = CraftButtonLabel.StripPrice(vanillaText);
+            if (!CraftButtonLabel.IsOwn(vanillaText)) _vanillaCraftCaption = CraftButtonLabel.StripPrice(vanillaText);
 
             var recipe = GetSelectedRecipe(gui, out var upgrade);
             int multiplier = GetCraftMultiplier(gui, upgrade);
@@ -766,8 +766,8 @@ namespace EquivalentExchange.InventoryUi
             LayoutCraftButtons(show);
             if (!show)
             {
-                if (_vanillaCraftLabel != null && !string.IsNullOrEmpty(_vanillaCraftAuthor) && _vanillaCraftLabel.text != _vanillaCraftAuthor)
-                    _vanillaCraftLabel.text = _vanillaCraftAuthor;
+                if (_vanillaCraftLabel != null && !string.IsNullOrEmpty(_vanillaCraftCaption) && _vanillaCraftLabel.text != _vanillaCraftCaption)
+                    _vanillaCraftLabel.text = _vanillaCraftCaption;
                 _upgradeBlockNotified = null;
                 return;
             }
@@ -1314,7 +1314,7 @@ namespace EquivalentExchange.InventoryUi
             Plugin.Instance?.Log.LogInfo(text);
         }
 
-        internal static void ApplyGroupSfx(Harmony harmony, ManualLogSource log)
+        internal static void ApplyGroupRedirect(Harmony harmony, ManualLogSource log)
         {
             var target = AccessTools.Method(typeof(InventoryGui), "SetActiveGroup", new[] { typeof(UIGroupHandler), typeof(bool) });
             if (target == null)
@@ -1986,7 +1986,7 @@ namespace EquivalentExchange.InventoryUi
                 _craftSplitApplied = false;
                 _emcLabelBaseFont = -1f;
                 _fittedText = null;
-                _vanillaCraftAuthor = string.Empty;
+                _vanillaCraftCaption = string.Empty;
                 _craftSplitVanillaWidth = 0f;
                 _emcCraftRequested = false;
                 _prepaidCraftCost = 0L;
