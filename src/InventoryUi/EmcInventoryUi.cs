@@ -1856,17 +1856,16 @@ namespace EquivalentExchange.InventoryUi
         /// </summary>
         private static TMP_Text GetEmcLabel(GameObject slot, InventoryElement el)
         {
-            if (_emcLabels.TryGetValue(slot, out System.ValueTuple<GameObject, TMP_Text, RectTransform> existing) && existing.Item2 != null) return existing.Item2;
+            if (_emcLabels.TryGetValue(slot, out var existing) && existing.Label != null) return existing.Label;
             TMP_FontAsset fontAsset = ResolveEmcFont(el);
             if (fontAsset == null) return null;
 
-            GameObject go = new GameObject("emc_value", new System.Type[] { typeof(RectTransform) });
+            GameObject go = new GameObject("emc_value", typeof(RectTransform));
             go.SetActive(false);
             go.transform.SetParent(slot.transform, false);
             RectTransform rt = go.GetComponent<RectTransform>();
             RectTransform slotRt = slot.GetComponent<RectTransform>();
-            float slotWidth = slotRt != null && slotRt.rect.width > 1f ? slotRt.rect.width : 64f;
-            float width = slotWidth;
+            float width = slotRt != null && slotRt.rect.width > 1f ? slotRt.rect.width : 64f;
             rt.sizeDelta = new Vector2(width, 20f);
 
             // Плашка встаёт над счётчиком количества слота.
@@ -1890,7 +1889,7 @@ namespace EquivalentExchange.InventoryUi
                 rt.anchoredPosition = new Vector2(0f, 0f);
             }
 
-            GameObject bkg = new GameObject("bkg", new System.Type[] { typeof(RectTransform), typeof(Image) });
+            GameObject bkg = new GameObject("bkg", typeof(RectTransform), typeof(Image));
             bkg.transform.SetParent(rt, false);
             Image img = bkg.GetComponent<Image>();
             img.sprite = GetPillSprite();
@@ -1905,7 +1904,7 @@ namespace EquivalentExchange.InventoryUi
             // text.
             brt.sizeDelta = new Vector2(26f, 18f);
 
-            GameObject tgo = new GameObject("txt", new System.Type[] { typeof(RectTransform) });
+            GameObject tgo = new GameObject("txt", typeof(RectTransform));
             tgo.transform.SetParent(rt, false);
             TextMeshProUGUI txt = tgo.AddComponent<TextMeshProUGUI>();
             txt.font = fontAsset;
@@ -1920,7 +1919,7 @@ namespace EquivalentExchange.InventoryUi
             trt.offsetMax = Vector2.zero;
 
             go.SetActive(false);
-            _emcLabels[slot] = new System.ValueTuple<GameObject, TMP_Text, RectTransform>(go, txt, brt);
+            _emcLabels[slot] = (go, txt, brt);
             if (!_emcLabelDiagLogged)
             {
                 _emcLabelDiagLogged = true;
@@ -2229,7 +2228,7 @@ namespace EquivalentExchange.InventoryUi
             CellTab tab = new CellTab { Block = block, SlideHeight = slideHeight };
 
             // Окно-маска: панель выезжает из-под инвентаря вниз.
-            GameObject slotGo = new GameObject($"EEV_CellSlot_{block}", new System.Type[] { typeof(RectTransform), typeof(RectMask2D) });
+            GameObject slotGo = new GameObject($"EEV_CellSlot_{block}", typeof(RectTransform), typeof(RectMask2D));
             slotGo.transform.SetParent(playerPanel, false);
             // First sibling, so the slot draws behind the player panel's contents.
             slotGo.transform.SetSiblingIndex(0);
@@ -2239,7 +2238,7 @@ namespace EquivalentExchange.InventoryUi
             slotRt.sizeDelta = new Vector2(panelWidth + TabHeight, panelHeight + TabHeight);
             slotRt.anchoredPosition = new Vector2(offsetX, 0f);
 
-            GameObject panel = new GameObject($"EEV_CellPanel_{block}", new System.Type[] { typeof(RectTransform) });
+            GameObject panel = new GameObject($"EEV_CellPanel_{block}", typeof(RectTransform));
             panel.transform.SetParent(slotGo.transform, false);
             tab.Panel = panel;
             tab.SlideRt = panel.GetComponent<RectTransform>();
@@ -2307,7 +2306,7 @@ namespace EquivalentExchange.InventoryUi
             SetTooltip(buttonGo, EmcCell.BlockHint(block));
 
             // Счётчик предметов в блоке — в правом верхнем углу вкладки.
-            GameObject badgeGo = new GameObject("badge", new System.Type[] { typeof(RectTransform) });
+            GameObject badgeGo = new GameObject("badge", typeof(RectTransform));
             badgeGo.SetActive(false);
             badgeGo.transform.SetParent(buttonGo.transform, false);
             tab.Badge = badgeGo.AddComponent<TextMeshProUGUI>();
