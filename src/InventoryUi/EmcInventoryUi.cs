@@ -139,7 +139,7 @@ namespace EquivalentExchange.InventoryUi
         private const float OpenDuration = 0.25f;
         private const float CloseDuration = 0.2f;
         private const float ContainerGap = 12f;
-        private static readonly CellTab[] _cellTabs = new CellTab[3];
+        private static readonly CellTab[] _cellTabs = new CellTab[CellLayout.BlockCount];
         /// <summary>
         /// −1 means no cell tab is open. Otherwise the value is the CellBlock index 0–2.
         /// </summary>
@@ -2266,7 +2266,7 @@ namespace EquivalentExchange.InventoryUi
             gridRt.anchorMin = gridRt.anchorMax = new Vector2(0.5f, 1f);
             gridRt.pivot = new Vector2(0.5f, 1f);
             gridRt.sizeDelta = new Vector2(gridSize, gridSize);
-            gridRt.anchoredPosition = new Vector2(0f, -20f);
+            gridRt.anchoredPosition = new Vector2(0f, -PanelTopPad);
             tab.Grid.m_tooltipAnchor = gridRt;
             ScrollRect scroll = gridGo.GetComponent<ScrollRect>();
             if (scroll != null) scroll.enabled = false;
@@ -3046,7 +3046,7 @@ namespace EquivalentExchange.InventoryUi
             /// <summary>
             /// One cover per slot of the 2×2 cell grid.
             /// </summary>
-            public readonly SlotCover[] Covers = new SlotCover[4];
+            public readonly SlotCover[] Covers = new SlotCover[CellSlots.SlotsPerBlock];
         }
 
         private sealed class SlotCover
