@@ -362,7 +362,7 @@ namespace EquivalentExchange.InventoryUi
             _paidUpgrade = upgrade;
             // The multiplier is clamped to at least 1 so a zero or negative amount never makes the
             // ingredient check pass trivially.
-            _paidMultiplier = UnityEngine.Mathf.Max(1, multiplier);
+            _paidMultiplier = Mathf.Max(1, multiplier);
         }
 
         private static void ForgetPaidCraft()
@@ -1031,7 +1031,7 @@ namespace EquivalentExchange.InventoryUi
         {
             _emcCraftActive = false;
             _upgradeFromCell = false;
-            EmcCellStock.PopStock();     // EMC-06: grid craft source ends with DoCrafting
+            EmcCellStock.PopStock();     // grid craft source ends with DoCrafting
         }
 
         /// <summary>
@@ -2646,8 +2646,8 @@ namespace EquivalentExchange.InventoryUi
                 for (int x = 0; x < 64; x++)
                 {
                     // корпус — скруглённый прямоугольник
-                    float bodyX = Mathf.Clamp((float)x, 19f, 45f);
-                    float bodyY = Mathf.Clamp((float)y, 13f, 29f);
+                    float bodyX = Mathf.Clamp(x, 19f, 45f);
+                    float bodyY = Mathf.Clamp(y, 13f, 29f);
                     float bodyDx = x - bodyX;
                     float bodyDy = y - bodyY;
                     float bodyDistance = Mathf.Sqrt(bodyDx * bodyDx + bodyDy * bodyDy);
