@@ -382,9 +382,9 @@ namespace EquivalentExchange.Drops
             }
         }
 
-        // Пулы предметов по биомам. Имена — ванильные префабы,
-        // проверяются через ObjectDB.GetItemPrefab.
-        private static readonly Dictionary<Heightmap.Biome, string[]> RawTables = new Dictionary<Heightmap.Biome, string[]>
+            // Пулы предметов по биомам. Имена — ванильные префабы,
+            // проверяются через ObjectDB.GetItemPrefab.
+            private static readonly Dictionary<Heightmap.Biome, string[]> RawTables = new Dictionary<Heightmap.Biome, string[]>
         {
             {
                 Heightmap.Biome.Meadows, new[]
